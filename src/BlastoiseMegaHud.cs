@@ -321,9 +321,9 @@ public sealed class BlastoiseMegaHud : MonoBehaviour {
             BlastoiseForm form = body ? body.GetComponent<BlastoiseForm>() : null;
             uis.TryGetValue(hud, out Ui shown);
             // Hidden when the target has no form, is already Mega, or its Gigantamax phase has
-            // left Dormant. The display is built only once these checks pass.
+            // left Base. The display is built only once these checks pass.
             if (!form || form.IsMega || GigantamaxNetwork.Phase(body.GetComponent<CharacterBody>())
-                != GmaxPathId.StandardPhase.Dormant) {
+                != GigantamaxPhase.Base) {
                 if (shown != null) shown.root.SetActive(false);
                 continue;
             }

@@ -152,7 +152,7 @@ namespace BlastoiseSurvivor {
                 // instead of vanishing with the body.
                 rain.transform.SetParent(null, true);
                 foreach (ParticleSystem particleSystem in rain.GetComponentsInChildren<ParticleSystem>()) particleSystem.Stop(true, ParticleSystemStopBehavior.StopEmitting);
-                Destroy(rain, 2.5f);
+                UnityEngine.Object.Destroy(rain, 2.5f);
             }
             base.OnExit();
         }

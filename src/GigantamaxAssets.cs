@@ -93,7 +93,7 @@ namespace BlastoiseSurvivor {
                     // that cannon row.
                     if (values == null || values.Length != 24 || values.Any(v => !Finite(v) || v < 0f || v > (Upper(id) ? 150f : 60f))) throw new InvalidDataException("Invalid cannon table " + id);
                     Limits.Add(id, values);
-                    var basis = Find(Model.transform, "GmaxTurretBase" + id), joint = Find(Model.transform, "GmaxTurret" + id);
+                    var basis = Find(Model.transform, "GmaxTurretBase" + id); var joint = Find(Model.transform, "GmaxTurret" + id);
                     // The joint must be a direct child of its base. Feeler and muzzle may be
                     // anywhere beneath the joint.
                     if (!basis || !joint || joint.parent != basis || !Find(joint, "Feeler" + id) || !Find(joint, "GmaxMuzzle" + id)) throw new InvalidDataException("Invalid cannon hierarchy " + id);

@@ -98,7 +98,7 @@ namespace BlastoiseSurvivor
 			PlayCrossfade("Gesture, Additive", "GmaxCannonCharge", "GmaxCannon.playbackRate", GigantamaxMortar.ChargeTime, 0.1f);
 			Transform anchor = GigantamaxMortarGeometry.Anchor(characterBody);
 			if (anchor) chargeAudio = GigantamaxAudio.Play("Play_Blastoise_Gmax_MortarCharge", anchor.position, GigantamaxMortar.ChargeTime, anchor, 0f);
-			if (anchor && GigantamaxAssets.MortarCharge) { charge = Instantiate(GigantamaxAssets.MortarCharge, anchor, false); charge.transform.localPosition = Vector3.zero; charge.transform.localRotation = Quaternion.identity; charge.SetActive(true); }
+			if (anchor && GigantamaxAssets.MortarCharge) { charge = UnityEngine.Object.Instantiate(GigantamaxAssets.MortarCharge, anchor, false); charge.transform.localPosition = Vector3.zero; charge.transform.localRotation = Quaternion.identity; charge.SetActive(true); }
 		}
 		public override void FixedUpdate()
 		{

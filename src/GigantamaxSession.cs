@@ -5,7 +5,6 @@ using EntityStates;
 using RoR2;
 using RoR2.Networking;
 using RoR2.Skills;
-using RainDanceSurvivor;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -2,6 +2,7 @@ namespace BlastoiseSurvivor;
 
 using System.Collections.Generic;
 using System.Linq;
+using BlastoiseSurvivor.Components.General;
 using EntityStates;
 using RoR2;
 using UnityEngine;

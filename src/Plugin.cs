@@ -20,6 +20,11 @@ namespace BlastoiseSurvivor
         internal readonly int Id; internal readonly Vector3 Point, Normal; internal readonly float Distance;
         internal IcePulseSurface(int id, Vector3 point, Vector3 normal, float distance){Id=id;Point=point;Normal=normal;Distance=distance;}
     }
+    internal interface IIcePulseLaunchWorld {
+        IcePulseSurface[] Overlap(Vector3 center, float radius);
+        IcePulseSurface[] SweepDown(Vector3 center, float radius, float distance);
+        bool Blocked(Vector3 from, Vector3 to);
+    }
     internal static class IcePulseLaunchGeometry {
         internal const float Margin=0.05f, MaxLift=4.06f; private const float Tolerance=0.0001f; internal const int MaxIterations=8;
         private static bool Support(IcePulseSurface surface, float slopeCos)

@@ -1,4 +1,5 @@
 using EntityStates;
+using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 

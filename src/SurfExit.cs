@@ -286,7 +286,7 @@ namespace BlastoiseSurvivor {
             // sweep never carries the wave through a wall.
             if (length > .001f && Physics.Raycast(previousOrigin+Vector3.up*1.5f,travel/length,out var terrain,length,LayerIndex.world.mask,QueryTriggerInteraction.Ignore)
                 && terrain.normal.y < .65f) target = previousOrigin+travel.normalized*Mathf.Max(0,terrain.distance-.05f);
-            var start = Shape(previousOrigin, previousFraction), end = Shape(target, Fraction);
+            var start = Shape(previousOrigin, previousFraction); var end = Shape(target, Fraction);
             var maxHalf = Vector3.Max(start.half, end.half); var delta = end.center-start.center;
             var scans = new System.Collections.Generic.List<(Collider collider,Vector3 point,float ordering,float ratio)>();
             // Three passes: an overlap at the start (ordering 0, ratio 0), a cast of the larger
