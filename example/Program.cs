@@ -1,10 +1,13 @@
 using System;
+using System.IO;
+using System.Linq;
 
-// The example host: does the game's part (loads the plug-in, its content, a run) and plays commands.
+// The example host: arguments "Section.Key=Value" set the plug-in's config, the rest are commands (see README).
 public static class Program
 {
     public static void Main(string[] args)
     {
-        Console.WriteLine("Blastoise example host");
+        var host = ExampleHost.Load(Path.Combine(Path.GetTempPath(), "blastoise-example"), args.Where(a => a.Contains('=')));
+        host.Play(args.Where(a => !a.Contains('=')).ToList());
     }
 }

@@ -17,7 +17,7 @@ namespace BlastoiseSurvivor {
         /// Uppercase hex SHA-256 of the whole bundle file, without separators. The comparison below
         /// is case-sensitive, so the case must match what BitConverter produces.
         /// </summary>
-        internal const string BundleHash = "5431897EEB258965EA643EF797AF9B0F7C3A242D6CACF799F11378C4C03C723D";
+        internal const string BundleHash = "A0417937A53D0012B8012A7345BB46C589618B519F6ECB745A8BC440219A29F3";
         internal const float MinElevation = -15f;
         internal static GameObject Model, Cloud, Flash, Impact, Evolve, Return, Slam;
         internal static GameObject MortarCharge, MortarShot, MortarShell, MortarImpact, MortarFlight;
@@ -141,7 +141,7 @@ namespace BlastoiseSurvivor {
                 var camAnchor = Find(Evolve.transform, "GmaxCamAnchor");
                 if (!camAnchor || !camAnchor.GetComponent<Camera>()) throw new InvalidDataException("Missing GmaxCamAnchor/Camera.");
                 Ready = true;
-                Plugin.Log.LogInfo("GMAX_ASSETS_READY bundle=5431897EEB258965EA643EF797AF9B0F7C3A242D6CACF799F11378C4C03C723D cannons=15 limits=15x24");
+                Plugin.Log.LogInfo("GMAX_ASSETS_READY bundle=A0417937A53D0012B8012A7345BB46C589618B519F6ECB745A8BC440219A29F3 cannons=15 limits=15x24");
             } catch (Exception e) { Disable("assets: " + e.Message); }
         }
 

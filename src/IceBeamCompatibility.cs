@@ -15,7 +15,7 @@ namespace BlastoiseSurvivor
 {
     internal static class IceBeamAnimationCompatibility
     {
-        private const string MainHash = "5431897EEB258965EA643EF797AF9B0F7C3A242D6CACF799F11378C4C03C723D";
+        private const string MainHash = "A0417937A53D0012B8012A7345BB46C589618B519F6ECB745A8BC440219A29F3";
         internal static RuntimeAnimatorController MenuController;
         internal static void Load(string mainPath)
         {

@@ -675,6 +675,8 @@ add ModelBase/mdlCommandoDualies Animator
 add ModelBase/mdlCommandoDualies ChildLocator
 add ModelBase/mdlCommandoDualies FootstepHandler baseFootstepString=Play_player_footstep enableFootstepDust=false
 add ModelBase/mdlCommandoDualies/Hurtbox CapsuleCollider radius=0.5 height=1.8
+add ModelBase/mdlCommandoDualies/Hurtbox HurtBox healthComponent=%. hurtBoxGroup=%ModelBase/mdlCommandoDualies isBullseye=true
+add ModelBase/mdlCommandoDualies HurtBoxGroup hurtBoxes=[%ModelBase/mdlCommandoDualies/Hurtbox] mainHurtBox=%ModelBase/mdlCommandoDualies/Hurtbox bullseyeCount=1
 set . CharacterDirection targetTransform=%ModelBase modelAnimator=%ModelBase/mdlCommandoDualies
 set . KinematicCharacterMotor Capsule=%.
 ";

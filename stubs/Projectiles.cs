@@ -555,8 +555,9 @@ namespace RoR2.Projectile
             var hurtBox = impact.collider ? impact.collider.GetComponent<HurtBox>() : null;
             if (!hurtBox && !impactOnWorld) return;
             hasImpact = true;
-            if (impactEffect) EffectManager.SimpleImpactEffect(impactEffect, impact.estimatedPointOfImpact, impact.estimatedImpactNormal, true);
+            // A detonating impact shows the explosion effect; one that lets the projectile live on shows the impact effect.
             if (hurtBox ? destroyOnEnemy : destroyOnWorld) Detonate();
+            else if (impactEffect) EffectManager.SimpleImpactEffect(impactEffect, impact.estimatedPointOfImpact, impact.estimatedImpactNormal, true);
         }
 
         void FixedUpdate()
