@@ -30,6 +30,7 @@ public sealed class ExampleHost
     Loadout loadout = new Loadout();
     Vector3? aimPoint;
     Vector3 move;
+    GameObject characterSelect;
 
     /// <summary>Loads the plug-in and its content once per process; config lines are "Section.Key=Value".</summary>
     public static ExampleHost Load(string folder, IEnumerable<string> config)
@@ -39,6 +40,7 @@ public sealed class ExampleHost
         ManualLogSource.onLog += (level, source, text) => host.Output.Add("[" + level + ":" + source + "] " + text);
         AkSoundEngine.onPost += (sound, target) => host.Print("sound " + sound);
         EffectManager.onSpawn += (effect, data) => host.Print("effect " + effect.name.Replace("(Clone)", "") + " at " + data.origin);
+        AchievementManager.onAchievementGranted += (user, def) => host.Print("achievement " + def.identifier + " unlocks " + def.unlockableRewardIdentifier);
         BepInEx.Paths.ConfigPath = Path.Combine(folder, "config");
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
         File.WriteAllLines(Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Guid + ".cfg"), config.SelectMany(line =>
@@ -63,12 +65,18 @@ public sealed class ExampleHost
         return host;
     }
 
-    /// <summary>Lets go of every button and forgets the aim, the movement and the loadout.</summary>
-    public void Reset() { held.Clear(); aimPoint = null; move = Vector3.zero; loadout = new Loadout(); Player = null; Enemies.Clear(); }
+    /// <summary>Removes the HUD and the camera, lets go of every button and forgets the aim, the movement and the loadout.</summary>
+    public void Reset()
+    {
+        foreach (var ui in HUD.readOnlyInstanceList.Select(h => h.gameObject).Concat(CameraRigController.readOnlyInstancesList.Select(r => r.gameObject)).ToArray()) UnityEngine.Object.DestroyImmediate(ui);
+        UnityEngine.Object.DestroyImmediate(characterSelect); held.Clear(); aimPoint = null; move = Vector3.zero; loadout = new Loadout(); Player = null; Enemies.Clear();
+    }
 
     /// <summary>Starts a run with the local player as the Blastoise survivor, the HUD and the camera.</summary>
     public void StartRun()
     {
+        UnityEngine.Object.DestroyImmediate(characterSelect);
+        if (Run.instance) Run.instance.End();
         var run = Run.Begin();
         GameObject prefab = BodyCatalog.GetBodyPrefab(BodyCatalog.FindBodyIndex("BlastoiseSurvivorBody"));
         Player = run.SpawnPlayer(User, prefab, Vector3.zero, Quaternion.identity, loadout);
@@ -93,6 +101,7 @@ public sealed class ExampleHost
                     string slot = Next();
                     loadout.bodyLoadoutManager.SetSkillVariant(BodyCatalog.FindBodyIndex("BlastoiseSurvivorBody"), Array.IndexOf(Slots, slot), uint.Parse(Next())); break;
                 case "skin": loadout.bodyLoadoutManager.SetSkinIndex(BodyCatalog.FindBodyIndex("BlastoiseSurvivorBody"), uint.Parse(Next())); break;
+                case "select": Select(); break;
                 case "start": StartRun(); break;
                 case "enemy":
                     var position = new Vector3(Number(), 0f, Number());
@@ -109,9 +118,30 @@ public sealed class ExampleHost
                 case "stage": Run.instance.AdvanceStage(); EngineLoop.Step(); break;
                 case "win": Run.instance.Win(); EngineLoop.Step(); break;
                 case "status": Status(); break;
+                case "box": // a world box on the stage: center x y z, size x y z
+                    var box = new GameObject("WorldBox") { layer = LayerIndex.world.intVal };
+                    box.transform.SetParent(Stage.instance.transform, false);
+                    box.transform.position = new Vector3(Number(), Number(), Number());
+                    box.AddComponent<BoxCollider>().size = new Vector3(Number(), Number(), Number()); break;
+                case "language": Language.currentLanguageName = Next(); break;
+                case "skills": foreach (var skill in Body.GetComponents<GenericSkill>().Where(g => g.skillDef))
+                        Print("skill " + Language.GetString(skill.skillNameToken) + " icon " + (skill.icon ? skill.icon.name : "none") + ": " + Language.GetString(skill.skillDescriptionToken)); break;
                 default: throw new ArgumentException("Unknown command " + word);
             }
         }
+    }
+
+    /// <summary>Shows the Blastoise display in the local user's slot of the character select.</summary>
+    void Select()
+    {
+        characterSelect = new GameObject("CharacterSelect");
+        var user = new GameObject("NetworkUser", typeof(UnityEngine.Networking.NetworkIdentity)).AddComponent<NetworkUser>();
+        user.localUser = User; user.transform.SetParent(characterSelect.transform);
+        var slot = new GameObject("SurvivorMannequinSlot").AddComponent<RoR2.SurvivorMannequins.SurvivorMannequinSlotController>();
+        slot.transform.SetParent(characterSelect.transform); slot.networkUser = user;
+        slot.currentSurvivorDef = SurvivorCatalog.FindSurvivorDef("BlastoiseSurvivor");
+        var animator = slot.mannequinInstanceTransform.GetComponentInChildren<Animator>();
+        Print("selected " + slot.mannequinInstanceTransform.name + " animator " + animator.runtimeAnimatorController.name);
     }
 
     void Press(string button, int frames)
@@ -146,6 +176,9 @@ public sealed class ExampleHost
             " buffs [" + string.Join(",", Enumerable.Range(0, BuffCatalog.buffCount).Select(b => BuffCatalog.GetBuffDef((BuffIndex)b)).Where(b => body.HasBuff(b)).Select(b => b.name)) + "]" +
             " states [" + string.Join(",", body.GetComponents<EntityStateMachine>().Select(m => m.customName + "=" + (m.state == null ? "-" : m.state.GetType().Name))) + "]" +
             " skills [" + string.Join(",", body.GetComponents<GenericSkill>().Where(s => s.skillDef).Select(s => s.skillDef.skillName + " " + s.stock + " " + s.cooldownRemaining.ToString("0.##"))) + "]");
+        foreach (var hud in HUD.readOnlyInstanceList) // what the HUD shows: filled images and labels
+            Print("hud [" + string.Join(",", hud.mainContainer.GetComponentsInChildren<UnityEngine.UI.Image>().Where(i => i.type == UnityEngine.UI.Image.Type.Filled).Select(i => i.name + " " + i.fillAmount.ToString("0.##"))) +
+                "] labels [" + string.Join(",", hud.mainContainer.GetComponentsInChildren<HGTextMeshProUGUI>().Select(t => t.text).Where(t => !string.IsNullOrEmpty(t))) + "]");
         foreach (var enemy in Enemies)
         {
             var enemyBody = enemy ? enemy.GetBody() : null;

@@ -545,6 +545,8 @@ namespace UnityEngine
             if (b.enableCalled || b.destroyed) return;
             b.enableCalled = true;
             if (b is MonoBehaviour mb) Send(mb, OnEnable);
+            // An animator starts its default states afresh when enabled (a new instance, or unless it keeps its state).
+            else if (b is Animator animator && !animator.keepAnimatorStateOnDisable) animator.Rebind();
         }
 
         internal static void Disable(Behaviour b)

@@ -962,14 +962,14 @@ namespace RoR2
         }
         public void Win() => BeginGameOver(RoR2Content.GameEndings.MainEnding);
         public void Lose() => BeginGameOver(RoR2Content.GameEndings.StandardLoss);
-        // Ends the run: the report is built while the bodies still exist, clients are told, then the run goes away.
+        // Ends the run: the report is built while the bodies still exist and clients are told; the run and its bodies
+        // stay (behind the game-over screen) until the host leaves it with End.
         public void BeginGameOver(GameEndingDef gameEndingDef)
         {
             if (isGameOverServer) return;
             isGameOverServer = true;
             gameOverReport = RunReport.Generate(this, gameEndingDef);
             onClientGameOverGlobal?.Invoke(this, gameOverReport);
-            End();
         }
         // Leaves the run: its masters, bodies, players and stage go with it, and a new run may begin at once.
         public void End()
@@ -1517,6 +1517,20 @@ namespace RoR2.SurvivorMannequins
     public class SurvivorMannequinSlotController : MonoBehaviour
     {
         public NetworkUser networkUser;
+        SurvivorDef survivorDef;
+        public Transform mannequinInstanceTransform { get; private set; }
+        // Picking a survivor shows its display prefab as a child of the slot, in place of the previous one.
+        public SurvivorDef currentSurvivorDef
+        {
+            get => survivorDef;
+            set
+            {
+                if (survivorDef == value) return;
+                survivorDef = value;
+                if (mannequinInstanceTransform) Destroy(mannequinInstanceTransform.gameObject);
+                mannequinInstanceTransform = value && value.displayPrefab ? Instantiate(value.displayPrefab, transform.position, transform.rotation, transform).transform : null;
+            }
+        }
     }
 }
 namespace EntityStates.Huntress

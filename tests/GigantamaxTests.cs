@@ -1,0 +1,96 @@
+using System.Collections.Generic;
+using System.Linq;
+using BlastoiseSurvivor;
+using RoR2;
+using RoR2.UI;
+using UnityEngine;
+using Xunit;
+
+[Collection("host")]
+public class GigantamaxTests
+{
+    readonly HostFixture fixture;
+    public GigantamaxTests(HostFixture fixture) { this.fixture = fixture; }
+    // Gigantamax chosen; Water Pulse fills the charge (half of DamageRequired=300) on two enemies.
+    const string Charged = "loadout transformation 1 start tick 150 enemy 0 10 enemy 2 10 aim 0 1 10 hold primary tick 150 release primary";
+
+    static void Play(ExampleHost host, string script) => host.Play(script.Split(' '));
+    static GameObject UtilityKeyPanel() => HUD.readOnlyInstanceList.Last().skillIcons[2].transform.Find("SkillBackgroundPanel").gameObject;
+
+    [Fact]
+    public void MegaKeyWithAFullChargeRunsTheGigantamaxFormForTwentyFiveSecondsAndReturns()
+    {
+        fixture.Run(Charged + " press G tick 250", host =>
+        {
+            var session = host.Player.GetComponent<GigantamaxSession>();
+            Assert.Equal(GigantamaxPhase.Active, session.Phase);
+            Assert.Equal("BlastoiseGigantamaxBody(Clone)", host.Body.name);
+            // The local client got the snapshots and played the evolution; the passive hides the utility key.
+            Assert.Equal(GigantamaxPhase.Active, GigantamaxNetwork.Phase(host.Body));
+            Assert.Contains("sound Play_Blastoise_Gmax_Evolve", host.Output);
+            Assert.False(UtilityKeyPanel().activeSelf);
+            Play(host, "tick 1150");
+            Assert.Equal(GigantamaxPhase.Active, session.Phase);
+            Play(host, "tick 100");
+            Assert.Equal(GigantamaxPhase.Returning, session.Phase);
+            Play(host, "tick 150");
+            Assert.Equal(GigantamaxPhase.Base, session.Phase);
+            Assert.Equal("BlastoiseSurvivorBody(Clone)", host.Body.name);
+            Assert.True(UtilityKeyPanel().activeSelf);
+            var phases = host.Output.Where(line => line.Contains("GMAX_PHASE")).Select(line => line.Substring(line.IndexOf("phase=") + 6));
+            Assert.Equal(new[] { "Entering", "Active", "Returning", "Base" }, phases);
+        });
+    }
+
+    [Fact]
+    public void FatalDamageWhileActiveReturnsAndNoRoomOrNoChargeRefusesTheForm()
+    {
+        fixture.Run(Charged + " press G tick 250 hurt 100000 tick 5", host =>
+        {
+            Assert.True(host.Body.healthComponent.alive);
+            Assert.Equal(GigantamaxPhase.Returning, host.Player.GetComponent<GigantamaxSession>().Phase);
+            Play(host, "tick 150");
+            Assert.Equal("BlastoiseSurvivorBody(Clone)", host.Body.name);
+            Assert.True(host.Body.healthComponent.alive);
+        });
+        fixture.Run("loadout transformation 1 start tick 150 press G tick 5 box 0 6 0 30 1 30" + Charged.Substring(Charged.IndexOf(" enemy")) + " press G tick 5", host =>
+        {
+            // The first press had no charge and sent nothing; the second found the ceiling in the way.
+            Assert.Single(host.Output, line => line.Contains("GMAX_REJECT solid:WorldBox"));
+            Assert.DoesNotContain(host.Output, line => line.Contains("GMAX_PHASE"));
+            Assert.Equal("BlastoiseSurvivorBody(Clone)", host.Body.name);
+            Assert.True(BlastoiseMegaCharge.For(host.Body, false).Full);
+            var notice = HUD.readOnlyInstanceList.Last().mainContainer.transform.Find("GigantamaxSpaceNotice");
+            Assert.Equal(Language.GetString("BLASTOISE_GMAX_NOT_ENOUGH_SPACE"), notice.GetComponent<HGTextMeshProUGUI>().text);
+            Assert.Contains("Gigantamax", notice.GetComponent<HGTextMeshProUGUI>().text);
+        });
+    }
+
+    [Fact]
+    public void GigantamaxMortarSlamCannonadeAndTurretsDamageEnemies()
+    {
+        var damage = new Dictionary<string, float>();
+        void Record(DamageReport report)
+        {
+            var inflictor = report.damageInfo.inflictor;
+            string source = !inflictor ? "none" : inflictor.GetComponent<GigantamaxWhirlpoolZone>() ? "mortar" : inflictor.GetComponent<GigantamaxSlamWave>() ? "slam"
+                : inflictor.GetComponent<GigantamaxCannonadeProjectile>() ? (report.damageInfo.procCoefficient == 1f ? "cannonade core" : "cannonade bullet")
+                : inflictor.GetComponent<GigantamaxArtilleryController>() ? "turret" : inflictor.name;
+            if (report.victimBody && report.victimBody.teamComponent.teamIndex == TeamIndex.Monster) damage[source] = damage.GetValueOrDefault(source) + report.damageDealt;
+        }
+        GlobalEventManager.onServerDamageDealt += Record;
+        try
+        {
+            fixture.Run(Charged + " press G tick 250 enemy 0 25 enemy 3 25 aim 0 0 25 hold primary tick 30 release primary tick 60" +
+                " enemy -3 12 enemy 5 5 press secondary tick 20 press secondary tick 60" +
+                " enemy 20 30 enemy 23 30 enemy 17 30 aim 20 1 30 press special tick 200", host =>
+            {
+                Assert.Single(host.Output, line => line == "sound Play_Blastoise_Gmax_SlamRoar");
+                foreach (string source in new[] { "mortar", "slam", "cannonade bullet", "cannonade core", "turret" })
+                    Assert.True(damage.GetValueOrDefault(source) > 0f, source + " dealt no damage: " + string.Join(", ", damage));
+                Assert.All(host.Enemies.Skip(2), enemy => Assert.False(enemy.GetBody() && enemy.GetBody().healthComponent.alive));
+            });
+        }
+        finally { GlobalEventManager.onServerDamageDealt -= Record; }
+    }
+}
