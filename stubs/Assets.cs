@@ -1,5 +1,5 @@
 // Stand-in for Unity's AssetBundle, Addressables (UnityEngine.AddressableAssets, UnityEngine.ResourceManagement),
-// RoR2's LegacyResourcesAPI and RoR2.ContentManagement, R2API (PrefabAPI, LanguageAPI) and HG.
+// RoR2's LegacyResourcesAPI and RoR2.ContentManagement, and R2API (PrefabAPI, LanguageAPI).
 //
 // Placeholder bundle format: UTF-8 text, one directive per line. Blank lines and lines starting with # are skipped.
 // Tokens are split on spaces; "double quotes" keep spaces. Asset names are matched case-insensitively.
@@ -49,15 +49,9 @@ namespace UnityEngine
         internal string bundleName;
         readonly List<AssetRecord> records = new List<AssetRecord>();
         GameObject holder;
-        bool unloaded;
 
         public static AssetBundle LoadFromMemory(byte[] binary) => binary == null ? null : Open(Encoding.UTF8.GetString(binary), true);
         public static AssetBundle LoadFromFile(string path) => File.Exists(path) ? Open(File.ReadAllText(path), true) : Fail("file not found: " + path);
-        public static AssetBundle LoadFromStream(Stream stream)
-        {
-            using (var reader = new StreamReader(stream, Encoding.UTF8, true, 4096, true)) return Open(reader.ReadToEnd(), true);
-        }
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => loaded.ToArray();
 
         static AssetBundle Fail(string why) { Console.Error.WriteLine("AssetBundle: " + why); return null; }
 
@@ -97,34 +91,17 @@ namespace UnityEngine
 
         AssetRecord Find(string name)
         {
-            if (unloaded || name == null) return null;
+            if (name == null) return null;
             string shortName = Path.GetFileNameWithoutExtension(name);
             return records.FirstOrDefault(r => string.Equals(r.name, name, StringComparison.OrdinalIgnoreCase))
                 ?? records.FirstOrDefault(r => string.Equals(r.name, shortName, StringComparison.OrdinalIgnoreCase));
         }
 
-        public bool Contains(string name) => Find(name) != null;
-        public string[] GetAllAssetNames() => unloaded ? new string[0] : records.Select(r => r.name).ToArray();
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
         public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
         public Object LoadAsset(string name, Type type)
         {
             var record = Find(name);
             return record == null ? null : AssetText.As(Build(record), type);
-        }
-        public Object[] LoadAllAssets() => LoadAllAssets(typeof(Object));
-        public T[] LoadAllAssets<T>() where T : Object => LoadAllAssets(typeof(T)).Cast<T>().ToArray();
-        public Object[] LoadAllAssets(Type type) => unloaded ? new Object[0] : records.Select(r => AssetText.As(Build(r), type)).Where(o => o != null).ToArray();
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-            {
-                foreach (var record in records) if (record.built != null) Object.DestroyImmediate(record.built);
-                if (holder != null) Object.DestroyImmediate(holder);
-            }
-            unloaded = true;
-            loaded.Remove(this);
         }
 
         internal GameObject Holder()
@@ -499,19 +476,12 @@ namespace UnityEngine
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
-
     // Loads finish at once; yielding a handle from a coroutine continues immediately.
     public struct AsyncOperationHandle<TObject> : IEnumerator
     {
         readonly TObject result; readonly bool valid; readonly Exception error;
         internal AsyncOperationHandle(TObject result, Exception error) { this.result = result; this.error = error; valid = true; }
         public TObject Result => result;
-        public AsyncOperationStatus Status => !valid ? AsyncOperationStatus.None : error == null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
-        public bool IsDone => valid;
-        public float PercentComplete => valid ? 1f : 0f;
-        public Exception OperationException => error;
-        public bool IsValid() => valid;
         public TObject WaitForCompletion() => result;
         object IEnumerator.Current => null;
         bool IEnumerator.MoveNext() => false;
@@ -543,21 +513,12 @@ namespace UnityEngine.AddressableAssets
         public string m_AssetGUID = "";
         public AssetReference() { }
         public AssetReference(string guid) { m_AssetGUID = guid ?? ""; }
-        public virtual string AssetGUID => m_AssetGUID;
         public virtual object RuntimeKey => m_AssetGUID;
-        public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);
-        public AsyncOperationHandle<TObject> LoadAssetAsync<TObject>() => Addressables.LoadAssetAsync<TObject>(RuntimeKey);
     }
 
     public class AssetReferenceT<TObject> : AssetReference where TObject : Object
     {
         public AssetReferenceT(string guid) : base(guid) { }
-        public AsyncOperationHandle<TObject> LoadAssetAsync() => Addressables.LoadAssetAsync<TObject>(RuntimeKey);
-    }
-
-    public class AssetReferenceGameObject : AssetReferenceT<GameObject>
-    {
-        public AssetReferenceGameObject(string guid) : base(guid) { }
     }
 
     // The game's own assets the plug-in asks for, described in the placeholder bundle format and built on first use.
@@ -737,9 +698,6 @@ namespace RoR2.ContentManagement
     public class NamedAssetCollection<TAsset> : IEnumerable<TAsset>
     {
         readonly List<TAsset> assets = new List<TAsset>();
-        public int Count => assets.Count;
-        public int Length => assets.Count;
-        public TAsset this[int index] => assets[index];
 
         public void Add(TAsset[] newAssets)
         {
@@ -751,8 +709,6 @@ namespace RoR2.ContentManagement
             }
         }
         public void CopyFrom(NamedAssetCollection<TAsset> source) { assets.Clear(); assets.AddRange(source.assets); }
-        public TAsset Find(string name) => assets.FirstOrDefault(a => NameOf(a) == name);
-        public TAsset[] ToArray() => assets.ToArray();
         public IEnumerator<TAsset> GetEnumerator() => assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => assets.GetEnumerator();
 
@@ -777,9 +733,7 @@ namespace RoR2.ContentManagement
     {
         public string identifier { get; internal set; }
         public NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
-        public NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<GameObject> projectilePrefabs = new NamedAssetCollection<GameObject>();
-        public NamedAssetCollection<GameObject> gameModePrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<GameObject> networkedObjectPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<RoR2.Skills.SkillDef> skillDefs = new NamedAssetCollection<RoR2.Skills.SkillDef>();
         public NamedAssetCollection<RoR2.Skills.SkillFamily> skillFamilies = new NamedAssetCollection<RoR2.Skills.SkillFamily>();
@@ -818,7 +772,6 @@ namespace RoR2.ContentManagement
     public class GetContentPackAsyncArgs
     {
         public readonly ContentPack output;
-        public readonly int retriesRemaining;
         public float progress { get; private set; }
         public GetContentPackAsyncArgs(ContentPack output) { this.output = output; }
         public void ReportProgress(float value) => progress = value;
@@ -880,9 +833,4 @@ namespace RoR2.ContentManagement
             }
         }
     }
-}
-
-namespace HG
-{
-    public static class HGArrayUtilities { }
 }

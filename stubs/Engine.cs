@@ -9,8 +9,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
-
     public class Object
     {
         static int nextId;
@@ -18,7 +16,6 @@ namespace UnityEngine
         internal static int NewId() => System.Threading.Interlocked.Increment(ref nextId);
         internal bool destroyed;
         string objectName = "";
-        public HideFlags hideFlags;
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
         public int GetInstanceID() => instanceId;
@@ -62,7 +59,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
         public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
@@ -78,11 +74,8 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object FindObjectOfType(Type type) => FindObjectsOfType(type).FirstOrDefault();
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
         public static Object[] FindObjectsOfType(Type type, bool includeInactive)
         {
             var list = new List<Object>();
@@ -125,7 +118,6 @@ namespace UnityEngine
         }
 
         public Transform transform => transformField;
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelfField;
         public bool activeInHierarchy
         {
@@ -137,7 +129,6 @@ namespace UnityEngine
             }
         }
         public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -164,9 +155,6 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             if (componentType == null || !typeof(Component).IsAssignableFrom(componentType) || componentType.IsAbstract) return null;
-            foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var rt in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (rt != null && !GetComponent(rt)) AddComponent(rt);
             if (componentType.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(componentType)) return null;
             if (typeof(Transform).IsAssignableFrom(componentType))
             {
@@ -193,26 +181,15 @@ namespace UnityEngine
             foreach (var c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public Component GetComponent(string type)
-        {
-            foreach (var c in components) if (!c.destroyed && c.GetType().Name == type) return c;
-            return null;
-        }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && (component as Object) != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component; }
         public T[] GetComponents<T>() => GetComponents(typeof(T)).Cast<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive) => GetComponentsInChildren(type, includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive)
         {
             var list = new List<Component>();
@@ -227,10 +204,7 @@ namespace UnityEngine
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
         public Component GetComponentInParent(Type type, bool includeInactive) => GetComponentsInParent(type, includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => GetComponentsInParent(typeof(T), includeInactive).Cast<T>().ToArray();
         public Component[] GetComponentsInParent(Type type, bool includeInactive = false)
         {
             var list = new List<Component>();
@@ -258,28 +232,16 @@ namespace UnityEngine
         public GameObject gameObject => gameObjectField;
         public Transform transform => gameObjectField?.transformField;
         public override string name { get => gameObjectField != null ? gameObjectField.name : base.name; set { if (gameObjectField != null) gameObjectField.name = value; else base.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string t) => gameObject.tag == t;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
         public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => gameObject.GetComponentsInChildren(results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type) => gameObject.GetComponentInParent(type);
-        public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
 
         internal override void DestroyNow() => Lifecycle.DestroyComponent(this);
     }
@@ -308,9 +270,7 @@ namespace UnityEngine
         internal bool started;
         internal long creationOrder = Lifecycle.NextOrder();
         internal Lifecycle.Messages messages;
-        public bool useGUILayout = true;
         public MonoBehaviour() { Lifecycle.Register(this); }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -687,21 +647,12 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float deltaTime => fixedDeltaTime;
         public static float unscaledDeltaTime => fixedDeltaTime;
-        public static float smoothDeltaTime => fixedDeltaTime;
-        public static float time => (float)timeDouble;
-        public static double timeAsDouble => timeDouble;
         public static float fixedTime => (float)timeDouble;
         public static double fixedTimeAsDouble => timeDouble;
         public static float unscaledTime => (float)unscaledDouble;
-        public static double unscaledTimeAsDouble => unscaledDouble;
-        public static float realtimeSinceStartup => (float)unscaledDouble;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static bool inFixedTimeStep => inFixed;
         internal static void Advance() { timeDouble += fixedDeltaTime; unscaledDouble += fixedDeltaTime; frameCount++; }
     }
-
-    public enum Space { World = 0, Self = 1 }
 
     public class Transform : Component, IEnumerable
     {
@@ -714,7 +665,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPositionField; set => localPositionField = value; }
         public Quaternion localRotation { get => localRotationField; set => localRotationField = value.normalized; }
         public Vector3 localScale { get => localScaleField; set => localScaleField = value; }
-        public Vector3 localEulerAngles { get => localRotationField.eulerAngles; set => localRotationField = Quaternion.Euler(value); }
         public Vector3 position
         {
             get => parentField != null ? parentField.TransformPoint(localPositionField) : localPositionField;
@@ -728,7 +678,6 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentField != null ? Vector3.Scale(parentField.lossyScale, localScaleField) : localScaleField;
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Matrix4x4 localToWorldMatrix => parentField != null ? parentField.localToWorldMatrix * Matrix4x4.TRS(localPositionField, localRotationField, localScaleField) : Matrix4x4.TRS(localPositionField, localRotationField, localScaleField);
         public Matrix4x4 worldToLocalMatrix
@@ -742,10 +691,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentField; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentField != null) t = t.parentField; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentField != null ? parentField.children.IndexOf(this) : 0;
-        public void SetAsLastSibling() { if (parentField != null) { parentField.children.Remove(this); parentField.children.Add(this); } }
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentField) if (t == p) return true; return false; }
 
@@ -784,21 +729,18 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string path) => Find(path);
 
         public Vector3 TransformPoint(Vector3 p)
         {
             var v = localPositionField + localRotationField * Vector3.Scale(localScaleField, p);
             return parentField != null ? parentField.TransformPoint(v) : v;
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             var q = parentField != null ? parentField.InverseTransformPoint(p) : p;
             return Vector3.Scale(Vector3.Inv(localScaleField), Quaternion.Inverse(localRotationField) * (q - localPositionField));
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v)
         {
@@ -812,37 +754,6 @@ namespace UnityEngine
         }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { localPositionField = localPosition; this.localRotation = localRotation; }
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            var q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = localRotationField * q;
-            else rotation = q * rotation;
-        }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = localRotationField * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            var d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-        public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null, true); }
     }
 
     public struct Vector2 : IEquatable<Vector2>
@@ -852,24 +763,9 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0, 0);
         public static Vector2 one => new Vector2(1, 1);
         public static Vector2 up => new Vector2(0, 1);
-        public static Vector2 right => new Vector2(1, 0);
-        public float this[int i] { get => i == 0 ? x : y; set { if (i == 0) x = value; else y = value; } }
-        public float sqrMagnitude => x * x + y * y;
-        public float magnitude => (float)Math.Sqrt(sqrMagnitude);
-        public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public bool Equals(Vector2 o) => x == o.x && y == o.y;
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
@@ -881,32 +777,21 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0; }
         public static Vector3 zero => new Vector3(0, 0, 0);
         public static Vector3 one => new Vector3(1, 1, 1);
         public static Vector3 up => new Vector3(0, 1, 0);
         public static Vector3 down => new Vector3(0, -1, 0);
-        public static Vector3 left => new Vector3(-1, 0, 0);
         public static Vector3 right => new Vector3(1, 0, 0);
         public static Vector3 forward => new Vector3(0, 0, 1);
         public static Vector3 back => new Vector3(0, 0, -1);
-        public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-        public float this[int i]
-        {
-            get => i == 0 ? x : i == 1 ? y : i == 2 ? z : throw new IndexOutOfRangeException();
-            set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else throw new IndexOutOfRangeException(); }
-        }
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
         public Vector3 normalized => Normalize(this);
         public void Normalize() => this = Normalize(this);
-        public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > 1e-5f ? v / m : zero; }
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static float Magnitude(Vector3 v) => v.magnitude;
-        public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
         public static float Angle(Vector3 from, Vector3 to)
         {
             float d = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
@@ -916,41 +801,12 @@ namespace UnityEngine
         public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) => Angle(from, to) * (Dot(axis, Cross(from, to)) < 0 ? -1f : 1f);
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-        public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
-        {
-            float ma = a.magnitude, mb = b.magnitude;
-            if (ma < 1e-6f || mb < 1e-6f) return Lerp(a, b, t);
-            var q = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(a, b), t);
-            return q * a.normalized * Mathf.Lerp(ma, mb, t);
-        }
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            var d = target - current; float m = d.magnitude;
-            if (m <= maxDistanceDelta || m == 0f) return target;
-            return current + d / m * maxDistanceDelta;
-        }
-        public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadiansDelta, float maxMagnitudeDelta)
-        {
-            float angle = Angle(current, target) * Mathf.Deg2Rad;
-            float t = angle > 0 ? Mathf.Min(1f, maxRadiansDelta / angle) : 1f;
-            var dir = Slerp(current.normalized, target.normalized, t).normalized;
-            return dir * Mathf.MoveTowards(current.magnitude, target.magnitude, maxMagnitudeDelta);
-        }
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         internal static Vector3 Inv(Vector3 s) => new Vector3(s.x != 0 ? 1f / s.x : 0f, s.y != 0 ? 1f / s.y : 0f, s.z != 0 ? 1f / s.z : 0f);
         public static Vector3 Project(Vector3 v, Vector3 n) { float s = Dot(n, n); return s < 1e-15f ? zero : n * (Dot(v, n) / s); }
         public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
-        public static Vector3 Reflect(Vector3 d, Vector3 n) => d - 2f * Dot(d, n) * n;
-        public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 velocity, float smoothTime)
-        {
-            float x = velocity.x, y = velocity.y, z = velocity.z;
-            var r = new Vector3(Mathf.SmoothDamp(current.x, target.x, ref x, smoothTime), Mathf.SmoothDamp(current.y, target.y, ref y, smoothTime), Mathf.SmoothDamp(current.z, target.z, ref z, smoothTime));
-            velocity = new Vector3(x, y, z);
-            return r;
-        }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
@@ -963,23 +819,14 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector3 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
-        public string ToString(string format) => $"({x.ToString(format)}, {y.ToString(format)}, {z.ToString(format)})";
     }
 
     public struct Vector4 : IEquatable<Vector4>
     {
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public Vector4(float x, float y, float z) : this(x, y, z, 0) { }
         public static Vector4 zero => new Vector4(0, 0, 0, 0);
         public static Vector4 one => new Vector4(1, 1, 1, 1);
-        public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-        public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-        public static bool operator ==(Vector4 a, Vector4 b) => a.Equals(b);
-        public static bool operator !=(Vector4 a, Vector4 b) => !a.Equals(b);
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0);
-        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-        public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0, 0);
         public bool Equals(Vector4 o) => x == o.x && y == o.y && z == o.z && w == o.w;
         public override bool Equals(object o) => o is Vector4 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
@@ -1003,8 +850,6 @@ namespace UnityEngine
             var t = 2f * Vector3.Cross(u, v);
             return v + q.w * t + Vector3.Cross(u, t);
         }
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public static Quaternion Inverse(Quaternion q) { float n = Dot(q, q); return n > 0 ? new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n) : identity; }
@@ -1025,13 +870,6 @@ namespace UnityEngine
             if (axis == Vector3.zero) return identity;
             float h = angle * Mathf.Deg2Rad * 0.5f, s = (float)Math.Sin(h);
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(h));
-        }
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            var q = Normalize(this);
-            angle = 2f * (float)Math.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-            float s = (float)Math.Sqrt(Math.Max(0, 1 - q.w * q.w));
-            axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
         }
         // Unity applies Z, then X, then Y.
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
@@ -1104,12 +942,6 @@ namespace UnityEngine
             float wa = (float)Math.Sin((1 - t) * th) / s, wb = (float)Math.Sin(t * th) / s;
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
         }
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            if (Dot(a, b) < 0) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-            return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
-        }
         public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
         {
             float angle = Angle(from, to);
@@ -1125,7 +957,6 @@ namespace UnityEngine
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
-        public static Matrix4x4 zero => new Matrix4x4();
         public float this[int row, int column]
         {
             get => this[row + column * 4];
@@ -1148,18 +979,8 @@ namespace UnityEngine
                 }
             return r;
         }
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
-            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w, m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w, m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            var v = this * new Vector4(p.x, p.y, p.z, 1f);
-            return v.w != 0 ? new Vector3(v.x / v.w, v.y / v.w, v.z / v.w) : new Vector3(v.x, v.y, v.z);
-        }
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
         public static Matrix4x4 Translate(Vector3 v) { var m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
         public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1 };
         public static Matrix4x4 Rotate(Quaternion q)
@@ -1168,29 +989,6 @@ namespace UnityEngine
             return new Matrix4x4 { m00 = c0.x, m10 = c0.y, m20 = c0.z, m01 = c1.x, m11 = c1.y, m21 = c1.z, m02 = c2.x, m12 = c2.y, m22 = c2.z, m33 = 1 };
         }
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => Translate(pos) * Rotate(q) * Scale(s);
-        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                var a = new double[4, 8];
-                for (int i = 0; i < 4; i++) { for (int j = 0; j < 4; j++) a[i, j] = this[i, j]; a[i, 4 + i] = 1; }
-                for (int c = 0; c < 4; c++)
-                {
-                    int p = c;
-                    for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
-                    if (Math.Abs(a[p, c]) < 1e-12) return zero;
-                    for (int j = 0; j < 8; j++) { var t = a[c, j]; a[c, j] = a[p, j]; a[p, j] = t; }
-                    var d = a[c, c];
-                    for (int j = 0; j < 8; j++) a[c, j] /= d;
-                    for (int r = 0; r < 4; r++)
-                        if (r != c) { var f = a[r, c]; for (int j = 0; j < 8; j++) a[r, j] -= f * a[c, j]; }
-                }
-                var m = new Matrix4x4();
-                for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) m[i, j] = (float)a[i, 4 + j];
-                return m;
-            }
-        }
     }
 
     public static class Mathf
@@ -1198,46 +996,27 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public static readonly float Epsilon = float.Epsilon;
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int i) => Math.Abs(i);
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Tan(float f) => (float)Math.Tan(f);
         public static float Asin(float f) => (float)Math.Asin(f);
-        public static float Acos(float f) => (float)Math.Acos(f);
-        public static float Atan(float f) => (float)Math.Atan(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
-        public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-        public static float Exp(float p) => (float)Math.Exp(p);
-        public static float Log(float f) => (float)Math.Log(f);
-        public static float Log10(float f) => (float)Math.Log10(f);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Floor(float f) => (float)Math.Floor(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
-        public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
         public static float Min(float a, float b) => a < b ? a : b;
-        public static float Min(params float[] values) => values.Length == 0 ? 0 : values.Min();
         public static int Min(int a, int b) => a < b ? a : b;
-        public static int Min(params int[] values) => values.Length == 0 ? 0 : values.Min();
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Max(params float[] values) => values.Length == 0 ? 0 : values.Max();
         public static int Max(int a, int b) => a > b ? a : b;
-        public static int Max(params int[] values) => values.Length == 0 ? 0 : values.Max();
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
         public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
-        public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
         public static float MoveTowards(float current, float target, float maxDelta) => Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
         public static float MoveTowardsAngle(float current, float target, float maxDelta)
         {
@@ -1246,10 +1025,7 @@ namespace UnityEngine
             return MoveTowards(current, current + d, maxDelta);
         }
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-        public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
         public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); if (d > 180f) d -= 360f; return d; }
-        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8);
-        public static float SmoothDamp(float current, float target, ref float velocity, float smoothTime) => SmoothDamp(current, target, ref velocity, smoothTime, Infinity, Time.deltaTime);
         public static float SmoothDamp(float current, float target, ref float velocity, float smoothTime, float maxSpeed, float deltaTime)
         {
             smoothTime = Math.Max(0.0001f, smoothTime);
@@ -1268,27 +1044,17 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random rng = new System.Random();
-        public static void InitState(int seed) => rng = new System.Random(seed);
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
-        public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
-        public static Vector3 onUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f || v.sqrMagnitude < 1e-4f); return v.normalized; } }
-        public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
-        public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
-        public static Quaternion rotation => Quaternion.LookRotation(onUnitSphere, onUnitSphere);
     }
 
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         static void Write(LogType type, object message)
         {
             string text = message?.ToString() ?? "Null";
@@ -1305,18 +1071,7 @@ namespace UnityEngine
         public static bool isBatchMode => false;
         public static bool isPlaying => true;
         public static bool isFocused => true;
-        public static bool isEditor => false;
         public static string unityVersion => "2021.3.33f1";
-        public static string version => "1.0";
-        public static string productName => "Risk of Rain 2";
-        public static int targetFrameRate { get; set; } = 50;
-    }
-
-    public static class Screen
-    {
-        public static int width => 1920;
-        public static int height => 1080;
-        public static float dpi => 96f;
     }
 
     public enum KeyCode
@@ -1334,9 +1089,6 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => down.Count > 0;
         // Stand-in only: the host presses and releases keys; Down/Up stay true until the end of the next frame.
         public static void SetKey(KeyCode key, bool pressed)
         {
@@ -1354,14 +1106,7 @@ namespace UnityEngine
         public static Color white => new Color(1, 1, 1, 1);
         public static Color black => new Color(0, 0, 0, 1);
         public static Color clear => new Color(0, 0, 0, 0);
-        public static Color red => new Color(1, 0, 0, 1);
-        public static Color green => new Color(0, 1, 0, 1);
-        public static Color blue => new Color(0, 0, 1, 1);
-        public static Color yellow => new Color(1, 0.921568632f, 0.0156862754f, 1);
         public static Color cyan => new Color(0, 1, 1, 1);
-        public static Color magenta => new Color(1, 0, 1, 1);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1);
-        public static Color grey => gray;
         public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
         public static Color HSVToRGB(float h, float s, float v) => HSVToRGB(h, s, v, true);
         public static Color HSVToRGB(float h, float s, float v, bool hdr)
@@ -1379,25 +1124,7 @@ namespace UnityEngine
                 default: return new Color(v, p, q);
             }
         }
-        public static void RGBToHSV(Color c, out float h, out float s, out float v)
-        {
-            float max = Math.Max(c.r, Math.Max(c.g, c.b)), min = Math.Min(c.r, Math.Min(c.g, c.b)), d = max - min;
-            v = max; s = max > 0 ? d / max : 0;
-            if (d == 0) h = 0;
-            else if (max == c.r) h = Mathf.Repeat((c.g - c.b) / d, 6f) / 6f;
-            else if (max == c.g) h = ((c.b - c.r) / d + 2f) / 6f;
-            else h = ((c.r - c.g) / d + 4f) / 6f;
-        }
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => Math.Max(r, Math.Max(g, b));
         public static Color operator *(Color a, float d) => new Color(a.r * d, a.g * d, a.b * d, a.a * d);
-        public static Color operator *(float d, Color a) => a * d;
-        public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-        public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
-        public static Color operator /(Color a, float d) => new Color(a.r / d, a.g / d, a.b / d, a.a / d);
-        public static bool operator ==(Color a, Color b) => a.Equals(b);
-        public static bool operator !=(Color a, Color b) => !a.Equals(b);
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
         public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
         public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
@@ -1412,8 +1139,6 @@ namespace UnityEngine
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         static byte B(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
         public static implicit operator Color32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        public static Color32 Lerp(Color32 a, Color32 b, float t) => Color.Lerp(a, b, t);
         public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 
@@ -1421,18 +1146,11 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-        public Vector2 position { get => new Vector2(x, y); set { x = value.x; y = value.y; } }
         public Vector2 size { get => new Vector2(width, height); set { width = value.x; height = value.y; } }
-        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
         public float xMin => x;
         public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
-        public Vector2 min => new Vector2(xMin, yMin);
-        public Vector2 max => new Vector2(xMax, yMax);
-        public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public static Rect zero => new Rect(0, 0, 0, 0);
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
@@ -1445,12 +1163,8 @@ namespace UnityEngine
         public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
         public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * 0.5f; center = min + extents; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-        public void Expand(float amount) => extents += Vector3.one * (amount * 0.5f);
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-        public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
         public bool Equals(Bounds b) => center.Equals(b.center) && extents.Equals(b.extents);
-        public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
         public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
         public static bool operator !=(Bounds a, Bounds b) => !(a == b);
         public override bool Equals(object o) => o is Bounds b && center.Equals(b.center) && extents.Equals(b.extents);
@@ -1471,35 +1185,16 @@ namespace UnityEngine
     public struct Keyframe
     {
         public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = 0; outTangent = 0; }
         public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
-
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
 
     [Serializable]
     public class AnimationCurve
     {
         public Keyframe[] keys;
-        public WrapMode preWrapMode, postWrapMode;
         public AnimationCurve(params Keyframe[] keys) { this.keys = (keys ?? new Keyframe[0]).OrderBy(k => k.time).ToArray(); }
         public AnimationCurve() : this(new Keyframe[0]) { }
         public int length => keys.Length;
-        public Keyframe this[int index] => keys[index];
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            var list = keys.ToList(); list.Add(key);
-            keys = list.OrderBy(k => k.time).ToArray();
-            return Array.IndexOf(keys, key);
-        }
-        public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
-        {
-            float s = t1 != t0 ? (v1 - v0) / (t1 - t0) : 0;
-            return new AnimationCurve(new Keyframe(t0, v0, 0, s), new Keyframe(t1, v1, s, 0));
-        }
-        public static AnimationCurve Constant(float t0, float t1, float v) => new AnimationCurve(new Keyframe(t0, v), new Keyframe(t1, v));
-        public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
         // Cubic Hermite between neighbouring keys using their out/in tangents; clamped outside the key range.
         public float Evaluate(float time)
         {
@@ -1520,24 +1215,12 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order { get; } public DefaultExecutionOrder(int order) { this.order = order; } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
-    }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string fileName, menuName; public int order; }
 
     // ---- Animation ----
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
-    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
 
     public class AnimatorControllerParameter
@@ -1553,9 +1236,7 @@ namespace UnityEngine
     public class AnimationClip : Object
     {
         public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 30f;
         public bool legacy { get; set; }
-        public WrapMode wrapMode { get; set; }
     }
 
     public class RuntimeAnimatorController : Object
@@ -1582,13 +1263,8 @@ namespace UnityEngine
         internal float normalized, lengthField, speedField;
         internal string layerName, stateName;
         public int shortNameHash => shortHash;
-        public int fullPathHash => fullHash;
-        public int nameHash => fullHash;
         public float normalizedTime => normalized;
         public float length => lengthField;
-        public float speed => speedField;
-        public float speedMultiplier => 1f;
-        public bool loop => false;
         public bool IsName(string name) => name == stateName || name == layerName + "." + stateName;
     }
 
@@ -1607,7 +1283,6 @@ namespace UnityEngine
         readonly Dictionary<int, object> values = new Dictionary<int, object>();
         public bool applyRootMotion;
         public AnimatorCullingMode cullingMode;
-        public AnimatorUpdateMode updateMode;
         public Avatar avatar;
         float speedField = 1f;
         // Changing the speed keeps the time already played.
@@ -1628,7 +1303,6 @@ namespace UnityEngine
         }
         public bool keepAnimatorStateOnDisable;
         public bool logWarnings = true;
-        public bool fireEvents = true;
 
         public RuntimeAnimatorController runtimeAnimatorController
         {
@@ -1636,10 +1310,7 @@ namespace UnityEngine
             set { controller = value; Rebind(); }
         }
         public bool isInitialized => controller && isActiveAndEnabled;
-        public bool hasBoundPlayables => controller;
-        public int layerCount => controller ? controller.layers.Count : 0;
         public AnimatorControllerParameter[] parameters => controller ? controller.parameterList.ToArray() : new AnimatorControllerParameter[0];
-        public int parameterCount => controller ? controller.parameterList.Count : 0;
 
         public static int StringToHash(string name)
         {
@@ -1662,8 +1333,6 @@ namespace UnityEngine
         }
 
         public int GetLayerIndex(string layerName) => controller ? controller.layers.FindIndex(l => l.name == layerName) : -1;
-        public string GetLayerName(int layerIndex) => controller.layers[layerIndex].name;
-        public float GetLayerWeight(int layerIndex) => Layer(layerIndex)?.weight ?? 0f;
         public void SetLayerWeight(int layerIndex, float weight) { var l = Layer(layerIndex); if (l != null) l.weight = weight; }
         LayerState Layer(int index) => index >= 0 && index < layerStates.Length ? layerStates[index] : null;
 
@@ -1680,10 +1349,7 @@ namespace UnityEngine
             }
             return null;
         }
-        public bool HasState(int layerIndex, int stateID) => FindState(layerIndex, stateID, out _) != null;
 
-        public void Play(string stateName) => Play(StringToHash(stateName), -1, float.NegativeInfinity);
-        public void Play(string stateName, int layer) => Play(StringToHash(stateName), layer, float.NegativeInfinity);
         public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
@@ -1697,14 +1363,7 @@ namespace UnityEngine
             l.current = s; l.start = Time.timeDouble;
             l.startNormalized = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
         }
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity)
-        {
-            var s = FindState(layer, StringToHash(stateName), out _);
-            Play(StringToHash(stateName), layer, float.IsNegativeInfinity(fixedTime) ? fixedTime : fixedTime / ClipLength(s));
-        }
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration) => CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, -1, 0f);
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) => CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer, 0f);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer, float fixedTimeOffset) => CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer, fixedTimeOffset);
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
         {
             var s = FindState(layer, stateHashName, out int index);
@@ -1714,13 +1373,6 @@ namespace UnityEngine
             if (fixedTransitionDuration <= 0f) { l.current = s; l.start = Time.timeDouble; l.startNormalized = fixedTimeOffset / ClipLength(s); l.next = null; return; }
             l.next = s; l.nextStart = Time.timeDouble; l.nextNormalized = fixedTimeOffset / ClipLength(s);
             l.transitionEnd = Time.timeDouble + fixedTransitionDuration;
-        }
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f)
-        {
-            var s = FindState(layer, StringToHash(stateName), out int index);
-            var l = Layer(index);
-            float duration = l?.current != null ? normalizedTransitionDuration * ClipLength(l.current) : 0f;
-            CrossFadeInFixedTime(StringToHash(stateName), duration, layer, normalizedTimeOffset * ClipLength(s));
         }
 
         float ClipLength(RuntimeAnimatorController.State s)
@@ -1766,7 +1418,6 @@ namespace UnityEngine
         public void Update(float deltaTime) { foreach (var l in layerStates) Settle(l); }
 
         public void SetFloat(string name, float value) => values[StringToHash(name)] = value;
-        public void SetFloat(int id, float value) => values[id] = value;
         public void SetFloat(string name, float value, float dampTime, float deltaTime)
         {
             float current = GetFloat(name);
@@ -1779,33 +1430,24 @@ namespace UnityEngine
         public void SetBool(int id, bool value) => values[id] = value;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => values.TryGetValue(id, out var v) && v is bool b && b;
-        public void SetInteger(string name, int value) => values[StringToHash(name)] = value;
-        public int GetInteger(string name) => values.TryGetValue(StringToHash(name), out var v) && v is int i ? i : 0;
         public void SetTrigger(string name) => values[StringToHash(name)] = true;
-        public void SetTrigger(int id) => values[id] = true;
-        public void ResetTrigger(string name) => values[StringToHash(name)] = false;
     }
 
-    public class Avatar : Object { public bool isValid => true; public bool isHuman => false; }
+    public class Avatar : Object { }
 
     public class AnimationState
     {
         public string name;
         public AnimationClip clip;
-        public float time, speed = 1f, weight = 1f;
+        public float time, speed = 1f;
         public bool enabled;
-        public WrapMode wrapMode;
         public float length => clip ? clip.length : 0f;
-        public float normalizedTime { get => length > 0 ? time / length : 0f; set => time = value * length; }
     }
 
     public class Animation : Behaviour, IEnumerable
     {
         readonly List<AnimationState> states = new List<AnimationState>();
         public AnimationClip clip;
-        public bool playAutomatically = true;
-        public WrapMode wrapMode;
-        public bool isPlaying => states.Any(s => s.enabled);
         public AnimationState this[string name]
         {
             get
@@ -1815,8 +1457,6 @@ namespace UnityEngine
                 return s;
             }
         }
-        public void AddClip(AnimationClip clip, string newName) { states.RemoveAll(s => s.name == newName); states.Add(new AnimationState { name = newName, clip = clip }); }
-        public int GetClipCount() => states.Count;
         public bool Play() => clip && Play(clip.name);
         public bool Play(string animation)
         {
@@ -1826,43 +1466,28 @@ namespace UnityEngine
             s.enabled = true; s.time = 0f;
             return true;
         }
-        public void Stop() { foreach (var s in states) { s.enabled = false; s.time = 0f; } }
         public void Sample() { }
-        public bool IsPlaying(string name) => this[name]?.enabled ?? false;
         public IEnumerator GetEnumerator() { if (clip) _ = this[clip.name]; return states.ToList().GetEnumerator(); }
     }
 
     // ---- Rendering data (no drawing) ----
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, BGRA32 = 14 }
+    public enum MotionVectorGenerationMode { Camera = 0 }
+    public enum SkinQuality { Auto = 0 }
+    public enum MeshTopology { Triangles = 0 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
-    public enum ParticleSystemCullingMode { Automatic = 0, PauseAndCatchup = 1, Pause = 2, AlwaysSimulate = 3 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+    public enum ParticleSystemCullingMode { Automatic = 0, AlwaysSimulate = 3 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
+    public enum ParticleSystemCurveMode { Constant = 0 }
+    public enum ParticleSystemRenderMode { Billboard = 0, Mesh = 4 }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
         public bool isEmpty => values.Count == 0;
-        public void Clear() => values.Clear();
-        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int id, float value) => values[id] = value;
-        public float GetFloat(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is float f ? f : 0f;
-        public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-        public void SetColor(int id, Color value) => values[id] = value;
-        public Color GetColor(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Color c ? c : default;
-        public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
-        public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
     }
 
     public class Renderer : Component
@@ -1882,15 +1507,11 @@ namespace UnityEngine
         public uint renderingLayerMask = 1;
         public int rendererPriority;
         public int sortingLayerID;
-        public string sortingLayerName = "Default";
         public int sortingOrder;
         public int lightmapIndex = -1;
         public Vector4 lightmapScaleOffset = new Vector4(1, 1, 0, 0);
         public int realtimeLightmapIndex = -1;
         public Vector4 realtimeLightmapScaleOffset = new Vector4(1, 1, 0, 0);
-        public bool isVisible => enabled && gameObject.activeInHierarchy && !forceRenderingOff;
-        public Bounds bounds { get => new Bounds(transform.position, lossyBoundsSize()); set { } }
-        internal virtual Vector3 lossyBoundsSize() => transform.lossyScale;
 
         public Material sharedMaterial
         {
@@ -1954,25 +1575,17 @@ namespace UnityEngine
         Vector3[] points = new Vector3[0];
         public bool useWorldSpace = true;
         public bool loop;
-        public float widthMultiplier = 1f, startWidth = 1f, endWidth = 1f;
+        public float widthMultiplier = 1f;
         public Color startColor = Color.white, endColor = Color.white;
-        public LineAlignment alignment;
-        public LineTextureMode textureMode;
-        public int numCapVertices, numCornerVertices;
-        public AnimationCurve widthCurve = new AnimationCurve(new Keyframe(0, 1));
         public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
         public void SetPositions(Vector3[] positions) { for (int i = 0; i < Math.Min(positions.Length, points.Length); i++) points[i] = positions[i]; }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, points.Length); Array.Copy(points, positions, n); return n; }
     }
 
     public class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode;
         public Mesh mesh;
-        public Material trailMaterial;
-        public float lengthScale = 2f, velocityScale;
     }
 
     public class ParticleSystem : Component
@@ -1980,38 +1593,22 @@ namespace UnityEngine
         internal float simulationSpeedValue = 1f, startLifetimeMultiplierValue = 1f, durationValue = 5f;
         internal ParticleSystemCullingMode cullingModeValue;
         internal ParticleSystemSimulationSpace simulationSpaceValue;
-        internal ParticleSystemScalingMode scalingModeValue = ParticleSystemScalingMode.Local;
-        internal MinMaxCurve startLifetimeValue = 5f, startDelayValue = 0f, startSpeedValue = 5f, startSizeValue = 1f;
-        internal MinMaxGradient startColorValue = new MinMaxGradient(Color.white);
-        internal bool loopValue = true, playOnAwakeValue = true, emissionEnabled = true;
-        internal int maxParticlesValue = 1000;
+        internal MinMaxCurve startLifetimeValue = 5f, startDelayValue = 0f;
         internal bool playing, emitting;
         internal float timeValue;
 
         public MainModule main => new MainModule(this);
-        public EmissionModule emission => new EmissionModule(this);
-        public bool isPlaying => playing;
-        public bool isEmitting => emitting;
-        public bool isStopped => !playing;
-        public float time { get => timeValue; set => timeValue = value; }
-        public int particleCount => playing && emitting ? 1 : 0;
 
         IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
-        public void Play() => Play(true);
         public void Play(bool withChildren) { foreach (var p in Systems(withChildren)) { p.playing = true; p.emitting = true; } }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var p in Systems(withChildren)) { p.emitting = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { p.playing = false; p.timeValue = 0f; } }
         }
-        public void Pause(bool withChildren = true) { foreach (var p in Systems(withChildren)) p.playing = false; }
-        public void Clear(bool withChildren = true) { }
         public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true)
         {
             foreach (var p in Systems(withChildren)) { p.timeValue = (restart ? 0f : p.timeValue) + t; p.playing = false; }
         }
-        public void Emit(int count) { }
 
         public struct MainModule
         {
@@ -2020,23 +1617,10 @@ namespace UnityEngine
             public float simulationSpeed { get => ps.simulationSpeedValue; set => ps.simulationSpeedValue = value; }
             public ParticleSystemCullingMode cullingMode { get => ps.cullingModeValue; set => ps.cullingModeValue = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => ps.simulationSpaceValue; set => ps.simulationSpaceValue = value; }
-            public ParticleSystemScalingMode scalingMode { get => ps.scalingModeValue; set => ps.scalingModeValue = value; }
             public MinMaxCurve startLifetime { get => ps.startLifetimeValue; set => ps.startLifetimeValue = value; }
             public float startLifetimeMultiplier { get => ps.startLifetimeMultiplierValue; set => ps.startLifetimeMultiplierValue = value; }
             public MinMaxCurve startDelay { get => ps.startDelayValue; set => ps.startDelayValue = value; }
-            public MinMaxCurve startSpeed { get => ps.startSpeedValue; set => ps.startSpeedValue = value; }
-            public MinMaxCurve startSize { get => ps.startSizeValue; set => ps.startSizeValue = value; }
-            public MinMaxGradient startColor { get => ps.startColorValue; set => ps.startColorValue = value; }
             public float duration { get => ps.durationValue; set => ps.durationValue = value; }
-            public bool loop { get => ps.loopValue; set => ps.loopValue = value; }
-            public bool playOnAwake { get => ps.playOnAwakeValue; set => ps.playOnAwakeValue = value; }
-            public int maxParticles { get => ps.maxParticlesValue; set => ps.maxParticlesValue = value; }
-        }
-        public struct EmissionModule
-        {
-            readonly ParticleSystem ps;
-            internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
-            public bool enabled { get => ps.emissionEnabled; set => ps.emissionEnabled = value; }
         }
         [Serializable]
         public struct MinMaxCurve
@@ -2044,18 +1628,7 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode;
             public float constantMin, constantMax;
             public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constant; constantMax = constant; }
-            public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
-            public float constant { get => constantMax; set { constantMin = value; constantMax = value; } }
-            public float Evaluate(float time) => mode == ParticleSystemCurveMode.Constant ? constantMax : Mathf.Lerp(constantMin, constantMax, 0.5f);
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-        }
-        [Serializable]
-        public struct MinMaxGradient
-        {
-            public Color colorMin, colorMax;
-            public MinMaxGradient(Color color) { colorMin = color; colorMax = color; }
-            public Color color { get => colorMax; set { colorMin = value; colorMax = value; } }
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
     }
 
@@ -2064,7 +1637,6 @@ namespace UnityEngine
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         static readonly List<Shader> registry = new List<Shader>();
         internal readonly HashSet<string> properties = new HashSet<string>();
-        public int maximumLOD = -1;
         public bool isSupported => true;
         public int renderQueue = 2000;
         public static int PropertyToID(string name)
@@ -2083,9 +1655,6 @@ namespace UnityEngine
             return s;
         }
         public void AddProperty(string name) => properties.Add(name);
-        public int GetPropertyCount() => properties.Count;
-        public int FindPropertyIndex(string propertyName) => properties.ToList().IndexOf(propertyName);
-        public bool HasPropertyName(string propertyName) => properties.Contains(propertyName);
     }
 
     public class Material : Object
@@ -2096,8 +1665,6 @@ namespace UnityEngine
         internal readonly HashSet<Renderer> instanceOf = new HashSet<Renderer>();
         int renderQueueField = -1;
         public Shader shader;
-        public bool enableInstancing;
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags;
 
         public Material(Shader shader) { this.shader = shader; name = ""; }
         public Material(Material source)
@@ -2115,7 +1682,6 @@ namespace UnityEngine
         }
 
         public int renderQueue { get => renderQueueField >= 0 ? renderQueueField : shader ? shader.renderQueue : 2000; set => renderQueueField = value; }
-        public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); if (value != null) keywords.UnionWith(value); } }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
@@ -2125,21 +1691,15 @@ namespace UnityEngine
         public bool HasProperty(int id) => values.ContainsKey(id) || shader && shader.properties.Contains(Shader.IdToName(id));
         T Get<T>(int id, T fallback) => values.TryGetValue(id, out var v) && v is T t ? t : fallback;
         public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int id, float value) => values[id] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int id) => values.TryGetValue(id, out var v) ? v is float f ? f : v is int i ? i : 0f : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-        public void SetColor(int id, Color value) => values[id] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => values.TryGetValue(id, out var v) ? v is Color c ? c : v is Vector4 w ? (Color)w : default : default;
         public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
-        public void SetVector(int id, Vector4 value) => values[id] = value;
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public Vector4 GetVector(int id) => values.TryGetValue(id, out var v) ? v is Vector4 w ? w : v is Color c ? (Vector4)c : default : default;
         public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int id, Texture value) => values[id] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => Get<Texture>(id, null);
         public void SetTextureOffset(string name, Vector2 value) => values[Shader.PropertyToID(name + "_ST.offset")] = value;
@@ -2147,13 +1707,8 @@ namespace UnityEngine
         public void SetTextureScale(string name, Vector2 value) => values[Shader.PropertyToID(name + "_ST.scale")] = value;
         public Vector2 GetTextureScale(string name) => Get(Shader.PropertyToID(name + "_ST.scale"), Vector2.one);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out var v) ? v : defaultValue;
     }
-
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
 
     public class Texture : Object
     {
@@ -2162,8 +1717,6 @@ namespace UnityEngine
         public virtual int height { get => heightField; set => heightField = value; }
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode;
-        public int anisoLevel = 1;
-        public virtual bool isReadable => true;
     }
 
     public class Texture2D : Texture
@@ -2172,7 +1725,6 @@ namespace UnityEngine
         internal Color32[] pixels;
         internal bool readable = true;
         public TextureFormat format;
-        public int mipmapCount => 1;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
@@ -2180,7 +1732,6 @@ namespace UnityEngine
             widthField = width; heightField = height; format = textureFormat;
             pixels = new Color32[Math.Max(0, width * height)];
         }
-        public override bool isReadable => readable;
         public static Texture2D whiteTexture
         {
             get
@@ -2197,12 +1748,6 @@ namespace UnityEngine
         }
         public void SetPixels(Color[] colors) { for (int i = 0; i < Math.Min(colors.Length, pixels.Length); i++) pixels[i] = colors[i]; }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < Math.Min(colors.Length, pixels.Length); i++) pixels[i] = colors[i]; }
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < widthField && y < heightField) pixels[y * widthField + x] = color; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, heightField - 1) * widthField + Mathf.Clamp(x, 0, widthField - 1)];
-        public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) readable = false; }
         public bool Reinitialize(int width, int height) { widthField = width; heightField = height; pixels = new Color32[width * height]; return true; }
     }
@@ -2224,18 +1769,15 @@ namespace UnityEngine
             if (markNonReadable) tex.readable = false;
             return true;
         }
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
@@ -2267,19 +1809,15 @@ namespace UnityEngine
         }
         public int[] triangles { get => new int[subMeshes.Sum(s => s.indexCount)]; set => SetSubMeshes(new[] { new Rendering.SubMeshDescriptor(0, value.Length) }); }
         public Rendering.SubMeshDescriptor GetSubMesh(int index) => subMeshes[index];
-        public void SetSubMesh(int index, Rendering.SubMeshDescriptor desc, Rendering.MeshUpdateFlags flags = 0) { subMeshes[index] = Fill(desc, flags); }
         public void SetSubMeshes(Rendering.SubMeshDescriptor[] desc, Rendering.MeshUpdateFlags flags = 0) { subMeshes = desc.Select(d => Fill(d, flags)).ToArray(); }
-        public void SetSubMeshes(List<Rendering.SubMeshDescriptor> desc, Rendering.MeshUpdateFlags flags = 0) => SetSubMeshes(desc.ToArray(), flags);
         Rendering.SubMeshDescriptor Fill(Rendering.SubMeshDescriptor d, Rendering.MeshUpdateFlags flags)
         {
             if ((flags & Rendering.MeshUpdateFlags.DontRecalculateBounds) == 0) { d.bounds = bounds; d.firstVertex = 0; d.vertexCount = vertexCount; }
             return d;
         }
         public uint GetIndexCount(int submesh) => (uint)subMeshes[submesh].indexCount;
-        public uint GetIndexStart(int submesh) => (uint)subMeshes[submesh].indexStart;
         public MeshTopology GetTopology(int submesh) => subMeshes[submesh].topology;
         public Rendering.VertexAttributeDescriptor[] GetVertexAttributes() => (Rendering.VertexAttributeDescriptor[])attributes.Clone();
-        public void SetVertexBufferParams(int vertexCount, params Rendering.VertexAttributeDescriptor[] attributes) { Array.Resize(ref verticesField, vertexCount); this.attributes = (Rendering.VertexAttributeDescriptor[])attributes.Clone(); }
         public void RecalculateBounds()
         {
             if (verticesField.Length == 0) { bounds = default; return; }
@@ -2306,19 +1844,13 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, aspect = 16f / 9f, depth;
-        public bool orthographic;
-        public float orthographicSize = 5f;
-        public int cullingMask = -1;
-        public Color backgroundColor = Color.black;
-        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+        public float fieldOfView = 60f;
     }
 
     public class Light : Behaviour
     {
-        public LightType type = LightType.Point;
         public Color color = Color.white;
-        public float intensity = 1f, range = 10f, spotAngle = 30f, shadowStrength = 1f;
+        public float intensity = 1f, range = 10f;
     }
 
     public class TextAsset : Object
@@ -2326,11 +1858,7 @@ namespace UnityEngine
         readonly byte[] data;
         public TextAsset() : this("") { }
         public TextAsset(string text) { data = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
-        // Stand-in only: a text asset over raw bytes, as a bundle holds it.
-        public TextAsset(byte[] bytes) { data = (byte[])bytes.Clone(); }
         public string text => System.Text.Encoding.UTF8.GetString(data);
-        public byte[] bytes => (byte[])data.Clone();
-        public long dataSize => data.Length;
         public override string ToString() => text;
     }
 
@@ -2338,7 +1866,6 @@ namespace UnityEngine
     {
         public Vector2 anchorMin = new Vector2(0.5f, 0.5f), anchorMax = new Vector2(0.5f, 0.5f), pivot = new Vector2(0.5f, 0.5f), sizeDelta = new Vector2(100, 100);
         public Vector2 anchoredPosition { get => localPosition; set => localPosition = new Vector3(value.x, value.y, localPosition.z); }
-        public Vector3 anchoredPosition3D { get => localPosition; set => localPosition = value; }
         public Vector2 offsetMin
         {
             get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
@@ -2349,41 +1876,16 @@ namespace UnityEngine
             get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
             set { var d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
         }
-        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size) { var s = sizeDelta; s[(int)axis] = size; sizeDelta = s; }
-    }
-
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-
-    public class Canvas : Behaviour
-    {
-        public RenderMode renderMode;
-        public int sortingOrder;
-        public bool overrideSorting;
-        public Camera worldCamera;
-        public float scaleFactor = 1f;
     }
 
     public class CanvasRenderer : Component
     {
-        public bool cull;
         public Color color = Color.white;
-        public void SetAlpha(float alpha) => color.a = alpha;
-        public float GetAlpha() => color.a;
-    }
-
-    public class CanvasGroup : Behaviour
-    {
-        public float alpha = 1f;
-        public bool interactable = true, blocksRaycasts = true, ignoreParentGroups;
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
-
     public struct Scene : IEquatable<Scene>
     {
         internal const int DontDestroyOnLoadHandle = -1;
@@ -2391,12 +1893,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { handleField = handle; }
         public int handle => handleField;
         public string name => SceneManager.NameOf(handleField);
-        public int buildIndex => handleField == DontDestroyOnLoadHandle ? -1 : handleField - 1;
-        public bool isLoaded => IsValid();
-        public bool IsValid() => handleField == DontDestroyOnLoadHandle || SceneManager.NameOf(handleField) != null;
-        public GameObject[] GetRootGameObjects() { int h = handleField; return GameObject.all.Where(g => g && g.transform.parent == null && g.sceneHandle == h).ToArray(); }
-        public static bool operator ==(Scene a, Scene b) => a.handleField == b.handleField;
-        public static bool operator !=(Scene a, Scene b) => a.handleField != b.handleField;
         public bool Equals(Scene o) => handleField == o.handleField;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => handleField;
@@ -2408,55 +1904,20 @@ namespace UnityEngine.SceneManagement
         static readonly Dictionary<int, string> names = new Dictionary<int, string> { { 1, "Init" }, { Scene.DontDestroyOnLoadHandle, "DontDestroyOnLoad" } };
         internal static int activeHandle = 1;
         public static event Events.UnityAction<Scene, Scene> activeSceneChanged;
-        public static event Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event Events.UnityAction<Scene> sceneUnloaded;
         internal static string NameOf(int handle) => names.TryGetValue(handle, out var n) ? n : null;
-        public static int sceneCount => names.Count - 1;
         public static Scene GetActiveScene() => new Scene(activeHandle);
-        public static Scene GetSceneByName(string name) => new Scene(names.Where(kv => kv.Value == name).Select(kv => kv.Key).FirstOrDefault());
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.IsValid() || scene.handle == Scene.DontDestroyOnLoadHandle) return false;
-            var old = GetActiveScene();
-            activeHandle = scene.handle;
-            if (old != scene) activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
-        public static Scene CreateScene(string sceneName)
-        {
-            int handle = names.Keys.Max() + 1;
-            names[handle] = sceneName;
-            return new Scene(handle);
-        }
-        // Single-mode load: destroys the old scene's objects (not DontDestroyOnLoad ones), then makes the new scene active.
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            var old = GetActiveScene();
-            var scene = CreateScene(sceneName);
-            if (mode == LoadSceneMode.Single)
-            {
-                foreach (var root in old.GetRootGameObjects()) Object.DestroyImmediate(root);
-                names.Remove(old.handle);
-                sceneUnloaded?.Invoke(old);
-            }
-            sceneLoaded?.Invoke(scene, mode);
-            SetActiveScene(scene);
-        }
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
-    [Flags] public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
-    public enum VertexAttribute { Position = 0, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
-    public enum VertexAttributeFormat { Float32 = 0, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
+    [Flags] public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontRecalculateBounds = 8 }
+    public enum VertexAttribute { Position = 0 }
+    public enum VertexAttributeFormat { Float32 = 0 }
 
     public struct SubMeshDescriptor
     {
@@ -2487,27 +1948,5 @@ namespace UnityEngine.Scripting
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-
-    [Serializable]
-    public class UnityEvent
-    {
-        readonly List<UnityAction> listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
-        public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0>
-    {
-        readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
-        public void Invoke(T0 arg0) { foreach (var l in listeners.ToArray()) l(arg0); }
-    }
 }

@@ -192,7 +192,6 @@ namespace MonoMod.Cil
         internal ILLabel(ILContext context, Instruction target) { Context = context; Target = target; }
         public ILContext Context { get; }
         public Instruction Target { get; set; }
-        public IEnumerable<Instruction> Branches => Context.Instrs.Where(i => i.Operand == this || (i.Operand is ILLabel[] all && all.Contains(this)));
     }
 
     public class ILContext
@@ -209,7 +208,6 @@ namespace MonoMod.Cil
         public Mono.Cecil.Cil.MethodBody Body => Method.Body;
         public ModuleDefinition Module => Method.Module;
         public Mono.Collections.Generic.Collection<Instruction> Instrs => Body.Instructions;
-        public IEnumerable<ILLabel> Labels => labels;
 
         // As MonoMod does: branch targets become ILLabels while the manipulator runs, and instructions again afterwards.
         public void Invoke(Manipulator manipulator)
@@ -227,12 +225,10 @@ namespace MonoMod.Cil
             }
         }
 
-        public ILLabel DefineLabel() => DefineLabel(null);
         public ILLabel DefineLabel(Instruction target) { ILLabel label = new ILLabel(this, target); labels.Add(label); return label; }
         public IEnumerable<ILLabel> GetIncomingLabels(Instruction target) => labels.Where(l => l.Target == target);
 
         public MethodReference Import(MethodBase method) { MethodReference reference = Module.ImportReference(method); imported[reference] = method; return reference; }
-        public FieldReference Import(FieldInfo field) { FieldReference reference = Module.ImportReference(field); imported[reference] = field; return reference; }
         public TypeReference Import(Type type) { TypeReference reference = Module.ImportReference(type); imported[reference] = type; return reference; }
 
         internal MethodReference ImportInvoker(DynamicMethod invoker)
@@ -255,7 +251,6 @@ namespace MonoMod.Cil
         public int Index { get; set; }
         public Mono.Collections.Generic.Collection<Instruction> Instrs => Context.Instrs;
         public Instruction Next { get => Index < Instrs.Count ? Instrs[Index] : null; set => Goto(value); }
-        public Instruction Prev => Index > 0 && Index <= Instrs.Count ? Instrs[Index - 1] : null;
         public IEnumerable<ILLabel> IncomingLabels => Next == null ? Enumerable.Empty<ILLabel>() : Context.GetIncomingLabels(Next);
 
         public ILCursor Goto(int index, MoveType moveType = MoveType.Before)
@@ -271,32 +266,6 @@ namespace MonoMod.Cil
             if (index < 0) throw new ArgumentException("Instruction is not in " + Context);
             return Goto(index, moveType);
         }
-        public ILCursor MoveAfterLabels() { afterLabels = IncomingLabels.ToArray(); return this; }
-        public ILCursor MoveBeforeLabels() { afterLabels = null; return this; }
-
-        public bool TryGotoNext(MoveType moveType, params Func<Instruction, bool>[] predicates)
-        {
-            for (int start = Index; start + predicates.Length <= Instrs.Count; start++)
-            {
-                bool match = true;
-                for (int k = 0; k < predicates.Length && match; k++) match = predicates[k](Instrs[start + k]);
-                if (match) { Goto(start + (moveType == MoveType.After ? predicates.Length - 1 : 0), moveType); return true; }
-            }
-            return false;
-        }
-        public bool TryGotoNext(params Func<Instruction, bool>[] predicates) => TryGotoNext(MoveType.Before, predicates);
-        public ILCursor GotoNext(MoveType moveType, params Func<Instruction, bool>[] predicates)
-            => TryGotoNext(moveType, predicates) ? this : throw new KeyNotFoundException("No match for the given predicates in " + Context);
-        public ILCursor GotoNext(params Func<Instruction, bool>[] predicates) => GotoNext(MoveType.Before, predicates);
-
-        public ILLabel DefineLabel() => Context.DefineLabel();
-        public ILCursor MarkLabel(ILLabel label)
-        {
-            if (Next == null) Emit(CecilOpCodes.Nop).Index--;
-            label.Target = Next;
-            return this;
-        }
-        public ILLabel MarkLabel() { ILLabel label = DefineLabel(); MarkLabel(label); return label; }
 
         ILCursor Insert(CecilOpCode opcode, object operand)
         {
@@ -311,20 +280,8 @@ namespace MonoMod.Cil
 
         public ILCursor Emit(CecilOpCode opcode) => Insert(opcode, null);
         public ILCursor Emit(CecilOpCode opcode, int value) => Insert(opcode, opcode.OperandType == OperandType.ShortInlineI ? (object)(sbyte)value : value);
-        public ILCursor Emit(CecilOpCode opcode, long value) => Insert(opcode, value);
-        public ILCursor Emit(CecilOpCode opcode, float value) => Insert(opcode, value);
-        public ILCursor Emit(CecilOpCode opcode, double value) => Insert(opcode, value);
-        public ILCursor Emit(CecilOpCode opcode, string value) => Insert(opcode, value);
         public ILCursor Emit(CecilOpCode opcode, VariableDefinition variable) => Insert(opcode, variable);
-        public ILCursor Emit(CecilOpCode opcode, ParameterDefinition parameter) => Insert(opcode, parameter);
-        public ILCursor Emit(CecilOpCode opcode, Instruction target) => Insert(opcode, target);
-        public ILCursor Emit(CecilOpCode opcode, ILLabel label) => Insert(opcode, label);
-        public ILCursor Emit(CecilOpCode opcode, MethodReference method) => Insert(opcode, method);
-        public ILCursor Emit(CecilOpCode opcode, FieldReference field) => Insert(opcode, field);
-        public ILCursor Emit(CecilOpCode opcode, TypeReference type) => Insert(opcode, type);
         public ILCursor Emit(CecilOpCode opcode, MethodBase method) => Insert(opcode, Context.Import(method));
-        public ILCursor Emit(CecilOpCode opcode, FieldInfo field) => Insert(opcode, Context.Import(field));
-        public ILCursor Emit(CecilOpCode opcode, Type type) => Insert(opcode, Context.Import(type));
 
         // A static delegate becomes a direct call; any other is called through a small invoker taking the
         // delegate's arguments plus its id in the delegate store.

@@ -24,7 +24,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependencyAttribute : Attribute
     {
-        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        [Flags] public enum DependencyFlags { HardDependency = 1 }
         public BepInDependencyAttribute(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
         public string DependencyGUID { get; }
         public DependencyFlags Flags { get; }
@@ -55,7 +55,7 @@ namespace BepInEx.Bootstrap
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { None = 0, Error = 2, Warning = 4, Info = 16, Debug = 32 }
 
     public class ManualLogSource
     {
@@ -69,12 +69,9 @@ namespace BepInEx.Logging
             Console.WriteLine("[" + level + ":" + SourceName + "] " + text);
             onLog?.Invoke(level, SourceName, text);
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -139,7 +136,6 @@ namespace BepInEx.Configuration
         readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
         readonly BepInPluginAttribute owner;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPluginAttribute ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -288,8 +284,6 @@ namespace BepInEx.Configuration
             return keys.Skip(1).All(Input.GetKey) && modifierKeys.Where(k => !keys.Contains(k)).All(k => !Input.GetKey(k));
         }
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
 
         public string Serialize() => MainKey == KeyCode.None ? "" : string.Join(" + ", allKeys.Select(k => k.ToString()));
         public static KeyboardShortcut Deserialize(string text)

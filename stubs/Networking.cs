@@ -32,30 +32,12 @@ namespace UnityEngine.Networking
     {
         NetworkInstanceId id;
         public bool localPlayerAuthority;
-        public bool serverOnly;
         public NetworkInstanceId netId => id;
         public bool isServer { get; internal set; }
         public bool isClient { get; internal set; }
         public NetworkConnection clientAuthorityOwner { get; private set; }
-        public NetworkConnection connectionToClient => clientAuthorityOwner;
         // Authority: an owning connection (all connections are local here), or the server when the object is not player-driven.
         public bool hasAuthority => clientAuthorityOwner != null || (NetworkServer.active && !localPlayerAuthority);
-
-        public bool AssignClientAuthority(NetworkConnection conn)
-        {
-            if (!NetworkServer.active || conn == null || clientAuthorityOwner != null) return false;
-            clientAuthorityOwner = conn;
-            foreach (NetworkBehaviour behaviour in GetComponents<NetworkBehaviour>()) behaviour.OnStartAuthority();
-            return true;
-        }
-
-        public bool RemoveClientAuthority(NetworkConnection conn)
-        {
-            if (!NetworkServer.active || conn == null || clientAuthorityOwner != conn) return false;
-            clientAuthorityOwner = null;
-            foreach (NetworkBehaviour behaviour in GetComponents<NetworkBehaviour>()) behaviour.OnStopAuthority();
-            return true;
-        }
 
         internal void Spawned(NetworkInstanceId assigned, NetworkConnection owner)
         {
@@ -75,26 +57,13 @@ namespace UnityEngine.Networking
     {
         NetworkIdentity identity;
         public NetworkIdentity netIdentity => identity ? identity : (identity = GetComponent<NetworkIdentity>());
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
-        public bool hasAuthority => netIdentity && netIdentity.hasAuthority;
         public bool localPlayerAuthority => netIdentity && netIdentity.localPlayerAuthority;
         public NetworkInstanceId netId => netIdentity ? netIdentity.netId : NetworkInstanceId.Zero;
-        public NetworkConnection connectionToClient => netIdentity ? netIdentity.clientAuthorityOwner : null;
-        public uint syncVarDirtyBits { get; private set; }
-        public void SetDirtyBit(uint dirtyBit) { syncVarDirtyBits |= dirtyBit; }
-        public void ClearAllDirtyBits() { syncVarDirtyBits = 0; }
-        protected void SetSyncVar<T>(T value, ref T fieldValue, uint dirtyBit)
-        {
-            if (EqualityComparer<T>.Default.Equals(value, fieldValue)) return;
-            SetDirtyBit(dirtyBit); fieldValue = value;
-        }
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
         public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
         public virtual void OnStartServer() { }
         public virtual void OnStartClient() { }
         public virtual void OnStartAuthority() { }
-        public virtual void OnStopAuthority() { }
     }
 
     public class MessageBase
@@ -109,18 +78,13 @@ namespace UnityEngine.Networking
         public NetworkConnection conn;
         public NetworkReader reader;
         public int channelId;
-        public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new() { TMsg msg = new TMsg(); msg.Deserialize(reader); return msg; }
-        public void ReadMessage<TMsg>(TMsg msg) where TMsg : MessageBase { msg.Deserialize(reader); }
     }
 
     public class NetworkConnection
     {
         public int connectionId;
         public bool isReady;
-        public string address = "localhost";
-        public bool isConnected = true;
         public virtual bool SendByChannel(short msgType, MessageBase msg, int channelId) => false;
-        public bool Send(short msgType, MessageBase msg) => SendByChannel(msgType, msg, 0);
         public override string ToString() => "connection(" + connectionId + ")";
     }
 
@@ -149,15 +113,11 @@ namespace UnityEngine.Networking
         public static bool active => clients.Count > 0;
         public Dictionary<short, NetworkMessageDelegate> handlers { get; } = new Dictionary<short, NetworkMessageDelegate>();
         public NetworkConnection connection { get; internal set; }
-        public bool isConnected => connection != null;
 
         public void RegisterHandler(short msgType, NetworkMessageDelegate handler) { handlers[msgType] = handler; }
         public void UnregisterHandler(short msgType) { handlers.Remove(msgType); }
-        public bool Send(short msgType, MessageBase msg) => connection != null && connection.Send(msgType, msg);
-        public bool SendByChannel(short msgType, MessageBase msg, int channelId) => connection != null && connection.SendByChannel(msgType, msg, channelId);
 
         internal static void Add(NetworkClient client) { clients.Add(client); }
-        internal void Shutdown() { clients.Remove(this); connection = null; }
 
         internal bool InvokeBytes(byte[] buffer, int channelId)
         {
@@ -179,16 +139,9 @@ namespace UnityEngine.Networking
         public static bool active { get; private set; }
         public static bool localClientActive => localConnectionList.Count > 0;
         public static Dictionary<short, NetworkMessageDelegate> handlers { get; } = new Dictionary<short, NetworkMessageDelegate>();
-        public static ReadOnlyCollection<NetworkConnection> connections => connectionList.AsReadOnly();
         public static ReadOnlyCollection<NetworkConnection> localConnections => localConnectionList.AsReadOnly();
 
         public static bool Listen(int serverPort = 7777) { active = true; return true; }
-
-        public static void Shutdown()
-        {
-            active = false;
-            handlers.Clear(); connectionList.Clear(); localConnectionList.Clear(); objects.Clear();
-        }
 
         // Connects the host's own client: a server-side and a client-side local connection, both ready.
         internal static NetworkClient ConnectLocalClient()
@@ -200,14 +153,6 @@ namespace UnityEngine.Networking
             NetworkClient.Add(client);
             ClientScene.readyConnection = client.connection; ClientScene.ready = true;
             return client;
-        }
-
-        internal static void DisconnectLocalClient(NetworkClient client)
-        {
-            localConnectionList.RemoveAll(c => ((ULocalConnectionToClient)c).client == client);
-            connectionList.RemoveAll(c => c is ULocalConnectionToClient local && local.client == client);
-            if (ClientScene.readyConnection == client.connection) { ClientScene.readyConnection = null; ClientScene.ready = false; }
-            client.Shutdown();
         }
 
         public static void RegisterHandler(short msgType, NetworkMessageDelegate handler) { handlers[msgType] = handler; }
@@ -227,13 +172,6 @@ namespace UnityEngine.Networking
             bool sent = true;
             foreach (NetworkConnection conn in connectionList.ToArray())
                 if (conn.isReady) sent &= conn.SendByChannel(msgType, msg, channelId);
-            return sent;
-        }
-
-        public static bool SendToAll(short msgType, MessageBase msg)
-        {
-            bool sent = true;
-            foreach (NetworkConnection conn in connectionList.ToArray()) sent &= conn.Send(msgType, msg);
             return sent;
         }
 
@@ -258,12 +196,6 @@ namespace UnityEngine.Networking
             NetworkIdentity identity = obj.GetComponent<NetworkIdentity>();
             if (identity) identity.Unspawned();
             Object.Destroy(obj);
-        }
-
-        public static void UnSpawn(GameObject obj)
-        {
-            NetworkIdentity identity = obj ? obj.GetComponent<NetworkIdentity>() : null;
-            if (identity) identity.Unspawned();
         }
 
         public static GameObject FindLocalObject(NetworkInstanceId netId)
@@ -303,23 +235,9 @@ namespace UnityEngine.Networking
             return client;
         }
 
-        public void StopHost()
-        {
-            OnStopHost();
-            if (client != null) { OnStopClient(); NetworkServer.DisconnectLocalClient(client); client = null; }
-            OnStopServer();
-            NetworkServer.Shutdown();
-            isNetworkActive = false;
-            if (singleton == this) singleton = null;
-        }
-
         public virtual void OnStartHost() { }
-        public virtual void OnStopHost() { }
         public virtual void OnStartServer() { }
-        public virtual void OnStopServer() { }
         public virtual void OnStartClient(NetworkClient client) { }
-        public virtual void OnStopClient() { }
-        public virtual void OnServerDisconnect(NetworkConnection conn) { }
     }
 
     public class NetworkWriter
@@ -327,7 +245,6 @@ namespace UnityEngine.Networking
         byte[] buffer = new byte[64];
         int position;
 
-        public short Position => (short)position;
         public byte[] ToArray() { byte[] copy = new byte[position]; Buffer.BlockCopy(buffer, 0, copy, 0, position); return copy; }
         public byte[] AsArray() => buffer;
         public void SeekZero() { position = 0; }
@@ -353,17 +270,11 @@ namespace UnityEngine.Networking
         }
 
         public void Write(byte value) { Put(value, 1); }
-        public void Write(sbyte value) { Put((byte)value, 1); }
-        public void Write(char value) { Put((byte)value, 1); }
         public void Write(bool value) { Put(value ? 1u : 0u, 1); }
         public void Write(short value) { Put((ushort)value, 2); }
         public void Write(ushort value) { Put(value, 2); }
-        public void Write(int value) { Put((uint)value, 4); }
         public void Write(uint value) { Put(value, 4); }
-        public void Write(long value) { Put((ulong)value, 8); }
-        public void Write(ulong value) { Put(value, 8); }
         public void Write(float value) { Put((uint)BitConverter.SingleToInt32Bits(value), 4); }
-        public void Write(double value) { Put((ulong)BitConverter.DoubleToInt64Bits(value), 8); }
 
         public void Write(string value)
         {
@@ -379,11 +290,6 @@ namespace UnityEngine.Networking
             if (count > ushort.MaxValue) throw new ArgumentException("NetworkWriter Write: buffer is too large (" + count + ") bytes.");
             Reserve(count); Buffer.BlockCopy(source, offset, buffer, position, count); position += count;
         }
-        public void WriteBytesAndSize(byte[] source, int count)
-        {
-            if (source == null || count == 0) { Write((ushort)0); return; }
-            Write((ushort)count); Write(source, 0, count);
-        }
 
         public void WritePackedUInt32(uint value)
         {
@@ -394,20 +300,8 @@ namespace UnityEngine.Networking
             Write((byte)251); Put(value, 4);
         }
 
-        public void Write(Vector2 value) { Write(value.x); Write(value.y); }
         public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
-        public void Write(Vector4 value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
-        public void Write(Quaternion value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
-        public void Write(Color value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
-        public void Write(Color32 value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
         public void Write(NetworkInstanceId value) { WritePackedUInt32(value.Value); }
-        public void Write(NetworkIdentity value) { WritePackedUInt32(value ? value.netId.Value : 0u); }
-        public void Write(GameObject value)
-        {
-            NetworkIdentity identity = value ? value.GetComponent<NetworkIdentity>() : null;
-            WritePackedUInt32(identity ? identity.netId.Value : 0u);
-        }
-        public void Write(MessageBase msg) { msg.Serialize(this); }
     }
 
     public class NetworkReader
@@ -432,24 +326,11 @@ namespace UnityEngine.Networking
         }
 
         public byte ReadByte() => (byte)Take(1);
-        public sbyte ReadSByte() => (sbyte)Take(1);
-        public char ReadChar() => (char)Take(1);
         public bool ReadBoolean() => Take(1) == 1;
         public short ReadInt16() => (short)Take(2);
         public ushort ReadUInt16() => (ushort)Take(2);
-        public int ReadInt32() => (int)Take(4);
         public uint ReadUInt32() => (uint)Take(4);
-        public long ReadInt64() => (long)Take(8);
-        public ulong ReadUInt64() => Take(8);
         public float ReadSingle() => BitConverter.Int32BitsToSingle((int)Take(4));
-        public double ReadDouble() => BitConverter.Int64BitsToDouble((long)Take(8));
-
-        public string ReadString()
-        {
-            ushort count = ReadUInt16();
-            if (count == 0) return "";
-            return Encoding.UTF8.GetString(ReadBytes(count));
-        }
 
         public byte[] ReadBytes(int count)
         {
@@ -459,7 +340,6 @@ namespace UnityEngine.Networking
             position += (uint)count;
             return bytes;
         }
-        public byte[] ReadBytesAndSize() { ushort count = ReadUInt16(); return count == 0 ? new byte[0] : ReadBytes(count); }
 
         public uint ReadPackedUInt32()
         {
@@ -475,35 +355,9 @@ namespace UnityEngine.Networking
             return a1 + ((uint)a2 << 8) + ((uint)a3 << 16) + ((uint)a4 << 24);
         }
 
-        public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Vector4 ReadVector4() => new Vector4(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color32 ReadColor32() => new Color32(ReadByte(), ReadByte(), ReadByte(), ReadByte());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
-        public GameObject ReadGameObject()
-        {
-            NetworkInstanceId id = ReadNetworkId();
-            return id.IsEmpty() ? null : ClientScene.FindLocalObject(id);
-        }
-        public NetworkIdentity ReadNetworkIdentity()
-        {
-            GameObject obj = ReadGameObject();
-            return obj ? obj.GetComponent<NetworkIdentity>() : null;
-        }
-        public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new() { TMsg msg = new TMsg(); msg.Deserialize(this); return msg; }
     }
-
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ServerAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ServerCallbackAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ClientAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ClientCallbackAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SyncVarAttribute : Attribute { public string hook; }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ClientRpcAttribute : Attribute { public int channel; }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class CommandAttribute : Attribute { public int channel; }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class TargetRpcAttribute : Attribute { public int channel; }
-    public static class NetworkTransport { }
 }
 
 namespace RoR2.Networking
@@ -519,10 +373,7 @@ namespace RoR2.Networking
         public double serverFixedTime => Time.fixedTimeAsDouble;
 
         public override void OnStartServer() { onStartServerGlobal?.Invoke(); }
-        public override void OnStopServer() { onStopServerGlobal?.Invoke(); }
         public override void OnStartClient(NetworkClient client) { onStartClientGlobal?.Invoke(client); }
-        public override void OnStopClient() { onStopClientGlobal?.Invoke(); }
-        public override void OnServerDisconnect(NetworkConnection conn) { onServerDisconnectGlobal?.Invoke(conn); }
     }
 
     public struct QosChannelIndex
@@ -533,10 +384,6 @@ namespace RoR2.Networking
     }
 }
 
-namespace R2API.Networking
-{
-    public static class NetworkingAPI { }
-}
 namespace R2API.Networking.Interfaces
 {
     public interface INetMessage { }

@@ -14,24 +14,23 @@ using MonoMod.RuntimeDetour;
 using EntityStates;
 namespace RoR2
 {
-    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Lunar = 3, Void = 4, Count = 5 }
+    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Void = 4, Count = 5 }
     public enum BodyIndex { None = -1 }
     public enum BuffIndex { None = -1 }
     public enum SurvivorIndex { None = -1 }
     public enum UnlockableIndex { None = -1 }
-    public enum HullClassification { Human, Golem, BeetleQueen, Count }
-    public enum DamageColorIndex : byte { Default, Poison, Bleed, Heal, Item, COUNT }
+    public enum HullClassification { Human }
+    public enum DamageColorIndex : byte { Default }
     [Flags]
     public enum DamageType : uint
     {
-        Generic = 0, NonLethal = 1u << 0, BypassArmor = 1u << 1, ResetCooldownsOnKill = 1u << 2, SlowOnHit = 1u << 3,
-        WeakPointHit = 1u << 4, Stun1s = 1u << 5, BypassBlock = 1u << 6, IgniteOnHit = 1u << 7, Freeze2s = 1u << 8,
-        BypassOneShotProtection = 1u << 9, DoT = 1u << 10, Silent = 1u << 11, FallDamage = 1u << 12, VoidDeath = 1u << 13,
-        AOE = 1u << 14
+        Generic = 0, NonLethal = 1u << 0, BypassArmor = 1u << 1, SlowOnHit = 1u << 3,
+        Stun1s = 1u << 5, Freeze2s = 1u << 8,
+        DoT = 1u << 10, VoidDeath = 1u << 13
     }
     [Flags]
     public enum DamageTypeExtended : uint { Generic = 0 }
-    public enum DamageSource : byte { NoneSpecified, Primary, Secondary, Utility, Special }
+    public enum DamageSource : byte { NoneSpecified }
     public struct DamageTypeCombo
     {
         public DamageType damageType;
@@ -39,10 +38,8 @@ namespace RoR2
         public DamageSource damageSource;
         public DamageTypeCombo(DamageType damageType, DamageTypeExtended damageTypeExtended, DamageSource damageSource)
         { this.damageType = damageType; this.damageTypeExtended = damageTypeExtended; this.damageSource = damageSource; }
-        public static DamageTypeCombo Generic => default;
         public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
         public static DamageType operator &(DamageTypeCombo combo, DamageType type) => combo.damageType & type;
-        public static DamageTypeCombo operator |(DamageTypeCombo combo, DamageType type) { combo.damageType |= type; return combo; }
         public static bool operator ==(DamageTypeCombo a, DamageTypeCombo b) => a.damageType == b.damageType && a.damageTypeExtended == b.damageTypeExtended && a.damageSource == b.damageSource;
         public static bool operator !=(DamageTypeCombo a, DamageTypeCombo b) => !(a == b);
         public override bool Equals(object obj) => obj is DamageTypeCombo other && this == other;
@@ -51,7 +48,6 @@ namespace RoR2
     }
     public struct ProcChainMask
     {
-        public uint mask;
     }
 
     // ---------------------------------------------------------------- teams
@@ -61,7 +57,6 @@ namespace RoR2
         public static TeamMask all => new TeamMask { a = (byte)((1 << (int)TeamIndex.Count) - 1) };
         public static TeamMask allButNeutral { get { var m = all; m.RemoveTeam(TeamIndex.Neutral); return m; } }
         public bool HasTeam(TeamIndex team) => team >= 0 && team < TeamIndex.Count && (a & (1 << (int)team)) != 0;
-        public void AddTeam(TeamIndex team) { if (team >= 0 && team < TeamIndex.Count) a |= (byte)(1 << (int)team); }
         public void RemoveTeam(TeamIndex team) { if (team >= 0 && team < TeamIndex.Count) a &= (byte)~(1 << (int)team); }
         // Every team but the given one and Neutral is an enemy.
         public static TeamMask GetEnemyTeams(TeamIndex team) { var m = allButNeutral; m.RemoveTeam(team); return m; }
@@ -90,12 +85,9 @@ namespace RoR2
         public Vector3 position;
         public Vector3 force;
         public bool rejected;
-        public ProcChainMask procChainMask;
         public float procCoefficient = 1f;
         public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
         public HurtBox inflictedHurtbox;
-        public bool canRejectForce = true;
     }
     public class DamageReport
     {
@@ -140,7 +132,6 @@ namespace RoR2
         static BuffDef[] buffDefs = Array.Empty<BuffDef>();
         public static int buffCount => buffDefs.Length;
         public static BuffDef GetBuffDef(BuffIndex index) => index >= 0 && (int)index < buffDefs.Length ? buffDefs[(int)index] : null;
-        public static BuffIndex FindBuffIndex(string name) { for (int i = 0; i < buffDefs.Length; i++) if (buffDefs[i] && buffDefs[i].name == name) return (BuffIndex)i; return BuffIndex.None; }
         // The game's own buffs come first, then those of the content packs.
         public static void SetBuffDefs(IEnumerable<BuffDef> defs)
         {
@@ -193,8 +184,8 @@ namespace RoR2
         [Flags]
         public enum BodyFlags : uint
         {
-            None = 0, IgnoreFallDamage = 1, Mechanical = 2, Masterless = 4, ImmuneToGoo = 8, IgnoreKnockback = 16,
-            IgnoreKnockup = 32, SprintAnyDirection = 64, HasBackstabImmunity = 128, ImmuneToExecutes = 256, Void = 512
+            None = 0, IgnoreKnockback = 16,
+            IgnoreKnockup = 32, ImmuneToExecutes = 256, Void = 512
         }
         struct TimedBuff { public BuffIndex buffIndex; public float timer; }
 
@@ -263,7 +254,6 @@ namespace RoR2
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
 
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
-        public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : transform.position;
         // The bottom of the body's capsule, or the root when it has none.
         public Vector3 footPosition
         {
@@ -275,8 +265,6 @@ namespace RoR2
             }
         }
         public float radius { get { var capsule = GetComponent<CapsuleCollider>(); return capsule ? capsule.radius : 1f; } }
-
-        public string GetDisplayName() => Language.GetString(baseNameToken);
 
         protected virtual void Awake()
         {
@@ -331,11 +319,9 @@ namespace RoR2
         public void OnDamageDealt(DamageReport report) { outOfCombatStopwatch = 0f; }
 
         public bool RollCrit() => Util.CheckRoll(crit, master);
-        public void MarkAllStatsDirty() { statsDirty = true; }
 
         // ---- buffs
         public int GetBuffCount(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < buffs.Length ? buffs[(int)buffIndex] : 0;
-        public int GetBuffCount(BuffDef buffDef) => buffDef ? GetBuffCount(buffDef.buffIndex) : 0;
         public bool HasBuff(BuffIndex buffIndex) => GetBuffCount(buffIndex) > 0;
         public bool HasBuff(BuffDef buffDef) => buffDef && HasBuff(buffDef.buffIndex);
         public void SetBuffCount(BuffIndex buffIndex, int count)
@@ -348,13 +334,6 @@ namespace RoR2
             if (count == 0) timedBuffs.RemoveAll(t => t.buffIndex == buffIndex);
             statsDirty = true;
         }
-        public void AddBuff(BuffIndex buffIndex)
-        {
-            var def = BuffCatalog.GetBuffDef(buffIndex);
-            if (buffIndex < 0) return;
-            if (def && !def.canStack && HasBuff(buffIndex)) return;
-            SetBuffCount(buffIndex, GetBuffCount(buffIndex) + 1);
-        }
         public void AddBuff(BuffDef buffDef)
         {
             if (!buffDef || buffDef.buffIndex < 0) return;
@@ -363,7 +342,6 @@ namespace RoR2
         }
         public void RemoveBuff(BuffIndex buffIndex) { if (HasBuff(buffIndex)) SetBuffCount(buffIndex, GetBuffCount(buffIndex) - 1); }
         public void RemoveBuff(BuffDef buffDef) { if (buffDef) RemoveBuff(buffDef.buffIndex); }
-        public void AddTimedBuff(BuffIndex buffIndex, float duration) => AddTimedBuff(BuffCatalog.GetBuffDef(buffIndex), buffIndex, duration);
         public void AddTimedBuff(BuffDef buffDef, float duration) { if (buffDef) AddTimedBuff(buffDef, buffDef.buffIndex, duration); }
         void AddTimedBuff(BuffDef def, BuffIndex buffIndex, float duration)
         {
@@ -466,7 +444,6 @@ namespace RoR2
             health = Mathf.Min(health + amount, Mathf.Max(health, fullHealth));
             return health - before;
         }
-        public float HealFraction(float fraction, ProcChainMask procChainMask) => Heal(fraction * fullHealth, procChainMask);
         public void AddBarrier(float value)
         {
             if (!NetworkServer.active || !alive) return;
@@ -568,19 +545,6 @@ namespace RoR2
             GlobalEventManager.ServerCharacterDeath(report);
             if (!death) Destroy(gameObject);
         }
-
-        // Kills the body outright (the host's "kill" command, void death, falling out of the map).
-        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default)
-        {
-            if (!NetworkServer.active || !alive) return;
-            var info = new DamageInfo { damage = combinedHealth, attacker = killerOverride, inflictor = inflictorOverride, position = transform.position, damageType = damageType | DamageType.BypassArmor, procCoefficient = 0f };
-            float before = combinedHealth;
-            Networkhealth = 0f; Networkshield = 0f; Networkbarrier = 0f;
-            killingDamageType = info.damageType;
-            var report = new DamageReport(info, this, before, before);
-            GlobalEventManager.ServerDamageDealt(report);
-            Die(report);
-        }
     }
 
     // ---------------------------------------------------------------- global events
@@ -611,7 +575,7 @@ namespace RoR2
     }
 
     // ---------------------------------------------------------------- masters and respawn
-    public enum BodyHandlingPresetIndex { Default, CharacterPickup, Metamorphosis }
+    public enum BodyHandlingPresetIndex { Default, CharacterPickup }
     public enum BodyHandlingOption { SpawnPreferState, SkillReplacements, StateLock, KeepInventory, KeepHealthFraction, Count }
     public class BodyHandlingConfig
     {
@@ -637,7 +601,6 @@ namespace RoR2
     public class PlayerCharacterMasterController : MonoBehaviour
     {
         public NetworkUser networkUser;
-        public CharacterMaster master => GetComponent<CharacterMaster>();
     }
     public class CharacterMaster : NetworkBehaviour
     {
@@ -695,8 +658,6 @@ namespace RoR2
             var args = new RespawnArgs { spawnBodyArgs = new SpawnBodyArgs { spawnPointPosition = footPosition, spawnPointRotation = rotation, spawnPointIsFootPos = true }, wasRevivedMidStage = wasRevivedMidStage };
             return Respawn(ref args);
         }
-        public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
-            => SpawnBody(bodyPrefab, new SpawnBodyArgs { spawnPointPosition = position, spawnPointRotation = rotation });
         CharacterBody SpawnBody(GameObject prefab, SpawnBodyArgs args)
         {
             if (!NetworkServer.active || !prefab) return null;
@@ -751,7 +712,6 @@ namespace RoR2
         public readonly List<string> achievementsList = new List<string>();
         public readonly List<string> unlockablesList = new List<string>();
         public bool HasAchievement(string identifier) => achievementsList.Contains(identifier);
-        public bool HasUnlockable(UnlockableDef def) => def && unlockablesList.Contains(def.cachedName);
         public bool HasUnlockable(string name) => unlockablesList.Contains(name);
         public void AddAchievement(string identifier) { if (!achievementsList.Contains(identifier)) achievementsList.Add(identifier); }
         public void GrantUnlockable(UnlockableDef def)
@@ -769,14 +729,12 @@ namespace RoR2
         public object eventSystem = new object();
         public bool isUIFocused;
         public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
-        public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
         internal readonly List<BaseAchievement> achievements = new List<BaseAchievement>();
     }
     public static class LocalUserManager
     {
         static readonly List<LocalUser> users = new List<LocalUser>();
         public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = users.AsReadOnly();
-        public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
         // Stand-in: signs a local user in; its achievements are installed at once.
         public static LocalUser AddUser(string profileName)
         {
@@ -808,7 +766,6 @@ namespace RoR2
     public class SceneDef : ScriptableObject
     {
         public string cachedName;
-        public string baseSceneName => cachedName;
         public int stageOrder;
     }
     public class Stage : MonoBehaviour
@@ -874,11 +831,6 @@ namespace RoR2
             if (players.Count > 0 && players.All(m => m.IsDeadAndOutOfLivesServer())) BeginGameOver(RoR2Content.GameEndings.StandardLoss);
         }
         public float GetTeamLevel(TeamIndex team) => teamLevels.TryGetValue(team, out var level) ? level : 1f;
-        public void SetTeamLevel(TeamIndex team, float level)
-        {
-            teamLevels[team] = Mathf.Max(1f, level);
-            foreach (var body in CharacterBody.readOnlyInstancesList) if (body && body.teamComponent && body.teamComponent.teamIndex == team) body.MarkAllStatsDirty();
-        }
 
         // Stand-in for the host: starts a run on one flat stage (with a teleporter) and the game's event manager.
         public static Run Begin(string stageName = "flatStage")
@@ -961,7 +913,6 @@ namespace RoR2
                     master.Respawn(Stage.instance.spawnPosition, Quaternion.identity);
         }
         public void Win() => BeginGameOver(RoR2Content.GameEndings.MainEnding);
-        public void Lose() => BeginGameOver(RoR2Content.GameEndings.StandardLoss);
         // Ends the run: the report is built while the bodies still exist and clients are told; the run and its bodies
         // stay (behind the game-over screen) until the host leaves it with End.
         public void BeginGameOver(GameEndingDef gameEndingDef)
@@ -1039,7 +990,6 @@ namespace RoR2
     public static class BodyCatalog
     {
         static GameObject[] bodyPrefabs = Array.Empty<GameObject>();
-        public static int bodyCount => bodyPrefabs.Length;
         public static void SetBodyPrefabs(IEnumerable<GameObject> prefabs)
         {
             bodyPrefabs = prefabs.Where(p => p && p.GetComponent<CharacterBody>()).Distinct().ToArray();
@@ -1052,16 +1002,13 @@ namespace RoR2
     public static class SurvivorCatalog
     {
         static SurvivorDef[] survivorDefs = Array.Empty<SurvivorDef>();
-        public static int survivorCount => survivorDefs.Length;
         public static IEnumerable<SurvivorDef> allSurvivorDefs => survivorDefs;
         public static void SetSurvivorDefs(IEnumerable<SurvivorDef> defs)
         {
             survivorDefs = defs.Where(d => d).Distinct().ToArray();
             for (int i = 0; i < survivorDefs.Length; i++) survivorDefs[i].survivorIndex = (SurvivorIndex)i;
         }
-        public static SurvivorDef GetSurvivorDef(SurvivorIndex index) => index >= 0 && (int)index < survivorDefs.Length ? survivorDefs[(int)index] : null;
         public static SurvivorDef FindSurvivorDef(string name) => survivorDefs.FirstOrDefault(s => s.cachedName == name || s.name == name);
-        public static SurvivorDef FindSurvivorDefFromBody(GameObject bodyPrefab) => survivorDefs.FirstOrDefault(s => s.bodyPrefab == bodyPrefab);
     }
     public static class UnlockableCatalog
     {
@@ -1140,7 +1087,6 @@ namespace RoR2
     {
         static readonly List<AchievementDef> defs = new List<AchievementDef>();
         public static event Action<LocalUser, AchievementDef> onAchievementGranted;
-        public static AchievementDef GetAchievementDef(string identifier) => defs.FirstOrDefault(d => d.identifier == identifier);
         // Every BaseAchievement class carrying RegisterAchievement in the loaded assemblies.
         public static void CollectAchievementDefs()
         {
@@ -1279,7 +1225,7 @@ namespace RoR2
     }
     public class HurtBox : MonoBehaviour
     {
-        public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
+        public enum DamageModifier { Normal }
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
         public bool isBullseye;
@@ -1300,7 +1246,6 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays;
             public bool hideOnDeath;
         }
         [Serializable]
@@ -1341,8 +1286,8 @@ namespace RoR2
     {
         [Serializable] public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
         [Serializable] public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        [Serializable] public struct ProjectileGhostReplacement { public GameObject projectilePrefab; public GameObject projectileGhostReplacementPrefab; }
-        [Serializable] public struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
+        [Serializable] public struct ProjectileGhostReplacement { }
+        [Serializable] public struct MinionSkinReplacement { }
         public CharacterModel.RendererInfo[] rendererInfos = Array.Empty<CharacterModel.RendererInfo>();
         public GameObjectActivation[] gameObjectActivations = Array.Empty<GameObjectActivation>();
         public MeshReplacement[] meshReplacements = Array.Empty<MeshReplacement>();
@@ -1406,7 +1351,7 @@ namespace RoR2
     }
     public class AimAnimator : MonoBehaviour
     {
-        public enum AimType { Direct, Smart }
+        public enum AimType { Direct }
         public InputBankTest inputBank;
         public CharacterDirection directionComponent;
         public float pitchRangeMin = -70f, pitchRangeMax = 70f, yawRangeMin = -135f, yawRangeMax = 135f;
@@ -1440,15 +1385,6 @@ namespace RoR2
         public string sprintFootstepOverrideString;
         public bool enableFootstepDust;
         public GameObject footstepDustPrefab;
-        // Animation event: plays the step sound of the body's current gait.
-        public void Footstep(string childName)
-        {
-            var locator = GetComponent<ChildLocator>();
-            var foot = locator ? locator.FindChild(childName) : null;
-            var bodyObject = GetComponentInParent<CharacterBody>();
-            bool sprinting = bodyObject && bodyObject.isSprinting;
-            Util.PlaySound(sprinting && !string.IsNullOrEmpty(sprintFootstepOverrideString) ? sprintFootstepOverrideString : baseFootstepString, foot ? foot.gameObject : gameObject);
-        }
     }
     public class SfxLocator : MonoBehaviour
     {
@@ -1464,7 +1400,7 @@ namespace RoR2
     public class DeathRewards : MonoBehaviour { }
     public class ShakeEmitter : MonoBehaviour
     {
-        [Serializable] public struct Wave { public float amplitude; public float frequency; public float cycleOffset; }
+        [Serializable] public struct Wave { public float amplitude; public float frequency; }
         public bool shakeOnStart = true;
         public bool shakeOnEnable;
         public float duration = 1f;
@@ -1473,16 +1409,6 @@ namespace RoR2
         public Wave wave;
         float stopwatch = float.PositiveInfinity;
         public bool running => stopwatch < duration;
-        // Current shake strength at a position: the wave, faded with age and with distance.
-        public float CurrentAmplitude
-        {
-            get
-            {
-                if (!running) return 0f;
-                float amplitude = wave.amplitude * Mathf.Sin((stopwatch * wave.frequency + wave.cycleOffset) * 2f * Mathf.PI);
-                return amplitudeTimeDecay ? amplitude * (1f - stopwatch / duration) : amplitude;
-            }
-        }
         void OnEnable() { if (shakeOnEnable) StartShake(); }
         void Start() { if (shakeOnStart) StartShake(); }
         void Update() { ManualUpdate(Time.deltaTime); }

@@ -18,7 +18,6 @@ namespace EntityStates
         public string typeName;
         private Type resolved;
         public SerializableEntityStateType(Type stateType) { typeName = ""; resolved = null; this.stateType = stateType; }
-        public SerializableEntityStateType(string typeName) { this.typeName = typeName ?? ""; resolved = null; }
         public Type stateType
         {
             get
@@ -55,7 +54,6 @@ namespace EntityStates
         protected CharacterDirection characterDirection => Get<CharacterDirection>();
         protected ModelLocator modelLocator => Get<ModelLocator>();
         protected InputBankTest inputBank => Get<InputBankTest>();
-        protected TeamComponent teamComponent => Get<TeamComponent>();
         protected HealthComponent healthComponent => Get<HealthComponent>();
         protected SkillLocator skillLocator => Get<SkillLocator>();
 
@@ -82,11 +80,6 @@ namespace EntityStates
         {
             var model = GetModelTransform();
             return model ? model.GetComponent<ChildLocator>() : null;
-        }
-        protected Transform FindModelChild(string childName)
-        {
-            var locator = GetModelChildLocator();
-            return locator ? locator.FindChild(childName) : null;
         }
 
         protected void PlayAnimation(string layerName, string animationStateName)
@@ -190,17 +183,6 @@ namespace EntityStates
     public class BaseSkillState : BaseState, ISkillState
     {
         public GenericSkill activatorSkillSlot { get; set; }
-        protected bool IsKeyDownAuthority()
-        {
-            var bank = inputBank;
-            var locator = skillLocator;
-            if (!bank || !locator || !activatorSkillSlot) return false;
-            if (activatorSkillSlot == locator.primary) return bank.skill1.down;
-            if (activatorSkillSlot == locator.secondary) return bank.skill2.down;
-            if (activatorSkillSlot == locator.utility) return bank.skill3.down;
-            if (activatorSkillSlot == locator.special) return bank.skill4.down;
-            return false;
-        }
     }
 
     public class Idle : EntityState { }
@@ -547,13 +529,12 @@ namespace RoR2
         }
     }
 
-    public enum SkillSlot { None = -1, Primary, Secondary, Utility, Special }
+    public enum SkillSlot { Primary, Secondary, Utility, Special }
 
     public class GenericSkill : MonoBehaviour
     {
         public string skillName;
         [SerializeField] private SkillFamily _skillFamily;
-        public bool hideInCharacterSelect;
 
         public SkillFamily skillFamily => _skillFamily;
         public SkillDef defaultSkillDef => _skillFamily ? _skillFamily.defaultSkillDef : null;
@@ -576,7 +557,6 @@ namespace RoR2
         public string skillNameToken => skillDef ? skillDef.GetCurrentNameToken(this) : "";
         public string skillDescriptionToken => skillDef ? skillDef.GetCurrentDescriptionToken(this) : "";
         public Sprite icon => skillDef ? skillDef.GetCurrentIcon(this) : null;
-        public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
 
         public event Action<GenericSkill> onSkillChanged;
 
@@ -649,8 +629,6 @@ namespace RoR2
         }
 
         public void DeductStock(int count) => stock = Mathf.Max(0, stock - count);
-        public void AddOneStock() { if (stock < maxStock) stock++; }
-        public void Reset() { rechargeStopwatch = 0f; stock = maxStock; }
 
         public bool IsReady() => skillDef && skillDef.IsReady(this);
         public bool CanExecute() => skillDef && skillDef.CanExecute(this);
@@ -671,7 +649,6 @@ namespace RoR2
             public bool enabled;
             public string skillNameToken;
             public string skillDescriptionToken;
-            public string keywordToken;
             public Sprite icon;
         }
 
@@ -680,32 +657,6 @@ namespace RoR2
         public GenericSkill utility;
         public GenericSkill special;
         public PassiveSkill passiveSkill;
-
-        public GenericSkill GetSkill(SkillSlot slot) => slot switch
-        {
-            SkillSlot.Primary => primary,
-            SkillSlot.Secondary => secondary,
-            SkillSlot.Utility => utility,
-            SkillSlot.Special => special,
-            _ => null
-        };
-
-        public SkillSlot FindSkillSlot(GenericSkill skill)
-        {
-            if (!skill) return SkillSlot.None;
-            if (skill == primary) return SkillSlot.Primary;
-            if (skill == secondary) return SkillSlot.Secondary;
-            if (skill == utility) return SkillSlot.Utility;
-            if (skill == special) return SkillSlot.Special;
-            return SkillSlot.None;
-        }
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (var skill in GetComponents<GenericSkill>())
-                if (skill.skillName == skillName) return skill;
-            return null;
-        }
     }
 
     public class InputBankTest : MonoBehaviour
@@ -716,7 +667,6 @@ namespace RoR2
             private bool wasDown;
             public bool hasPressBeenClaimed;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             // One frame of input: a released button frees its claimed press.
             public void PushState(bool newState)
             {
@@ -726,7 +676,7 @@ namespace RoR2
             }
         }
 
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment, ping;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment;
         public Vector3 moveVector;
         private Vector3 _aimDirection = Vector3.forward;
         [NonSerialized] public float aimModeUntil;
@@ -754,8 +704,6 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = Array.Empty<EntityStateMachine>();
-        public SerializableEntityStateType hurtState = new SerializableEntityStateType(typeof(Idle));
-        public bool canBeHitStunned = true;
         public bool canBeStunned = true;
         public bool canBeFrozen = true;
 
@@ -782,13 +730,6 @@ namespace RoR2
             if (!canBeStunned || !CanTakeOver(InterruptPriority.Stun)) return;
             targetStateMachine.SetInterruptState(new StunState { stunDuration = duration }, InterruptPriority.Stun);
             IdleOthers();
-        }
-
-        public void SetPain()
-        {
-            if (!canBeHitStunned || !CanTakeOver(InterruptPriority.Pain)) return;
-            var pain = EntityStateCatalog.InstantiateState(hurtState.stateType);
-            if (pain != null) targetStateMachine.SetInterruptState(pain, InterruptPriority.Pain);
         }
     }
 
@@ -822,7 +763,6 @@ namespace RoR2.Skills
         public string skillName;
         public string skillNameToken;
         public string skillDescriptionToken;
-        public string[] keywordTokens = Array.Empty<string>();
         public Sprite icon;
         public string activationStateMachineName = "";
         public SerializableEntityStateType activationState;
@@ -839,8 +779,6 @@ namespace RoR2.Skills
         public bool beginSkillCooldownOnSkillEnd;
         public bool isCombatSkill = true;
         public bool cancelSprintingOnActivation = true;
-        public bool canceledFromSprinting;
-        public bool forceSprintDuringState;
         public bool mustKeyPress;
 
         public virtual BaseSkillInstanceData OnAssigned(GenericSkill skillSlot) => null;

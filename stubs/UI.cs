@@ -22,18 +22,14 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
-        public enum Origin360 { Bottom, Right, Top, Left }
+        public enum OriginVertical { Bottom }
+        public enum Origin180 { Bottom }
 
         float amount = 1f;
         public Sprite sprite { get; set; }
@@ -56,11 +52,7 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264,
-        Left = 513, Center = 514, Right = 516, Justified = 520,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
-        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
-        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196,
+        TopLeft = 257, Center = 514,
     }
 
     public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
@@ -74,7 +66,6 @@ namespace TMPro
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
         // No font here: each character is half an em wide and a line is 1.2 em tall.
         public float preferredWidth => content.Split('\n').Max(l => l.Length) * fontSize * 0.5f;
-        public float preferredHeight => content.Split('\n').Length * fontSize * 1.2f;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -233,9 +224,7 @@ namespace RoR2
     public interface ICameraStateProvider
     {
         void GetCameraState(CameraRigController cameraRigController, ref CameraState cameraState);
-        bool IsUserLookAllowed(CameraRigController cameraRigController);
         bool IsUserControlAllowed(CameraRigController cameraRigController);
-        bool IsHudAllowed(CameraRigController cameraRigController);
     }
 
     [Serializable]
@@ -354,7 +343,6 @@ namespace RoR2
         public static readonly ReadOnlyCollection<CameraRigController> readOnlyInstancesList = instancesList.AsReadOnly();
 
         public GameObject target;
-        public LocalUser localUserViewer;
         public float baseFov = 60f;
         public float pitch, yaw;
         public CameraState currentCameraState;
@@ -362,11 +350,8 @@ namespace RoR2
         CameraState blendFrom;
         float blendDuration, blendTime;
 
-        public CharacterBody targetBody => target ? target.GetComponent<CharacterBody>() : null;
         public ICameraStateProvider overrideCamProvider => overrideCam;
         public bool isControlAllowed => overrideCam == null || overrideCam.IsUserControlAllowed(this);
-        public bool isLookAllowed => overrideCam == null || overrideCam.IsUserLookAllowed(this);
-        public bool isHudAllowed => overrideCam == null || overrideCam.IsHudAllowed(this);
 
         public void SetOverrideCam(ICameraStateProvider newOverrideCam, float lerpDuration = 1f)
         {
