@@ -82,45 +82,24 @@ namespace EntityStates
             return model ? model.GetComponent<ChildLocator>() : null;
         }
 
-        protected void PlayAnimation(string layerName, string animationStateName)
+        protected void PlayAnimation(string layerName, string animationStateName) => Animate(layerName, (a, l) => a.Play(animationStateName, l, 0f));
+        protected void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration) =>
+            Animate(layerName, (a, l) => a.Play(animationStateName, l, 0f), playbackRateParam, duration);
+        protected void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration) =>
+            Animate(layerName, (a, l) => a.CrossFadeInFixedTime(animationStateName, crossfadeDuration, l));
+        protected void PlayCrossfade(string layerName, string animationStateName, string playbackRateParam, float duration, float crossfadeDuration) =>
+            Animate(layerName, (a, l) => a.CrossFadeInFixedTime(animationStateName, crossfadeDuration, l), playbackRateParam, duration);
+        // Enters a state on the model's layer; with a rate parameter, only for a positive duration.
+        void Animate(string layerName, Action<Animator, int> enter, string playbackRateParam = null, float duration = 0f)
         {
             var animator = GetModelAnimator();
-            if (!animator) return;
+            if (!animator || playbackRateParam != null && duration <= 0f) return;
             int layer = animator.GetLayerIndex(layerName);
             if (layer < 0) return;
             animator.speed = 1f;
-            animator.Play(animationStateName, layer, 0f);
-        }
-        protected void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration)
-        {
-            var animator = GetModelAnimator();
-            if (!animator || duration <= 0f) return;
-            int layer = animator.GetLayerIndex(layerName);
-            if (layer < 0) return;
-            animator.speed = 1f;
-            animator.SetFloat(playbackRateParam, 1f);
-            animator.Play(animationStateName, layer, 0f);
-            SetPlaybackRate(animator, layer, playbackRateParam, duration);
-        }
-        protected void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration)
-        {
-            var animator = GetModelAnimator();
-            if (!animator) return;
-            int layer = animator.GetLayerIndex(layerName);
-            if (layer < 0) return;
-            animator.speed = 1f;
-            animator.CrossFadeInFixedTime(animationStateName, crossfadeDuration, layer);
-        }
-        protected void PlayCrossfade(string layerName, string animationStateName, string playbackRateParam, float duration, float crossfadeDuration)
-        {
-            var animator = GetModelAnimator();
-            if (!animator || duration <= 0f) return;
-            int layer = animator.GetLayerIndex(layerName);
-            if (layer < 0) return;
-            animator.speed = 1f;
-            animator.SetFloat(playbackRateParam, 1f);
-            animator.CrossFadeInFixedTime(animationStateName, crossfadeDuration, layer);
-            SetPlaybackRate(animator, layer, playbackRateParam, duration);
+            if (playbackRateParam != null) animator.SetFloat(playbackRateParam, 1f);
+            enter(animator, layer);
+            if (playbackRateParam != null) SetPlaybackRate(animator, layer, playbackRateParam, duration);
         }
         // As the game does: the rate parameter scales the entered state's clip so it lasts `duration`.
         private static void SetPlaybackRate(Animator animator, int layer, string playbackRateParam, float duration)

@@ -14,15 +14,8 @@ public class BaseSkillTests
     // Plays the script and checks it with the damage the player dealt to each enemy (by spawn order), as reported.
     void Run(string script, System.Action<ExampleHost, List<DamageInfo>[]> check)
     {
-        var reports = new List<DamageReport>();
-        System.Action<DamageReport> add = reports.Add;
-        GlobalEventManager.onServerDamageDealt += add;
-        try
-        {
-            fixture.Run(script, host => check(host, host.Enemies.Select(enemy => reports
-                .Where(r => (object)r.victimMaster == enemy && (object)r.attackerBody == host.Body).Select(r => r.damageInfo).ToList()).ToArray()));
-        }
-        finally { GlobalEventManager.onServerDamageDealt -= add; }
+        fixture.Run(script, host => check(host, host.Enemies.Select(enemy => fixture.Reports
+            .Where(r => (object)r.victimMaster == enemy && (object)r.attackerBody == host.Body).Select(r => r.damageInfo).ToList()).ToArray()));
     }
 
     static EntityState BodyState(ExampleHost host, int enemy) => EntityStateMachine.FindByCustomName(host.Enemies[enemy].GetBody().gameObject, "Body").state;

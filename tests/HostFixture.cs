@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -10,11 +11,14 @@ public sealed class HostFixture
 {
     public static readonly string Folder = Path.Combine(Path.GetTempPath(), "blastoise-tests-" + Environment.ProcessId);
     public ExampleHost Host { get; } = ExampleHost.Load(Folder, new[] { "MegaEvolution.DamageRequired=300" });
+    /// <summary>Every damage report of the running test, in order.</summary>
+    public readonly List<RoR2.DamageReport> Reports = new List<RoR2.DamageReport>();
+    public HostFixture() { RoR2.GlobalEventManager.onServerDamageDealt += Reports.Add; }
 
     /// <summary>Starts a run for one test with the given loadout and ends it afterwards.</summary>
     public void Run(string script, Action<ExampleHost> check)
     {
-        Host.Output.Clear(); Host.Enemies.Clear();
+        Host.Output.Clear(); Host.Enemies.Clear(); Reports.Clear();
         try { Host.Play(script.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList()); check(Host); }
         finally { if (RoR2.Run.instance) RoR2.Run.instance.End(); UnityEngine.EngineLoop.Step(); Host.Reset(); }
     }

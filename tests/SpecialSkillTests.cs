@@ -16,18 +16,11 @@ public class SpecialSkillTests
     /// <summary>Starts a run with the given special variant, lets the spawn intro end and turns off random crits.</summary>
     void Run(int special, string enemies, Action<ExampleHost, List<DamageReport>> check)
     {
-        var reports = new List<DamageReport>();
-        Action<DamageReport> record = report => reports.Add(report);
-        GlobalEventManager.onServerDamageDealt += record;
-        try
+        fixture.Run("loadout special " + special + " start " + enemies + " tick 160", host =>
         {
-            fixture.Run("loadout special " + special + " start " + enemies + " tick 160", host =>
-            {
-                host.Body.baseCrit = 0f; host.Body.RecalculateStats();
-                check(host, reports);
-            });
-        }
-        finally { GlobalEventManager.onServerDamageDealt -= record; }
+            host.Body.baseCrit = 0f; host.Body.RecalculateStats();
+            check(host, fixture.Reports);
+        });
     }
 
     static void Play(ExampleHost host, string script) => host.Play(script.Split(' '));
