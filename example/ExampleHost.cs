@@ -108,7 +108,7 @@ public sealed class ExampleHost
                     bool boss = i + 1 < words.Count && words[i + 1] == "boss" && ++i > 0;
                     var donor = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion();
                     Enemies.Add(Run.instance.SpawnMonster(donor, position, Quaternion.identity, TeamIndex.Monster, boss)); break;
-                case "press": Press(Next(), 1); break;
+                case "press": Press(Next()); break;
                 case "hold": held.Add(Next()); SetKey(words[i], true); break;
                 case "release": held.Remove(Next()); SetKey(words[i], false); break;
                 case "aim": aimPoint = new Vector3(Number(), Number(), Number()); break;
@@ -144,10 +144,10 @@ public sealed class ExampleHost
         Print("selected " + slot.mannequinInstanceTransform.name + " animator " + animator.runtimeAnimatorController.name);
     }
 
-    void Press(string button, int frames)
+    void Press(string button)
     {
         held.Add(button); SetKey(button, true);
-        EngineLoop.Step(frames);
+        EngineLoop.Step();
         held.Remove(button); SetKey(button, false);
     }
 
