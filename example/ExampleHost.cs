@@ -80,8 +80,7 @@ public sealed class ExampleHost
         var run = Run.Begin();
         GameObject prefab = BodyCatalog.GetBodyPrefab(BodyCatalog.FindBodyIndex("BlastoiseSurvivorBody"));
         Player = run.SpawnPlayer(User, prefab, Vector3.zero, Quaternion.identity, loadout);
-        var rig = new GameObject("CameraRig").AddComponent<CameraRigController>();
-        rig.target = Body.gameObject; User.cameraRigController = rig;
+        User.cameraRigController = new GameObject("CameraRig").AddComponent<CameraRigController>();
         new GameObject("HUD", typeof(RectTransform)).AddComponent<HUD>().localUserViewer = User;
         EngineLoop.Step();
         Print("run started: " + Body.name + " at " + Body.footPosition);
@@ -160,6 +159,7 @@ public sealed class ExampleHost
     {
         var body = Body;
         if (!body || !body.inputBank) return;
+        User.cameraRigController.target = body.gameObject; // the camera follows the player's current body
         var bank = body.inputBank;
         bank.skill1.PushState(held.Contains("primary")); bank.skill2.PushState(held.Contains("secondary"));
         bank.skill3.PushState(held.Contains("utility")); bank.skill4.PushState(held.Contains("special"));

@@ -1906,6 +1906,14 @@ namespace UnityEngine.SceneManagement
         public static event Events.UnityAction<Scene, Scene> activeSceneChanged;
         internal static string NameOf(int handle) => names.TryGetValue(handle, out var n) ? n : null;
         public static Scene GetActiveScene() => new Scene(activeHandle);
+        // Stand-in for a scene load: a new active scene that build fills, then activeSceneChanged(old, new).
+        internal static void LoadScene(string sceneName, Action build)
+        {
+            var old = GetActiveScene();
+            names[activeHandle = names.Keys.Max() + 1] = sceneName;
+            build();
+            activeSceneChanged?.Invoke(old, GetActiveScene());
+        }
     }
 }
 

@@ -845,6 +845,10 @@ namespace RoR2
         void StartStage(string stageName)
         {
             if (Stage.instance) Destroy(Stage.instance.gameObject);
+            UnityEngine.SceneManagement.SceneManager.LoadScene(stageName, () => BuildStage(stageName));
+        }
+        void BuildStage(string stageName)
+        {
             var sceneDef = ScriptableObject.CreateInstance<SceneDef>();
             sceneDef.name = sceneDef.cachedName = stageName; sceneDef.stageOrder = stageClearCount + 1;
             var stage = new GameObject("Stage").AddComponent<Stage>();

@@ -43,7 +43,7 @@ public class GigantamaxTests
     }
 
     [Fact]
-    public void FatalDamageWhileActiveReturnsAndNoRoomOrNoChargeRefusesTheForm()
+    public void FatalDamageWhileActiveReturnsANewStageEndsTheFormAndNoRoomOrNoChargeRefusesIt()
     {
         fixture.Run(Charged + " press G tick 250 hurt 100000 tick 5", host =>
         {
@@ -52,6 +52,14 @@ public class GigantamaxTests
             Play(host, "tick 150");
             Assert.Equal("BlastoiseSurvivorBody(Clone)", host.Body.name);
             Assert.True(host.Body.healthComponent.alive);
+        });
+        fixture.Run(Charged + " press G tick 250 stage tick 5", host =>
+        {
+            // The new stage's scene ends the session: the base body is back and a fatal hit kills it.
+            Assert.Equal(GigantamaxPhase.Base, host.Player.GetComponent<GigantamaxSession>().Phase);
+            Assert.Contains(host.Output, line => line.Contains("GMAX_CLEANUP scene"));
+            Play(host, "hurt 100000 tick 5");
+            Assert.IsType<BlastoiseDeath>(EntityStateMachine.FindByCustomName(host.Body.gameObject, "Body").state);
         });
         fixture.Run("loadout transformation 1 start tick 150 press G tick 5 box 0 6 0 30 1 30" + Charged.Substring(Charged.IndexOf(" enemy")) + " press G tick 5", host =>
         {

@@ -73,7 +73,7 @@ public class PresenceTests
     }
 
     [Fact]
-    public void EmoteKeysEnterRoarDanceAndRainsAndMovingOrASkillCancelsThem()
+    public void EmoteKeysEnterRoarDanceAndRainsMovingOrASkillCancelsThemAndTheyWorkAfterAStage()
     {
         fixture.Run("start enemy 10 0 enemy -10 5 tick 160 press Alpha1 tick 2", host =>
         {
@@ -92,6 +92,10 @@ public class PresenceTests
             host.Play("press primary tick 2".Split(' '));
             Assert.IsType<GenericCharacterMain>(BodyState(body));
             Assert.Contains("sound Stop_Blastoise_Emote_Rain", host.Output);
+            // On the next stage the keys act on the respawned body.
+            host.Play("stage tick 160 press Alpha1 tick 2".Split(' '));
+            Assert.NotEqual(body, host.Body);
+            Assert.Equal(0, Assert.IsType<BlastoiseEmote>(BodyState(host.Body)).Index);
         });
     }
 }
