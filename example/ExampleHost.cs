@@ -137,10 +137,10 @@ public sealed class ExampleHost
         var user = new GameObject("NetworkUser", typeof(UnityEngine.Networking.NetworkIdentity)).AddComponent<NetworkUser>();
         user.localUser = User; user.transform.SetParent(characterSelect.transform);
         var slot = new GameObject("SurvivorMannequinSlot").AddComponent<RoR2.SurvivorMannequins.SurvivorMannequinSlotController>();
-        slot.transform.SetParent(characterSelect.transform); slot.networkUser = user;
+        slot.transform.SetParent(characterSelect.transform); slot.networkUser = user; slot.currentLoadout = loadout;
         slot.currentSurvivorDef = SurvivorCatalog.FindSurvivorDef("BlastoiseSurvivor");
         var animator = slot.mannequinInstanceTransform.GetComponentInChildren<Animator>();
-        Print("selected " + slot.mannequinInstanceTransform.name + " animator " + animator.runtimeAnimatorController.name);
+        Print("selected " + slot.mannequinInstanceTransform.name + " animator " + animator.runtimeAnimatorController.name + " textures " + Textures(slot.mannequinInstanceTransform));
     }
 
     void Press(string button)
@@ -176,6 +176,7 @@ public sealed class ExampleHost
             " buffs [" + string.Join(",", Enumerable.Range(0, BuffCatalog.buffCount).Select(b => BuffCatalog.GetBuffDef((BuffIndex)b)).Where(b => body.HasBuff(b)).Select(b => b.name)) + "]" +
             " states [" + string.Join(",", body.GetComponents<EntityStateMachine>().Select(m => m.customName + "=" + (m.state == null ? "-" : m.state.GetType().Name))) + "]" +
             " skills [" + string.Join(",", body.GetComponents<GenericSkill>().Where(s => s.skillDef).Select(s => s.skillDef.skillName + " " + s.stock + " " + s.cooldownRemaining.ToString("0.##"))) + "]");
+        Print("textures " + Textures(body.modelLocator.modelTransform));
         foreach (var hud in HUD.readOnlyInstanceList) // what the HUD shows: filled images and labels
             Print("hud [" + string.Join(",", hud.mainContainer.GetComponentsInChildren<UnityEngine.UI.Image>().Where(i => i.type == UnityEngine.UI.Image.Type.Filled).Select(i => i.name + " " + i.fillAmount.ToString("0.##"))) +
                 "] labels [" + string.Join(",", hud.mainContainer.GetComponentsInChildren<HGTextMeshProUGUI>().Select(t => t.text).Where(t => !string.IsNullOrEmpty(t))) + "]");
@@ -186,6 +187,10 @@ public sealed class ExampleHost
                 string.Join(",", enemyBody.GetComponents<EntityStateMachine>().Select(m => m.customName + "=" + (m.state == null ? "-" : m.state.GetType().Name))) + "]" : "dead"));
         }
     }
+
+    /// <summary>The main texture of each visible renderer of a model, as "renderer=texture".</summary>
+    public static string Textures(Transform model) => string.Join(" ", model.GetComponentsInChildren<Renderer>()
+        .Where(r => r.enabled && r.gameObject.activeInHierarchy).Select(r => r.name + "=" + r.sharedMaterial.mainTexture.name));
 
     void Print(string line) { Output.Add(line); Console.WriteLine(line); }
 }

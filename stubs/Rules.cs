@@ -596,6 +596,14 @@ namespace RoR2
             public void SetSkillVariant(BodyIndex bodyIndex, int skillSlot, uint variant) { skills[(bodyIndex, skillSlot)] = variant; }
             public uint GetSkinIndex(BodyIndex bodyIndex) => skins.TryGetValue(bodyIndex, out var v) ? v : 0u;
             public void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex) { skins[bodyIndex] = skinIndex; }
+            // The skin a user wears: one whose unlockable the user's profile lacks is worn as skin 0.
+            public uint GetSkinIndex(BodyIndex bodyIndex, LocalUser user)
+            {
+                uint index = GetSkinIndex(bodyIndex);
+                var skinDefs = BodyCatalog.GetBodySkins(bodyIndex);
+                var unlockable = index < skinDefs.Length && skinDefs[index] ? skinDefs[index].unlockableDef : null;
+                return unlockable && (user == null || !user.userProfile.HasUnlockable(unlockable.cachedName)) ? 0u : index;
+            }
         }
     }
     public class PlayerCharacterMasterController : MonoBehaviour
@@ -665,7 +673,8 @@ namespace RoR2
             var bodyObject = Instantiate(prefab, args.spawnPointPosition, args.spawnPointRotation);
             var body = bodyObject.GetComponent<CharacterBody>();
             body.masterObject = gameObject;
-            body.skinIndex = loadout.bodyLoadoutManager.GetSkinIndex(body.bodyIndex);
+            var user = playerCharacterMasterController ? playerCharacterMasterController.networkUser : null;
+            body.skinIndex = loadout.bodyLoadoutManager.GetSkinIndex(body.bodyIndex, user ? user.localUser : null);
             if (args.spawnPointIsFootPos) bodyObject.transform.position = args.spawnPointPosition + (bodyObject.transform.position - body.footPosition);
             var team = bodyObject.GetComponent<TeamComponent>() ?? bodyObject.AddComponent<TeamComponent>();
             team.teamIndex = teamIndex;
@@ -1000,6 +1009,13 @@ namespace RoR2
             for (int i = 0; i < bodyPrefabs.Length; i++) bodyPrefabs[i].GetComponent<CharacterBody>().bodyIndex = (BodyIndex)i;
         }
         public static GameObject GetBodyPrefab(BodyIndex bodyIndex) => bodyIndex >= 0 && (int)bodyIndex < bodyPrefabs.Length ? bodyPrefabs[(int)bodyIndex] : null;
+        public static SkinDef[] GetBodySkins(BodyIndex bodyIndex)
+        {
+            var prefab = GetBodyPrefab(bodyIndex);
+            var locator = prefab ? prefab.GetComponent<ModelLocator>() : null;
+            var controller = locator && locator.modelTransform ? locator.modelTransform.GetComponent<ModelSkinController>() : null;
+            return controller ? controller.skins : Array.Empty<SkinDef>();
+        }
         public static BodyIndex FindBodyIndex(string bodyName) { for (int i = 0; i < bodyPrefabs.Length; i++) if (bodyPrefabs[i].name == bodyName) return (BodyIndex)i; return BodyIndex.None; }
         public static BodyIndex FindBodyIndex(GameObject bodyObject) { var body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null; return body ? body.bodyIndex : BodyIndex.None; }
     }
@@ -1339,7 +1355,7 @@ namespace RoR2
         public int currentSkinIndex { get; private set; } = -1;
         public event Action<int> onSkinApplied;
         void Awake() { if (!characterModel) characterModel = GetComponent<CharacterModel>(); }
-        // A body's model wears the skin its master chose; a display model wears skin 0.
+        // A body's model wears the skin its master chose; a display model wears skin 0 unless its slot applied one.
         void Start()
         {
             var body = characterModel ? characterModel.body : null;
@@ -1447,9 +1463,11 @@ namespace RoR2.SurvivorMannequins
     public class SurvivorMannequinSlotController : MonoBehaviour
     {
         public NetworkUser networkUser;
+        public Loadout currentLoadout;
         SurvivorDef survivorDef;
         public Transform mannequinInstanceTransform { get; private set; }
-        // Picking a survivor shows its display prefab as a child of the slot, in place of the previous one.
+        // Picking a survivor shows its display prefab as a child of the slot, in place of the previous one, wearing
+        // the skin the user's loadout holds.
         public SurvivorDef currentSurvivorDef
         {
             get => survivorDef;
@@ -1459,6 +1477,8 @@ namespace RoR2.SurvivorMannequins
                 survivorDef = value;
                 if (mannequinInstanceTransform) Destroy(mannequinInstanceTransform.gameObject);
                 mannequinInstanceTransform = value && value.displayPrefab ? Instantiate(value.displayPrefab, transform.position, transform.rotation, transform).transform : null;
+                var skins = mannequinInstanceTransform && currentLoadout != null ? mannequinInstanceTransform.GetComponentInChildren<ModelSkinController>() : null;
+                if (skins) skins.ApplySkin((int)currentLoadout.bodyLoadoutManager.GetSkinIndex(BodyCatalog.FindBodyIndex(value.bodyPrefab), networkUser ? networkUser.localUser : null));
             }
         }
     }

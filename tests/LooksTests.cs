@@ -11,14 +11,25 @@ public class LooksTests
     public LooksTests(HostFixture fixture) { this.fixture = fixture; }
     const string Mega = " enemy 0 10 enemy 0 14 enemy 0 18 enemy 0 22 aim 0 1 40 hold primary tick 400 release primary press G tick 200";
 
-    static string Materials(ExampleHost host) => string.Join(" ", host.Body.modelLocator.modelTransform.GetComponentsInChildren<Renderer>()
-        .Where(r => r.enabled && r.gameObject.activeInHierarchy).Select(r => r.name + "=" + r.sharedMaterial.mainTexture.name));
+    static string Materials(ExampleHost host) => ExampleHost.Textures(host.Body.modelLocator.modelTransform);
+    static string Display(ExampleHost host) => host.Output.Single(line => line.StartsWith("selected ")).Split(" textures ")[1];
 
     [Fact]
-    public void SkinsApplyDefaultShinyAndShinyMegaMaterials()
+    public void ALockedShinySkinIsWornAsDefaultAndAnUnlockedOneAppliesShinyAndShinyMegaMaterials()
     {
-        fixture.Run("skin 0 start tick 5", host => Assert.Equal("body_a=texBlastoiseBodyA body_b=texBlastoiseBodyB", Materials(host)));
-        fixture.Run("skin 1 start tick 5", host => Assert.Equal("body_a=texBlastoiseShinyBodyA body_b=texBlastoiseShinyBodyB", Materials(host)));
+        var profile = fixture.Host.User.userProfile;
+        profile.unlockablesList.Remove("Skins.Blastoise.Shiny");
+        fixture.Run("skin 1 select start tick 5", host =>
+        {
+            Assert.Equal("body_a=texBlastoiseBodyA body_b=texBlastoiseBodyB", Display(host));
+            Assert.Equal("body_a=texBlastoiseBodyA body_b=texBlastoiseBodyB", Materials(host));
+        });
+        profile.unlockablesList.Add("Skins.Blastoise.Shiny");
+        fixture.Run("skin 1 select start tick 5", host =>
+        {
+            Assert.Equal("body_a=texBlastoiseShinyBodyA body_b=texBlastoiseShinyBodyB", Display(host));
+            Assert.Equal("body_a=texBlastoiseShinyBodyA body_b=texBlastoiseShinyBodyB", Materials(host));
+        });
         fixture.Run("skin 1 start" + Mega, host => Assert.Equal("mega_body_a=texMegaBlastoiseShinyBodyA mega_body_b=texMegaBlastoiseShinyBodyB mega_eye=texMegaBlastoiseShinyEye", Materials(host)));
     }
 
