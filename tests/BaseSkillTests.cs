@@ -32,7 +32,7 @@ public class BaseSkillTests
             Assert.Equal(4, sides.Length);
             Assert.True(sides[0] < 0f && sides[1] > 0f && sides[2] < 0f && sides[3] > 0f, string.Join(" ", sides));
             Assert.Equal(4, hits[0].Count);
-            Assert.All(hits[0], hit => Assert.InRange(hit.damage, 15f, 2.04f * 12f));
+            Assert.All(hits[0], hit => Assert.Equal(12f * 2.04f, HostFixture.BeforeFalloff(hit), 3));
             Assert.Empty(hits[1]);
         });
     }
@@ -45,8 +45,10 @@ public class BaseSkillTests
             "status tick 290 press secondary tick 10", (host, hits) =>
         {
             Assert.Equal(10, Count(host, "effect BlastoiseHydroShotImpactEffect"));
+            // Every hit, on the enemy struck and on the one beside it, is 1.5 x damage before falloff.
             Assert.NotEmpty(hits[0]);
             Assert.NotEmpty(hits[1]);
+            Assert.All(hits[0].Concat(hits[1]), hit => Assert.Equal(12f * 1.5f, HostFixture.BeforeFalloff(hit), 3));
             Assert.Equal(2, Count(host, "sound Play_Blastoise_HydroBarrage_Start"));
             Assert.Contains(host.Output, l => l.StartsWith("status") && l.Contains("Weapon=Idle") && l.Contains("BLASTOISE_HYDRO_BARRAGE 0 5."));
             Assert.IsType<BlastoiseSurvivor.HydroBarrage>(EntityStateMachine.FindByCustomName(host.Body.gameObject, "Weapon").state);

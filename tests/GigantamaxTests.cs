@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using BlastoiseSurvivor;
 using RoR2;
@@ -77,28 +76,28 @@ public class GigantamaxTests
     [Fact]
     public void GigantamaxMortarSlamCannonadeAndTurretsDamageEnemies()
     {
-        var damage = new Dictionary<string, float>();
-        void Record(DamageReport report)
+        fixture.Run(Charged + " press G tick 250 enemy 0 25 enemy 3 25 aim 0 0 25 hold primary tick 30 release primary tick 60" +
+            " enemy -3 12 enemy 5 5 press secondary tick 20 press secondary tick 60" +
+            " enemy 20 30 enemy 23 30 enemy 17 30 aim 20 1 30 press special tick 200", host =>
         {
-            var inflictor = report.damageInfo.inflictor;
-            string source = !inflictor ? "none" : inflictor.GetComponent<GigantamaxWhirlpoolZone>() ? "mortar" : inflictor.GetComponent<GigantamaxSlamWave>() ? "slam"
-                : inflictor.GetComponent<GigantamaxCannonadeProjectile>() ? (report.damageInfo.procCoefficient == 1f ? "cannonade core" : "cannonade bullet")
-                : inflictor.GetComponent<GigantamaxArtilleryController>() ? "turret" : inflictor.name;
-            if (report.victimBody && report.victimBody.teamComponent.teamIndex == TeamIndex.Monster) damage[source] = damage.GetValueOrDefault(source) + report.damageDealt;
-        }
-        GlobalEventManager.onServerDamageDealt += Record;
-        try
-        {
-            fixture.Run(Charged + " press G tick 250 enemy 0 25 enemy 3 25 aim 0 0 25 hold primary tick 30 release primary tick 60" +
-                " enemy -3 12 enemy 5 5 press secondary tick 20 press secondary tick 60" +
-                " enemy 20 30 enemy 23 30 enemy 17 30 aim 20 1 30 press special tick 200", host =>
+            Assert.Single(host.Output, line => line == "sound Play_Blastoise_Gmax_SlamRoar");
+            // The form's hits by inflictor (gone by now, its name kept) and proc, each a multiple of the body's damage of 12.
+            string Source(DamageReport report) => report.damageInfo.inflictor == report.attacker ? "turret" : report.damageInfo.inflictor.name switch
             {
-                Assert.Single(host.Output, line => line == "sound Play_Blastoise_Gmax_SlamRoar");
-                foreach (string source in new[] { "mortar", "slam", "cannonade bullet", "cannonade core", "turret" })
-                    Assert.True(damage.GetValueOrDefault(source) > 0f, source + " dealt no damage: " + string.Join(", ", damage));
-                Assert.All(host.Enemies.Skip(2), enemy => Assert.False(enemy.GetBody() && enemy.GetBody().healthComponent.alive));
-            });
-        }
-        finally { GlobalEventManager.onServerDamageDealt -= Record; }
+                "BlastoiseGmaxWhirlpoolZone" => report.damageInfo.procCoefficient < 1f ? "mortar tick" : "mortar explosion",
+                "BlastoiseGmaxSlamWave" => "slam",
+                "BlastoiseGmaxCannonadeProjectile(Clone)" => report.damageInfo.procCoefficient < 1f ? "cannonade bullet" : "cannonade core",
+                var name => name
+            };
+            var damage = fixture.Reports.Where(report => report.attackerBody == host.Body).ToLookup(Source, report => report.damageInfo.damage);
+            Assert.Equal(6, damage.Count);
+            foreach (var (source, coefficient) in new[] { ("mortar tick", 0.75f), ("mortar explosion", 9.45f), ("slam", 24f),
+                ("cannonade bullet", 1.65f), ("cannonade core", 30f), ("turret", 2.2f) })
+            {
+                Assert.NotEmpty(damage[source]);
+                Assert.All(damage[source], hit => Assert.Equal(12f * coefficient, hit, 3));
+            }
+            Assert.All(host.Enemies.Skip(2), enemy => Assert.False(enemy.GetBody() && enemy.GetBody().healthComponent.alive));
+        });
     }
 }

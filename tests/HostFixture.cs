@@ -14,6 +14,8 @@ public sealed class HostFixture
     /// <summary>Every damage report of the running test, in order.</summary>
     public readonly List<RoR2.DamageReport> Reports = new List<RoR2.DamageReport>();
     public HostFixture() { RoR2.GlobalEventManager.onServerDamageDealt += Reports.Add; }
+    /// <summary>A water shot's blast hit before the stand-in's falloff, which scales the shot's force of 120 alike.</summary>
+    public static float BeforeFalloff(RoR2.DamageInfo hit) => hit.damage * 120f / hit.force.magnitude;
 
     /// <summary>Starts a run for one test with the given loadout and ends it afterwards.</summary>
     public void Run(string script, Action<ExampleHost> check)

@@ -18,24 +18,26 @@ public class MegaTests
 
     static GameObject Hud(string name) => HUD.readOnlyInstanceList.Last().mainContainer.GetComponentsInChildren<Transform>(true).Single(t => t.name == name).gameObject;
 
-    // Records each enemy hit's inflictor while the script plays.
-    static List<string> Hits(ExampleHost host, string script)
+    // Plays the script and returns the reports of its hits on enemies.
+    List<DamageReport> Hits(ExampleHost host, string script)
     {
-        var hits = new List<string>();
-        Action<DamageReport> hit = report => { if (report.victimBody != host.Body) hits.Add(report.damageInfo.inflictor ? report.damageInfo.inflictor.name : "-"); };
-        GlobalEventManager.onServerDamageDealt += hit;
-        try { host.Play(script.Split(' ', StringSplitOptions.RemoveEmptyEntries)); } finally { GlobalEventManager.onServerDamageDealt -= hit; }
-        return hits;
+        int start = fixture.Reports.Count;
+        host.Play(script.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        return fixture.Reports.Skip(start).Where(report => report.victimTeamIndex == TeamIndex.Monster).ToList();
     }
+    static string Inflictor(DamageReport report) => report.damageInfo.inflictor.name; // kept after the inflictor is gone
 
     [Fact]
     public void DamageDealtFillsTheMegaChargeAndTheHudRingShowsTheKeyWhenReadyAndDeathResetsIt()
     {
         fixture.Run("start enemy 0 10 enemy 0 14 aim 0 1 40 hold primary tick 150", host =>
         {
+            // The charge is the damage the reports show dealt to enemies, of the 300 required.
             var charge = host.Player.GetComponent<BlastoiseMegaCharge>();
-            Assert.InRange(charge.Damage, 1f, 299f);
-            Assert.Equal(charge.Progress, Hud("ArcFill").GetComponent<Image>().fillAmount, 2);
+            float dealt = fixture.Reports.Where(report => report.attackerBody == host.Body).Sum(report => report.damageDealt);
+            Assert.InRange(dealt, 1f, 299f);
+            Assert.Equal(dealt / 300f, charge.Progress, 4);
+            Assert.Equal(dealt / 300f, Hud("ArcFill").GetComponent<Image>().fillAmount, 4);
             Assert.False(Hud("MegaKey").activeSelf);
             host.Play("enemy 0 18 enemy 0 22 tick 300 release primary tick 10".Split(' '));
             Assert.Equal(300f, charge.Damage);
@@ -62,12 +64,18 @@ public class MegaTests
             Assert.Equal(Plugin.MegaController, model.GetComponent<Animator>().runtimeAnimatorController);
             Assert.Equal("MegaMuzzleL", model.GetComponent<ChildLocator>().FindChild("muzzleL").name);
             Assert.Contains(host.Output, line => line.Contains("MEGA_CAMERA"));
-            Assert.Contains("BlastoiseMegaWaterPulse(Clone)", Hits(host, "enemy 0 12 enemy 1 12 aim 0 1 12 press primary tick 30"));
-            var barrage = Hits(host, "press secondary tick 20");
-            Assert.Equal(0.7f, form.DamageTakenMultiplier);
-            barrage.AddRange(Hits(host, "tick 200"));
-            Assert.Equal(1f, form.DamageTakenMultiplier);
-            Assert.Contains("BlastoiseWaterWave(Clone)", barrage);
+            // Mega Water Pulse: 2.244 x damage before falloff; the Mega Hydro Barrage: 2.1 x.
+            var pulse = Hits(host, "enemy 0 12 enemy 1 12 aim 0 1 12 press primary tick 30");
+            Assert.Contains(pulse, hit => Inflictor(hit) == "BlastoiseMegaWaterPulse(Clone)");
+            Assert.All(pulse, hit => Assert.Equal(12f * 2.244f, HostFixture.BeforeFalloff(hit.damageInfo), 3));
+            var barrage = Hits(host, "press secondary tick 20 hurt 100 tick 200 hurt 100");
+            Assert.Contains(barrage, hit => Inflictor(hit) == "BlastoiseWaterWave(Clone)");
+            Assert.All(barrage, hit => Assert.Equal(12f * 2.1f, HostFixture.BeforeFalloff(hit.damageInfo), 3));
+            // While the stream lasts the body takes 0.7 of a hurt of 100, after it all of it (less its armor).
+            var taken = fixture.Reports.Where(report => report.victimBody == body).Select(report => report.damageDealt * (100f + body.armor) / 100f).ToArray();
+            Assert.Equal(2, taken.Length);
+            Assert.Equal(70f, taken[0], 3);
+            Assert.Equal(100f, taken[1], 3);
             Assert.Equal(18, host.Output.Count(line => line == "sound Play_Blastoise_HydroBarrage_Impact"));
             host.Play("press utility tick 60".Split(' '));
             Assert.Equal(body.baseMoveSpeed * body.sprintingSpeedMultiplier * 1.2f, body.moveSpeed, 3);
@@ -78,11 +86,18 @@ public class MegaTests
         });
         fixture.Run("loadout secondary 1 start" + Charge + " press G tick 250", host =>
         {
-            // The projectile bursts on the first enemy (12x), the delayed AffixWhite blast (9x) freezes both.
-            var hits = Hits(host, "enemy 0 12 enemy 4 12 aim 0 1 12 press secondary tick 200");
+            // No random crit, which would kill the enemies the blast is to freeze.
+            host.Body.baseCrit = 0f; host.Body.RecalculateStats();
+            // Ice Pulse gives a barrier of 12 % of full health, less the press frame's decay (1/30 of full a second);
+            // the delayed AffixWhite blast deals 9x to each enemy in reach and freezes the two new ones.
+            var health = host.Body.healthComponent;
+            var hits = Hits(host, "enemy 0 12 enemy 4 12 aim 0 1 12 press secondary");
+            Assert.Equal(0.12f * health.fullHealth - health.fullHealth / 30f * 0.02f, health.barrier, 3);
+            hits.AddRange(Hits(host, "tick 200"));
             Assert.Contains(host.Output, line => line.StartsWith("effect BlastoiseIcePulseImpactRuntime at"));
             Assert.Contains(host.Output, line => line.StartsWith("effect AffixWhiteExplosion at"));
-            Assert.Contains("BlastoiseIcePulseDelayedBlast", hits);
+            Assert.NotEmpty(hits);
+            Assert.All(hits, hit => { Assert.Equal("BlastoiseIcePulseDelayedBlast", Inflictor(hit)); Assert.Equal(12f * 9f, hit.damageInfo.damage); });
             Assert.All(host.Enemies.Skip(4), enemy => Assert.IsType<IcePulseFrozenState>(EntityStateMachine.FindByCustomName(enemy.GetBodyObject(), "Body").state));
         });
     }

@@ -39,11 +39,13 @@ public class SpecialSkillTests
             Play(host, "release special tick 2");
             var spout = Assert.IsType<WaterSpout>(State(host, "Weapon"));
             Assert.Equal(new Vector3(0f, 0f, 15f), spout.Target);
-            Play(host, "tick 20");
-            foreach (var enemy in host.Enemies.Select(m => m.GetBody()))
+            // Enough health to outlast the column's three ticks of 5 x damage, at 0.35, 0.65 and 0.95 s.
+            var enemies = host.Enemies.Select(m => m.GetBody()).ToArray();
+            foreach (var enemy in enemies) { enemy.baseMaxHealth = 500f; enemy.RecalculateStats(); }
+            Play(host, "tick 50");
+            foreach (var enemy in enemies)
             {
-                var hit = Assert.Single(reports, r => r.victimBody == enemy && r.attackerBody == host.Body);
-                Assert.Equal(host.Body.damage * WaterSpout.DamageCoefficient, hit.damageInfo.damage, 3);
+                Assert.Equal(new[] { 12f * 5f, 12f * 5f, 12f * 5f }, reports.Where(r => r.victimBody == enemy && r.attackerBody == host.Body).Select(r => r.damageInfo.damage));
                 Assert.IsType<StunState>(EntityStateMachine.FindByCustomName(enemy.gameObject, "Body").state);
             }
             Assert.Contains("sound Play_Blastoise_WaterSpout_Splash", host.Output);
