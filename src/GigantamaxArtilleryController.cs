@@ -129,7 +129,7 @@ public sealed class GigantamaxArtilleryController : MonoBehaviour {
 			// If any flying enemy is visible the cannon switches to flyers, and back when none
 			// remain.
 			if(!current||!Reachable(c,current,out _)||current.healthComponent.body.isFlying!=flying){
-				if(current&&assigned.TryGetValue(current.healthComponent,out int old))assigned[current.healthComponent]=Mathf.Max(0,old-1);
+				if(current&&Reachable(c,current,out _)&&assigned.TryGetValue(current.healthComponent,out int old))assigned[current.healthComponent]=Mathf.Max(0,old-1);
 				// Fewest cannons assigned first, then nearest, then least turn. The net id makes
 				// ties deterministic.
 				c.target=visible.Values.Where(h=>h.healthComponent.body.isFlying==flying).OrderBy(h=>assigned.TryGetValue(h.healthComponent,out int v)?v:0).ThenBy(h=>(h.transform.position-c.muzzle.position).sqrMagnitude).ThenBy(h=>Vector3.Angle(c.muzzle.forward,h.transform.position-c.muzzle.position)).ThenBy(h=>h.healthComponent.body.netId.Value).FirstOrDefault();

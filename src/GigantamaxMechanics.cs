@@ -63,12 +63,15 @@ public sealed class GigantamaxMortarFire : BaseSkillState {
    }
    public override void OnSerialize(NetworkWriter writer) {
       base.OnSerialize(writer);
-      // Target is serialized so the server receives the aim chosen by the authority.
+      // Target and FromCharge are serialized so the server receives the aim chosen by the
+      // authority and takes the lock for a charged fire.
       writer.Write(Target);
+      writer.Write(FromCharge);
    }
    public override void OnDeserialize(NetworkReader reader) {
       base.OnDeserialize(reader);
       Target = reader.ReadVector3();
+      FromCharge = reader.ReadBoolean();
    }
    public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
 }

@@ -389,9 +389,11 @@ namespace BlastoiseSurvivor
             float step=Speed*Time.fixedDeltaTime;
             var hits=Physics.SphereCastAll(center,Radius,transform.forward,step,LayerIndex.world.mask|LayerIndex.entityPrecise.mask,QueryTriggerInteraction.Collide);
             // SphereCastAll returns hits in no set order; sorting makes the nearest valid hit win.
+            // A hit already overlapping at the start has distance 0 and no point, so it bursts at
+            // the center.
             Array.Sort(hits,(a,b)=>a.distance.CompareTo(b.distance));
             foreach(var hit in hits)
-                if(CanHit(hit.collider)){Impact(hit.point+hit.normal*0.02f);return;}
+                if(CanHit(hit.collider)){Impact(hit.distance>0f?hit.point+hit.normal*0.02f:center);return;}
             transform.position+=transform.forward*step;
         }
         private void Impact(Vector3 position)

@@ -76,10 +76,18 @@ public class GigantamaxTests
     [Fact]
     public void GigantamaxMortarSlamCannonadeAndTurretsDamageEnemies()
     {
-        fixture.Run(Charged + " press G tick 250 enemy 0 25 enemy 3 25 aim 0 0 25 hold primary tick 30 release primary tick 60" +
-            " enemy -3 12 enemy 5 5 press secondary tick 20 press secondary tick 60" +
-            " enemy 20 30 enemy 23 30 enemy 17 30 aim 20 1 30 press special tick 200", host =>
+        fixture.Run(Charged + " press G tick 250 enemy 0 25 enemy 3 25 aim 0 0 25 hold primary tick 30", host =>
         {
+            // The charged fire reaches another copy through the state's own serialization with its target and charge.
+            var fire = Assert.IsType<GigantamaxMortarFire>(EntityStateMachine.FindByCustomName(host.Body.gameObject, "GmaxWeapon").state);
+            var writer = new UnityEngine.Networking.NetworkWriter();
+            fire.OnSerialize(writer);
+            var received = new GigantamaxMortarFire();
+            received.OnDeserialize(new UnityEngine.Networking.NetworkReader(writer));
+            Assert.Equal(fire.Target, received.Target);
+            Assert.True(received.FromCharge);
+            Play(host, "release primary tick 60 enemy -3 12 enemy 5 5 press secondary tick 20 press secondary tick 60" +
+                " enemy 20 30 enemy 23 30 enemy 17 30 aim 20 1 30 press special tick 200");
             Assert.Single(host.Output, line => line == "sound Play_Blastoise_Gmax_SlamRoar");
             // The form's hits by inflictor (gone by now, its name kept) and proc, each a multiple of the body's damage of 12.
             string Source(DamageReport report) => report.damageInfo.inflictor == report.attacker ? "turret" : report.damageInfo.inflictor.name switch

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using BlastoiseSurvivor;
 using RoR2;
@@ -99,6 +100,13 @@ public class MegaTests
             Assert.NotEmpty(hits);
             Assert.All(hits, hit => { Assert.Equal("BlastoiseIcePulseDelayedBlast", Inflictor(hit)); Assert.Equal(12f * 9f, hit.damageInfo.damage); });
             Assert.All(host.Enemies.Skip(4), enemy => Assert.IsType<IcePulseFrozenState>(EntityStateMachine.FindByCustomName(enemy.GetBodyObject(), "Body").state));
+        });
+        fixture.Run("loadout secondary 1 start" + Charge + " press G tick 250 aim 20 3 60 press secondary tick 65 box 15 2.5 35 24 5 50 tick 3", host =>
+        {
+            // A box set down over the pulse in flight bursts it where the pulse is, inside the box, not at the world origin.
+            var impact = host.Output.Single(line => line.StartsWith("effect BlastoiseIcePulseImpactRuntime at (")).Split('(', ',', ')');
+            Assert.InRange(float.Parse(impact[1], CultureInfo.InvariantCulture), 3f, 27f);
+            Assert.InRange(float.Parse(impact[3], CultureInfo.InvariantCulture), 10f, 60f);
         });
     }
 
