@@ -358,7 +358,7 @@ namespace BlastoiseSurvivor
                 formSkill.MegaDescriptionToken = megaDescription;
                 skill = formSkill;
             }
-            else skill = id == "SHELL_DASH" ? (SkillDef)ScriptableObject.CreateInstance<ShellDashSkillDef>() : ScriptableObject.CreateInstance<SkillDef>();
+            else skill = id == "SHELL_DASH" ? ScriptableObject.CreateInstance<ShellDashSkillDef>() : ScriptableObject.CreateInstance<SkillDef>();
             string skillToken = "BLASTOISE_" + id;
             skill.name = skillToken;
             skill.skillName = skillToken;

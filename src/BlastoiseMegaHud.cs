@@ -200,7 +200,7 @@ public sealed class BlastoiseMegaHud : MonoBehaviour {
         Vector2 size = new Vector2(ImageSize, ImageSize);
         ui.frame = NewImage(root.transform, "ArcFrame", frameSprite, size, new Vector2(0.5f, 0.5f));
         ui.fill = NewImage(root.transform, "ArcFill", fillSprite, size, new Vector2(0.5f, 0.5f));
-        RectTransform fillRect = ((Graphic)ui.fill).rectTransform, frameRect = ((Graphic)ui.frame).rectTransform;
+        RectTransform fillRect = ui.fill.rectTransform, frameRect = ui.frame.rectTransform;
         // Half the image height, so the ring's flat edge, where its circle is centered, lands on
         // the root center under the stone.
         Vector2 center = new Vector2(0f, 64f);
@@ -222,9 +222,9 @@ public sealed class BlastoiseMegaHud : MonoBehaviour {
         ui.gmaxLiquid = gmaxLiquid.GetComponent<RawImage>();
         ui.gmaxLiquid.texture = gmaxLiquidTexture;
         ui.gmaxLiquid.raycastTarget = false;
-        ((Graphic)ui.gmaxLiquid).rectTransform.anchorMin = Vector2.zero;
-        ((Graphic)ui.gmaxLiquid).rectTransform.anchorMax = Vector2.one;
-        ((Graphic)ui.gmaxLiquid).rectTransform.offsetMin = ((Graphic)ui.gmaxLiquid).rectTransform.offsetMax = Vector2.zero;
+        ui.gmaxLiquid.rectTransform.anchorMin = Vector2.zero;
+        ui.gmaxLiquid.rectTransform.anchorMax = Vector2.one;
+        ui.gmaxLiquid.rectTransform.offsetMin = ui.gmaxLiquid.rectTransform.offsetMax = Vector2.zero;
         ui.gmaxFallback = NewImage(ui.gmaxEmpty.transform, "GmaxFillFallback",
             gmaxFillSprite, size, new Vector2(0.5f, 0.5f));
         ui.gmaxFallback.type = Image.Type.Filled;
@@ -239,7 +239,7 @@ public sealed class BlastoiseMegaHud : MonoBehaviour {
         ui.key.type = Image.Type.Sliced;          // frame border is 11px a side
         // Off so the keycap can widen with its label instead of keeping the sprite's shape.
         ui.key.preserveAspect = false;
-        ((Graphic)ui.key).rectTransform.anchoredPosition = new Vector2(0f, -66f);
+        ui.key.rectTransform.anchoredPosition = new Vector2(0f, -66f);
         var keyText = new GameObject("KeyLabel", typeof(RectTransform), typeof(CanvasRenderer), typeof(HGTextMeshProUGUI));
         keyText.transform.SetParent(ui.key.transform, false);
         var labelRect = (RectTransform)keyText.transform;
@@ -250,8 +250,8 @@ public sealed class BlastoiseMegaHud : MonoBehaviour {
         ui.keyText.fontSize = 16f;
         ui.keyText.enableAutoSizing = false;
         ui.keyText.alignment = TMPro.TextAlignmentOptions.Center;
-        ((Graphic)ui.keyText).color = Color.white;
-        ((Graphic)ui.keyText).raycastTarget = false;
+        ui.keyText.color = Color.white;
+        ui.keyText.raycastTarget = false;
         ui.keyText.enableWordWrapping = false;
         // Stays hidden until Update finds the charge full.
         ui.key.gameObject.SetActive(false);
@@ -359,10 +359,10 @@ public sealed class BlastoiseMegaHud : MonoBehaviour {
                     // once per second.
                     int gmaxFrame = Mathf.FloorToInt(Time.unscaledTime * 24f) % gmaxReadyFrames.Length;
                     shown.gmaxEmpty.sprite = gmaxReadyFrames[gmaxFrame];
-                    ((Graphic)shown.gmaxEmpty).rectTransform.localScale = Vector3.one *
+                    shown.gmaxEmpty.rectTransform.localScale = Vector3.one *
                         (1f + 0.05f * Mathf.Sin(gmaxFrame * Mathf.PI / 24f));
                 } else { shown.gmaxEmpty.sprite = gmaxEmptySprite;
-                    ((Graphic)shown.gmaxEmpty).rectTransform.localScale = Vector3.one; }
+                    shown.gmaxEmpty.rectTransform.localScale = Vector3.one; }
                 // Progress picks one of 25 rows, 0 to 24; for example 0.5 gives row 12, v = 0.48.
                 // The column cycles through 8 boil frames at 12 fps.
                 int row = Mathf.RoundToInt(Mathf.Clamp01(shown.shown) * 24f);
@@ -385,14 +385,14 @@ public sealed class BlastoiseMegaHud : MonoBehaviour {
                 if (shown.keyText.text != label) {
                     shown.keyText.text = label;
                     float w = shown.keyText.preferredWidth + 22f;   // borders ~11px/side
-                    ((Graphic)shown.key).rectTransform.sizeDelta = new Vector2(Mathf.Max(48f, w), 32f);
+                    shown.key.rectTransform.sizeDelta = new Vector2(Mathf.Max(48f, w), 32f);
                 }
             }
             // Scale swings between 0.93 and 1.07, about one cycle every 1.05 s.
             float pulse = ringReady ? 1f + 0.07f * Mathf.Sin(Time.unscaledTime * 6f) : 1f;
-            ((Graphic)shown.stone).rectTransform.localScale = new Vector3(pulse, pulse, 1f);
+            shown.stone.rectTransform.localScale = new Vector3(pulse, pulse, 1f);
             // greyed while Mega is live
-            ((Graphic)shown.stone).color = ready ? new Color(1f, 1f, 1f, 0.6f) : Color.white;
+            shown.stone.color = ready ? new Color(1f, 1f, 1f, 0.6f) : Color.white;
             shown.root.SetActive(true);
         }
     }

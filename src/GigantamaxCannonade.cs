@@ -69,7 +69,7 @@ namespace BlastoiseSurvivor
             else this.yaw = this.initialYaw;
             GigantamaxSession session = GigantamaxSession.For(base.characterBody, false);
             bool current = NetworkServer.active ? session && GigantamaxSession.Now - session.ActiveStarted < 25d : GigantamaxNetwork.StartedInTime(base.characterBody, this.started);
-            bool authentic = GigantamaxAssets.Finite((float)this.started) && this.started <= GigantamaxSession.Now + .1 && GigantamaxSession.Now - this.started < (double)3.65f
+            bool authentic = GigantamaxAssets.Finite((float)this.started) && this.started <= GigantamaxSession.Now + .1 && GigantamaxSession.Now - this.started < 3.65f
                 && GigantamaxMortarGeometry.Finite(this.point) && (GigantamaxMortarGeometry.AimOrigin(base.characterBody) - this.point).magnitude <= 121f
                 && GigantamaxAssets.Finite(this.initialYaw) && GigantamaxAssets.Finite(this.turnDuration) && this.turnDuration >= 0f && this.turnDuration <= .6f + .0001f
                 && GigantamaxAssets.Finite(this.turnAngle) && Mathf.Abs(this.turnAngle) <= 180f + .001f;

@@ -25,7 +25,7 @@ public sealed class GigantamaxMortarFire : BaseSkillState {
       control = GetComponent<GigantamaxManualControl>();
       // The lock is taken only for a charged fire whose control accepts Begin. Without the lock
       // the state leaves at once and does nothing more.
-      ownsLock = FromCharge && (bool)control && control.Begin(this, Vector3.forward);
+      ownsLock = FromCharge && control && control.Begin(this, Vector3.forward);
       if (!ownsLock) {
          if (isAuthority || NetworkServer.active) { outer.SetNextStateToMain(); }
          return;
@@ -420,7 +420,7 @@ public sealed class GigantamaxMessage : MessageBase {
          reader.SeekZero();
          int size = reader.ReadUInt16();
          if (reader.ReadInt16() != 27149 || size < 8 || size > 8 + 4096 ||
-            size > reader.Length - (long)(ulong)reader.Position) {
+            size > reader.Length - reader.Position) {
             throw new InvalidDataException("Gmax HLAPI frame bounds");
          }
          var value = new GigantamaxMessage();
@@ -451,13 +451,13 @@ public sealed class GigantamaxMessage : MessageBase {
       int size = reader.ReadUInt16();
       if (Kind < GigantamaxPacket.Capabilities || Kind > GigantamaxPacket.Presentation ||
          size > 4096 ||
-         size > reader.Length - (long)(ulong)reader.Position) {
+         size > reader.Length - reader.Position) {
          throw new InvalidDataException("Gmax envelope bounds");
       }
       Payload = reader.ReadBytes(size);
       // Extra bytes after the payload are rejected unless the reader came straight from the local
       // host with directLocalHost set.
-      if (!directHostCapacity && (long)(ulong)reader.Position != reader.Length) {
+      if (!directHostCapacity && reader.Position != reader.Length) {
          throw new InvalidDataException("Gmax trailing envelope bytes");
       }
    }

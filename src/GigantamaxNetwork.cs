@@ -363,7 +363,7 @@ namespace BlastoiseSurvivor
         /// Every payload must be consumed exactly; trailing bytes mean a layout mismatch, and the
         /// packet is rejected.
         /// </summary>
-        private static void End(NetworkReader r) { if ((ulong)r.Position != (ulong)r.Length) throw new System.IO.InvalidDataException("Trailing payload bytes"); }
+        private static void End(NetworkReader r) { if (r.Position != r.Length) throw new System.IO.InvalidDataException("Trailing payload bytes"); }
 
         private static void ReceiveClient(NetworkMessage net)
         {

@@ -170,8 +170,8 @@ namespace BlastoiseSurvivor {
             if (!body) return false;
             // A normal whose y is below the cosine of the motor's stable slope angle marks a
             // surface too steep to stand on. 0.65 is used when there is no kinematic motor.
-            float limit = motor && ((KinematicCharacterController.BaseCharacterController)motor).Motor ?
-                Mathf.Cos(((KinematicCharacterController.BaseCharacterController)motor).Motor.MaxStableSlopeAngle * Mathf.Deg2Rad) : .65f;
+            float limit = motor && motor.Motor ?
+                Mathf.Cos(motor.Motor.MaxStableSlopeAngle * Mathf.Deg2Rad) : .65f;
             // Casting 1.5 above the feet keeps the floor from counting. Merged hits are sorted by
             // distance so the nearest wall facing against travel wins.
             var origin=body.footPosition+Vector3.up*1.5f;
@@ -354,7 +354,7 @@ namespace BlastoiseSurvivor {
             }
         }
 
-        private bool Enemy(HealthComponent health) => health && health.alive && health.body && (Object)health.gameObject != gameObject && health.body.teamComponent && health.body.teamComponent.teamIndex != team;
+        private bool Enemy(HealthComponent health) => health && health.alive && health.body && health.gameObject != gameObject && health.body.teamComponent && health.body.teamComponent.teamIndex != team;
 
         /// <summary>
         /// Moves the contact point into the wave's frame and clamps it inside the wave: within half
