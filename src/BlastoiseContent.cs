@@ -32,7 +32,7 @@ namespace BlastoiseSurvivor
         Material bodyMaterial;
         const float MenuDisplayScale = 0.6f, MenuDisplayVerticalOffset = 0f;
 
-        public string identifier => "welneria.pokemon.blastoise";
+        public string identifier => Plugin.Guid;
 
         public IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args)
         {
@@ -72,10 +72,10 @@ namespace BlastoiseSurvivor
             waterMaterial.SetOverrideTag("RenderType", "Transparent");
             // 3000 is Unity's Transparent queue, matching the RenderType tag above.
             waterMaterial.renderQueue = 3000;
-            // Unity BlendMode 5 is SrcAlpha and 1 is One, so water particles blend additively.
-            // Cull 0 draws both faces and ZWrite 0 keeps them out of the depth buffer. HasProperty
-            // skips any of these the shader lacks.
-            foreach (var property in new[] { ("_SrcBlend", 5f), ("_DstBlend", 1f), ("_ZWrite", 0f), ("_Cull", 0f) })
+            // SrcAlpha and One blend water particles additively. Cull 0 draws both faces and
+            // ZWrite 0 keeps them out of the depth buffer. HasProperty skips any of these the
+            // shader lacks.
+            foreach (var property in new[] { ("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha), ("_DstBlend", (float)UnityEngine.Rendering.BlendMode.One), ("_ZWrite", 0f), ("_Cull", 0f) })
                 if (waterMaterial.HasProperty(property.Item1)) waterMaterial.SetFloat(property.Item1, property.Item2);
             // These creators receive the finished water material and its shader, so all property
             // setup above must come first.
@@ -330,8 +330,8 @@ namespace BlastoiseSurvivor
             var locator = BodyPrefab.GetComponent<SkillLocator>();
             // Order matters. Each variant helper checks the exact variant count, so Ice Beam must
             // follow Hydro Barrage, and Surf must come before Rain Dance in the special slot.
-            locator.primary = MakeSkill(locator.primary, "WATER_PULSE", "texWaterPulseIcon", "Hidropulso", "Water Pulse", typeof(WaterPulse), "Weapon", 0, false, "BLASTOISE_MEGA_WATER_PULSE_DESCRIPTION");
-            locator.secondary = MakeSkill(locator.secondary, "HYDRO_BARRAGE", "texHydroBarrageIcon", "Hidrobomba", "Hydro Pump", typeof(HydroBarrage), "Weapon", 6, true, "BLASTOISE_MEGA_HYDRO_BARRAGE_DESCRIPTION");
+            locator.primary = MakeSkill(locator.primary, "WATER_PULSE", "texWaterPulseIcon", "Hidropulso", "Water Pulse", typeof(WaterPulse), "Weapon", 0, false, BlastoiseSkillText.MegaWaterPulse);
+            locator.secondary = MakeSkill(locator.secondary, "HYDRO_BARRAGE", "texHydroBarrageIcon", "Hidrobomba", "Hydro Pump", typeof(HydroBarrage), "Weapon", 6, true, BlastoiseSkillText.MegaHydroBarrage);
             AddIceBeamVariant(locator.secondary);
             locator.utility = MakeSkill(locator.utility, "SHELL_DASH", "texShellDashIcon", "Giro Rápido", "Rapid Spin", typeof(ShellDash), "Body", 6, true);
             locator.special = MakeSkill(locator.special, "WATER_SPOUT", "texWaterSpoutIcon", "Columna de Agua", "Water Spout", typeof(AimWaterSpout), "Weapon", 12, true);
@@ -612,7 +612,7 @@ namespace BlastoiseSurvivor
             if (material.HasProperty("_TintColor")) material.SetColor("_TintColor", original.HasProperty("_TintColor") ? original.GetColor("_TintColor") : Color.white);
             if (material.HasProperty("_Color")) material.SetColor("_Color", Color.white);
             // Alpha-blended sources keep SrcAlpha/OneMinusSrcAlpha blending.
-            if (shaderName.Contains("Alpha Blended")) { material.SetFloat("_SrcBlend", 5); material.SetFloat("_DstBlend", 10); }
+            if (shaderName.Contains("Alpha Blended")) { material.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha); material.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha); }
             return material;
         }
         GameObject RegisterSpoutEffect(string asset, bool scale, string name = null)

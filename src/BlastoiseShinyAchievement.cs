@@ -5,10 +5,7 @@ using UnityEngine;
 
 namespace BlastoiseSurvivor;
 
-/// <summary>
-/// The identifiers here must equal AchievementIdentifier and UnlockableIdentifier below.
-/// </summary>
-[RegisterAchievement("BlastoiseWinShiny", "Skins.Blastoise.Shiny", null, 0)]
+[RegisterAchievement(AchievementIdentifier, UnlockableIdentifier, null, 0)]
 public sealed class BlastoiseShinyAchievement : BaseAchievement
 {
     private const string AchievementIdentifier = "BlastoiseWinShiny";

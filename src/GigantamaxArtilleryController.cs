@@ -19,7 +19,7 @@ public sealed class GigantamaxArtilleryController : MonoBehaviour {
 		internal Vector3 rest;
 		internal Quaternion rotation=Quaternion.identity;
 		/// <summary>
-		/// Ids run A to O, so a cannon's index is id minus 65.
+		/// Ids run A to O, so a cannon's index is id minus 'A'.
 		/// </summary>
 		internal double recoil=double.NegativeInfinity;
 	}
@@ -47,7 +47,7 @@ public sealed class GigantamaxArtilleryController : MonoBehaviour {
 		// Only indices 9 to 14, six cannons, are handed to the barrage.
 		if(cannons==null||index<9||index>=15)return;
 		cannons[index].recoil=GigantamaxSession.Now;
-		presenter?.Recoil((char)(65+index),GigantamaxSession.Now);
+		presenter?.Recoil((char)('A'+index),GigantamaxSession.Now);
 	}
 	internal bool CannonadeAim(int index,Vector3 point,float deltaTime,out Transform muzzle,bool returnToRest=false) {
 		muzzle=null;
@@ -75,7 +75,7 @@ public sealed class GigantamaxArtilleryController : MonoBehaviour {
 		presenter=GetComponent<GigantamaxTurretPresenter>();
 		if(!body||!body.modelLocator)return;
 		var model=body.modelLocator.modelTransform;
-		cannons=Enumerable.Range(0,15).Select(i=>new Cannon{id=(char)(65+i),support=GigantamaxAssets.Find(model,"GmaxTurretBase"+(char)(65+i)),pivot=GigantamaxAssets.Find(model,"GmaxTurret"+(char)(65+i)),muzzle=GigantamaxAssets.Find(model,"GmaxMuzzle"+(char)(65+i))}).ToArray();
+		cannons=Enumerable.Range(0,15).Select(i=>new Cannon{id=(char)('A'+i),support=GigantamaxAssets.Find(model,"GmaxTurretBase"+(char)('A'+i)),pivot=GigantamaxAssets.Find(model,"GmaxTurret"+(char)('A'+i)),muzzle=GigantamaxAssets.Find(model,"GmaxMuzzle"+(char)('A'+i))}).ToArray();
 		pivots=cannons.Select(c=>c.pivot).ToArray();
 		foreach(var c in cannons)c.rest=c.pivot.localPosition;
 	}
@@ -104,13 +104,13 @@ public sealed class GigantamaxArtilleryController : MonoBehaviour {
 				if(!GigantamaxAssets.Upper(c.id))return true;
 				// Upper cannons are checked at every route step. A blocked step drops the target
 				// and keeps the previous rotation.
-				if(!GigantamaxAssets.ElevationAllowed(c.support.TransformDirection(candidate*Vector3.forward))||!GigantamaxBarrels.Allowed(pivots,c.id-65,current,candidate)){blocked=true;return false;}
+				if(!GigantamaxAssets.ElevationAllowed(c.support.TransformDirection(candidate*Vector3.forward))||!GigantamaxBarrels.Allowed(pivots,c.id-'A',current,candidate)){blocked=true;return false;}
 				return true;});
 			if(blocked){c.target=null;needed=false;proposed=before;}
 			c.rotation=proposed;c.pivot.localRotation=c.rotation;
 			// Upper cannons must also have the real muzzle direction within 3 degrees and no
 			// clash, not just the rotation.
-			if(active&&needed&&c.clock.Ready(now)&&Quaternion.Angle(c.rotation,aimWanted)<=3&&Reachable(c,c.target,out _)&&ExitClear(c)&&(!GigantamaxAssets.Upper(c.id)||(!GigantamaxBarrels.Clash(pivots,c.id-65)&&Vector3.Angle(c.muzzle.forward,c.target.transform.position-c.muzzle.position)<=3)))Fire(c,session,now);
+			if(active&&needed&&c.clock.Ready(now)&&Quaternion.Angle(c.rotation,aimWanted)<=3&&Reachable(c,c.target,out _)&&ExitClear(c)&&(!GigantamaxAssets.Upper(c.id)||(!GigantamaxBarrels.Clash(pivots,c.id-'A')&&Vector3.Angle(c.muzzle.forward,c.target.transform.position-c.muzzle.position)<=3)))Fire(c,session,now);
 		}
 		// A cannon without a target reports a point 60 ahead of its muzzle.
 		if(now>=nextOrientations){nextOrientations=now+.1;GigantamaxNetwork.Orientations(body,generation,cannons.Select(c=>c.rotation).ToArray(),cannons.Select(c=>c.target?c.target.transform.position:c.muzzle.position+c.muzzle.forward*60).ToArray());}

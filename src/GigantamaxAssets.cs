@@ -123,7 +123,7 @@ namespace BlastoiseSurvivor {
                 }
                 var contactEffect = Slam.AddComponent<EffectComponent>();
                 contactEffect.applyScale = false;
-                contactEffect.soundName = "Play_Blastoise_Gmax_SlamImpact";
+                contactEffect.soundName = GigantamaxAudio.SlamImpact;
                 var slamAttributes = Slam.AddComponent<VFXAttributes>();
                 slamAttributes.vfxPriority = VFXAttributes.VFXPriority.Always;
                 slamAttributes.DoNotPool = true;
@@ -141,7 +141,7 @@ namespace BlastoiseSurvivor {
                 var camAnchor = Find(Evolve.transform, "GmaxCamAnchor");
                 if (!camAnchor || !camAnchor.GetComponent<Camera>()) throw new InvalidDataException("Missing GmaxCamAnchor/Camera.");
                 Ready = true;
-                Plugin.Log.LogInfo("GMAX_ASSETS_READY bundle=A0417937A53D0012B8012A7345BB46C589618B519F6ECB745A8BC440219A29F3 cannons=15 limits=15x24");
+                Plugin.Log.LogInfo("GMAX_ASSETS_READY bundle=" + BundleHash + " cannons=15 limits=15x24");
             } catch (Exception e) { Disable("assets: " + e.Message); }
         }
 
@@ -164,7 +164,7 @@ namespace BlastoiseSurvivor {
             }
             // With no Water or Foam mesh the radius stays 0 and loading fails.
             if (!Finite(CannonadeRadius) || CannonadeRadius <= 0f) throw new InvalidDataException("Cannonade Water/Foam physical radius missing.");
-            RegisterMortarEffect(CannonadeBlast, 2.9f, "Play_Blastoise_Gmax_CannonadeBlast");
+            RegisterMortarEffect(CannonadeBlast, 2.9f, GigantamaxAudio.CannonadeBlast);
             CannonadeBlast.AddComponent<GigantamaxCannonadeEffect>();
             // A separate clone from Flash, with its own lifetime and component.
             FlashEffect = Visual("BlastoiseGmaxCannonFlash", water); RegisterMortarEffect(FlashEffect, 0.4f); FlashEffect.AddComponent<GigantamaxCannonadeFlash>();
@@ -195,9 +195,9 @@ namespace BlastoiseSurvivor {
                 // so the shader name survives.
                 if (!renderer || !renderer.sharedMaterials.All(m => m && m.shader && m.shader.name == "Blastoise/CloudRemapLite")) throw new InvalidDataException("Whirlpool mesh must preserve CloudRemapLite: " + requested);
             }
-            RegisterMortarEffect(MortarShot, 2.3f, "Play_Blastoise_Gmax_MortarFire");
+            RegisterMortarEffect(MortarShot, 2.3f, GigantamaxAudio.MortarFire);
             MortarShot.AddComponent<GigantamaxMortarEffect>();
-            RegisterMortarEffect(MortarImpact, 2.7f, "Play_Blastoise_Gmax_MortarImpact"); MortarImpact.AddComponent<GigantamaxMortarEffect>().impact = true;
+            RegisterMortarEffect(MortarImpact, 2.7f, GigantamaxAudio.MortarImpact); MortarImpact.AddComponent<GigantamaxMortarEffect>().impact = true;
             var flightTemplate = new GameObject("BlastoiseGmaxMortarFlightTemplate");
             flightTemplate.SetActive(false);
             RegisterMortarEffect(flightTemplate, 1.3f); flightTemplate.AddComponent<GigantamaxMortarFlightPresentation>();

@@ -117,7 +117,7 @@ namespace BlastoiseSurvivor
             // for example from received data, and the animation and audio then resume from that
             // point.
             float age = Mathf.Max(0f, ActionAge - this.turnDuration);
-            this.primeAudio = GigantamaxAudio.Play("Play_Blastoise_Gmax_CannonadePrime", this.anchor.position, 0.6f, this.anchor, age);
+            this.primeAudio = GigantamaxAudio.Play(GigantamaxAudio.CannonadePrime, this.anchor.position, 0.6f, this.anchor, age);
             // Jumps to the normalized time age / 3.05 and evaluates at once, so the pose is right
             // on this frame.
             if (age > 0f) { this.animator.Play("GmaxCannonade", this.animator.GetLayerIndex(Layer), age / Duration); this.animator.Update(0f); }
@@ -190,12 +190,12 @@ namespace BlastoiseSurvivor
         /// The offset is 0 when this runs at attack age 1.45 s. A later call starts the clip
         /// partway in.
         /// </summary>
-        private void ChargeCore() { Attach(GigantamaxAssets.MortarCharge, this.anchor, .5f); this.coreChargeAudio = GigantamaxAudio.Play("Play_Blastoise_Gmax_CannonadeCoreCharge", this.anchor.position, .5f, this.anchor, Mathf.Max(0f, ActionAge - this.turnDuration - 1.45f)); }
+        private void ChargeCore() { Attach(GigantamaxAssets.MortarCharge, this.anchor, .5f); this.coreChargeAudio = GigantamaxAudio.Play(GigantamaxAudio.CannonadeCoreCharge, this.anchor.position, .5f, this.anchor, Mathf.Max(0f, ActionAge - this.turnDuration - 1.45f)); }
         private void FireCore()
         {
             Attach(GigantamaxAssets.CannonadeCoreShot, this.anchor, 2.3f);
             // Same scheme as the charge sound, relative to attack age 1.95 s.
-            this.coreShotAudio = GigantamaxAudio.Play("Play_Blastoise_Gmax_CannonadeCoreShot", this.anchor.position, 1f, this.anchor, Mathf.Max(0f, ActionAge - this.turnDuration - 1.95f));
+            this.coreShotAudio = GigantamaxAudio.Play(GigantamaxAudio.CannonadeCoreShot, this.anchor.position, 1f, this.anchor, Mathf.Max(0f, ActionAge - this.turnDuration - 1.95f));
             // Attach appends last, so when it created an instance the last entry is the core shot
             // effect.
             if (this.attached.Count > 0) this.coreFlash = this.attached[this.attached.Count - 1];
@@ -309,7 +309,7 @@ namespace BlastoiseSurvivor
             {
                 // Client-side position only: it stops at world geometry, not at enemies. Hits are
                 // decided only by the server's Sweep.
-                float distance = Mathf.Clamp((float)(GigantamaxSession.Now - this.launched) * Speed, 0f, 120f);
+                float distance = Mathf.Clamp((float)(GigantamaxSession.Now - this.launched) * Speed, 0f, GigantamaxCannonadeGeometry.Range);
                 Vector3 sweep = this.origin;
                 float radius = Mathf.Max(Radius, .001f);
                 // If the origin is already inside world geometry, the visual stays at the origin.
@@ -328,7 +328,7 @@ namespace BlastoiseSurvivor
             // Projectiles left over from a finished run or a different scene are removed instead
             // of swept.
             if (!RoR2.Run.instance || this.scene != UnityEngine.SceneManagement.SceneManager.GetActiveScene().handle) { this.ended = true; NetworkServer.Destroy(base.gameObject); return; }
-            Sweep(Mathf.Clamp((float)(GigantamaxSession.Now - this.launched) * Speed, 0f, 120f));
+            Sweep(Mathf.Clamp((float)(GigantamaxSession.Now - this.launched) * Speed, 0f, GigantamaxCannonadeGeometry.Range));
         }
         private bool Enemy(Collider collider, out HurtBox hurt)
         {
@@ -360,7 +360,7 @@ namespace BlastoiseSurvivor
             base.transform.position = this.origin + this.direction * this.travelled;
             // Running out of range ends the projectile. A bullet then spawns no impact effect,
             // because the collider is null.
-            if (this.travelled >= 120f) Finish(base.transform.position, null);
+            if (this.travelled >= GigantamaxCannonadeGeometry.Range) Finish(base.transform.position, null);
         }
         private void Finish(Vector3 point, Collider collider)
         {

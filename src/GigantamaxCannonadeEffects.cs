@@ -14,7 +14,7 @@ namespace BlastoiseSurvivor
 			// genericFloat holds the spawn time on the session clock, so age is how late this copy
 			// starts. Only genericUInt values 9 to 14 play the turret sound and recoil, and the
 			// sound is offset by age.
-			float age = Mathf.Max(0f, (float)(GigantamaxSession.Now - data.genericFloat)); if (data.genericUInt >= 9 && data.genericUInt < 15) GigantamaxAudio.Play("Play_Blastoise_Gmax_TurretBig", data.origin, 0.7f, null, age);
+			float age = Mathf.Max(0f, (float)(GigantamaxSession.Now - data.genericFloat)); if (data.genericUInt >= 9 && data.genericUInt < 15) GigantamaxAudio.Play(GigantamaxAudio.TurretBig, data.origin, 0.7f, null, age);
 			// A copy that arrives after its 0.4 s lifetime is dropped with no particles or recoil.
 			if (age >= 0.4f) { Destroy(gameObject); return; }
 			CharacterBody owner = data.rootObject ? data.rootObject.GetComponent<CharacterBody>() : null;

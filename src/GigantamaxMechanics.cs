@@ -419,7 +419,7 @@ public sealed class GigantamaxMessage : MessageBase {
       if (reader.Position == 4) {
          reader.SeekZero();
          int size = reader.ReadUInt16();
-         if (reader.ReadInt16() != 27149 || size < 8 || size > 8 + 4096 ||
+         if (reader.ReadInt16() != GigantamaxNetwork.MessageId || size < 8 || size > 8 + 4096 ||
             size > reader.Length - reader.Position) {
             throw new InvalidDataException("Gmax HLAPI frame bounds");
          }

@@ -97,7 +97,7 @@ namespace BlastoiseSurvivor
 			if (!ownsLock) { if (isAuthority) outer.SetNextStateToMain(); return; }
 			PlayCrossfade("Gesture, Additive", "GmaxCannonCharge", "GmaxCannon.playbackRate", GigantamaxMortar.ChargeTime, 0.1f);
 			Transform anchor = GigantamaxMortarGeometry.Anchor(characterBody);
-			if (anchor) chargeAudio = GigantamaxAudio.Play("Play_Blastoise_Gmax_MortarCharge", anchor.position, GigantamaxMortar.ChargeTime, anchor, 0f);
+			if (anchor) chargeAudio = GigantamaxAudio.Play(GigantamaxAudio.MortarCharge, anchor.position, GigantamaxMortar.ChargeTime, anchor, 0f);
 			if (anchor && GigantamaxAssets.MortarCharge) { charge = UnityEngine.Object.Instantiate(GigantamaxAssets.MortarCharge, anchor, false); charge.transform.localPosition = Vector3.zero; charge.transform.localRotation = Quaternion.identity; charge.SetActive(true); }
 		}
 		public override void FixedUpdate()
@@ -118,7 +118,7 @@ namespace BlastoiseSurvivor
 		public override void OnExit()
 		{
 			// When moving on to fire, the charge sound keeps playing into the fire state.
-			if (chargeAudio && !firing) chargeAudio.Fade("Stop_Blastoise_Gmax_MortarCharge");
+			if (chargeAudio && !firing) chargeAudio.Fade(GigantamaxAudio.MortarStopCharge);
 			if (charge) Destroy(charge);
 			// The gesture is cleared only on cancel, so the fire state keeps the cannon animation.
 			if (ownsLock) { control?.End(this); if (!firing) PlayCrossfade("Gesture, Additive", "BufferEmpty", 0.05f); }

@@ -34,7 +34,7 @@ namespace BlastoiseSurvivor {
         }
         void Awake(){master=GetComponent<CharacterMaster>();}
         internal bool Owns(CharacterBody body){return body && body==ExpectedBody && master && master.GetBody()==body;}
-        internal bool Busy=>Phase!=0;
+        internal bool Busy=>Phase!=GigantamaxPhase.Base;
         internal static bool HasSpace(CharacterBody body){
             if(GigantamaxEntryPlacement.TryResolve(body,GigantamaxBody.Prefab,out var placement,out var reason))return true;
             Plugin.Log.LogInfo("GMAX_REJECT "+reason);return false;
@@ -82,7 +82,7 @@ namespace BlastoiseSurvivor {
             if(phase!=GigantamaxPhase.Entering)GigantamaxEntryPlayback.Restore(ExpectedBody);
             Phase=phase;PhaseStarted=Now;if(ExpectedBody){VfxPosition=GigantamaxReturnPlacement.PhysicalFeet(ExpectedBody,out var feet)?feet:ExpectedBody.footPosition;VfxYaw=ExpectedBody.characterDirection?Quaternion.LookRotation(ExpectedBody.characterDirection.forward).eulerAngles.y:ExpectedBody.transform.eulerAngles.y;}
             // Every transitional phase locks controls. Active and Base do not.
-            if(phase!=GigantamaxPhase.Active&&phase!=0)Lock(ExpectedBody);
+            if(phase!=GigantamaxPhase.Active&&phase!=GigantamaxPhase.Base)Lock(ExpectedBody);
             GigantamaxNetwork.Broadcast(this);nextState=Now+1;Plugin.Log.LogInfo("GMAX_PHASE master="+master.netId+" generation="+Generation+" phase="+phase);
         }
         internal static void Lock(CharacterBody body){

@@ -23,7 +23,7 @@ public sealed class GigantamaxSlam:BaseSkillState {
  /// flattens it. The server fixes damage and crit here, at entry.
  /// </summary>
  public override void OnEnter(){base.OnEnter();if(isAuthority)heading=characterDirection?characterDirection.forward:transform.forward;heading=Horizontal(heading,characterDirection?characterDirection.forward:transform.forward);control=GetComponent<GigantamaxManualControl>();ownsLock=control&&control.Begin(this,heading,true,false);if(!ownsLock){if(isAuthority)outer.SetNextStateToMain();return;}if(NetworkServer.active){capturedDamage=damageStat*24f;critical=characterBody.RollCrit();}
- PlayAnimation("FullBody, Override","GmaxSlamArms","GmaxSlam.playbackRate",Duration);roar=GigantamaxAudio.Play("Play_Blastoise_Gmax_SlamRoar",characterBody.corePosition,1.45f,transform);}
+ PlayAnimation("FullBody, Override","GmaxSlamArms","GmaxSlam.playbackRate",Duration);roar=GigantamaxAudio.Play(GigantamaxAudio.SlamRoar,characterBody.corePosition,1.45f,transform);}
  public override void FixedUpdate(){base.FixedUpdate();if(!ownsLock||!GigantamaxManualControl.BodyAllows(characterBody,!NetworkServer.active&&!characterBody.hasEffectiveAuthority,false)){if(isAuthority||NetworkServer.active)outer.SetNextStateToMain();return;}
  // Backdates the impact by how far this tick runs past ImpactTime, so the wave radius and the
  // client effect (through genericFloat) start from the same moment.

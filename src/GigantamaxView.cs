@@ -113,8 +113,8 @@ namespace BlastoiseSurvivor
             shots[i]=sequence;Recoil(id,time);
             Spawn(GigantamaxAssets.Flash,origin,Quaternion.LookRotation(direction),.4f);
             var upper=GigantamaxAssets.Upper(id);
-            GigantamaxAudio.Play(upper?"Play_Blastoise_Gmax_TurretBig":"Play_Blastoise_Gmax_TurretSmall",origin,upper?.7f:.35f);
-            if(hit){Spawn(GigantamaxAssets.Impact,point,Quaternion.LookRotation(normal),.8f);GigantamaxAudio.Play("Play_Blastoise_Gmax_TurretImpact",point,.32f);}
+            GigantamaxAudio.Play(upper?GigantamaxAudio.TurretBig:GigantamaxAudio.TurretSmall,origin,upper?.7f:.35f);
+            if(hit){Spawn(GigantamaxAssets.Impact,point,Quaternion.LookRotation(normal),.8f);GigantamaxAudio.Play(GigantamaxAudio.TurretImpact,point,.32f);}
         }
         static void Spawn(GameObject prefab,Vector3 position,Quaternion rotation,float duration){
             if(!prefab||Application.isBatchMode)return;
@@ -189,7 +189,7 @@ namespace BlastoiseSurvivor
             // The multiplier is 1/0.7, so a 1 s entry clip plays in 0.7 s. previousSpeed is
             // captured only on the first Begin, so calling Begin again reapplies the same speed
             // instead of compounding it.
-            target.speed=playback.previousSpeed*1.4285715f;
+            target.speed=playback.previousSpeed*GigantamaxTimeline.EntryPlayback;
             return playback;
         }
         internal void Restore(){if(playing&&animator)animator.speed=previousSpeed;playing=false;}
@@ -237,8 +237,8 @@ namespace BlastoiseSurvivor
                     // the effect part-way through rather than from the beginning.
                     var age=Mathf.Max(0,(float)GigantamaxSession.Now-state.started);
                     var entry=state.phase==GigantamaxPhase.Entering;
-                    transitionAudio=GigantamaxAudio.Play(entry?"Play_Blastoise_Gmax_Evolve":"Play_Blastoise_Gmax_Return",state.position,entry?4.018f:2,null,age);
-                    var rate=state.phase==GigantamaxPhase.Entering?1.4285715f:1;
+                    transitionAudio=GigantamaxAudio.Play(entry?GigantamaxAudio.Evolve:GigantamaxAudio.Return,state.position,entry?4.018f:2,null,age);
+                    var rate=state.phase==GigantamaxPhase.Entering?GigantamaxTimeline.EntryPlayback:1;
                     // The audio above uses the raw age. Entry visuals are placed on the authored
                     // timeline instead.
                     if(state.phase==GigantamaxPhase.Entering)age=GigantamaxTimeline.AuthoredEntryAge(age);
@@ -321,7 +321,7 @@ namespace BlastoiseSurvivor
         {
             if(transitionAudio){
                 if(state.phase!=GigantamaxPhase.Entering)transitionAudio.Finish();
-                else if(!completedEntry)transitionAudio.Fade("Stop_Blastoise_Gmax_Evolve");
+                else if(!completedEntry)transitionAudio.Fade(GigantamaxAudio.StopEvolve);
             }
             transitionAudio=null;
             if(entryPlayback)entryPlayback.Restore();entryPlayback=null;animatedBody=NetworkInstanceId.Invalid;

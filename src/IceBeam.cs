@@ -571,8 +571,8 @@ internal static class IceBeamAssets
                     original.shader && original.shader.name.Contains("Alpha Blended"));
                 material.SetOverrideTag("RenderType", "Transparent");
                 material.renderQueue = 3000;
-                if (material.HasProperty("_SrcBlend")) material.SetFloat("_SrcBlend", 5f);
-                if (material.HasProperty("_DstBlend")) material.SetFloat("_DstBlend", additive ? 10f : 1f);
+                if (material.HasProperty("_SrcBlend")) material.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
+                if (material.HasProperty("_DstBlend")) material.SetFloat("_DstBlend", additive ? (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha : (float)UnityEngine.Rendering.BlendMode.One);
                 if (material.HasProperty("_ZWrite")) material.SetFloat("_ZWrite", 0f);
                 return material;
             }).ToArray();

@@ -121,7 +121,7 @@ namespace BlastoiseSurvivor
         }
         public override string GetCurrentDescriptionToken(GenericSkill skillSlot)
         {
-            return GetActivationState(skillSlot).stateType==typeof(IcePulse)?"BLASTOISE_MEGA_ICE_PULSE_DESCRIPTION":base.GetCurrentDescriptionToken(skillSlot);
+            return GetActivationState(skillSlot).stateType==typeof(IcePulse)?BlastoiseSkillText.MegaIcePulse:base.GetCurrentDescriptionToken(skillSlot);
         }
         public override SkillDef.BaseSkillInstanceData OnAssigned(GenericSkill skillSlot)
         {
@@ -319,9 +319,9 @@ namespace BlastoiseSurvivor
             {
                 // With no motor this is cos 0 = 1. A 45 degree stable slope gives about 0.707.
                 var cosine=characterMotor&&characterMotor.Motor?Mathf.Cos(characterMotor.Motor.MaxStableSlopeAngle*Mathf.Deg2Rad):1f;
-                // The 2.03 radius equals the projectile collider radius, so the launch point is
+                // The projectile collider radius is used, so the launch point is
                 // resolved with the same size the projectile has.
-                origin=IcePulseLaunchGeometry.Resolve(raw,characterBody.corePosition,2.03f,cosine,IcePulsePhysicsWorld.Instance);
+                origin=IcePulseLaunchGeometry.Resolve(raw,characterBody.corePosition,IcePulseProjectile.Radius,cosine,IcePulsePhysicsWorld.Instance);
                 var clearance=origin-characterBody.corePosition;
                 // Any world surface between the body core and the launch point moves the point to
                 // 0.02 in front of the hit, so the shot does not spawn behind a wall.
@@ -407,7 +407,7 @@ namespace BlastoiseSurvivor
             var source=new GameObject("IcePulseProjectileSource"); source.SetActive(false); source.layer=LayerIndex.projectile.intVal;
             source.AddComponent<NetworkIdentity>().localPlayerAuthority=false;
             source.AddComponent<TeamFilter>();
-            var collider=source.AddComponent<SphereCollider>(); collider.radius=2.03f; collider.isTrigger=true;
+            var collider=source.AddComponent<SphereCollider>(); collider.radius=IcePulseProjectile.Radius; collider.isTrigger=true;
             var body=source.AddComponent<Rigidbody>(); body.useGravity=false; body.isKinematic=true;
             var controller=source.AddComponent<RoR2.Projectile.ProjectileController>();
             // The controller's own collision impact is turned off.

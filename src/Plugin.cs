@@ -46,7 +46,7 @@ namespace BlastoiseSurvivor
             GlobalEventManager.onServerDamageDealt += BlastoiseMegaCharge.OnDamageDealt; GlobalEventManager.onCharacterDeathGlobal += BlastoiseMegaCharge.OnDeath; gameObject.AddComponent<BlastoiseMegaHud>(); gameObject.AddComponent<GigantamaxNoticeHud>();
             RoR2Application.onLoad += LoadSoundBank;
             ContentManager.collectContentPackProviders += add => add(new BlastoiseContent());
-            Logger.LogInfo("Blastoise 0.5.16; Unity " + Application.unityVersion + "; content provider registered.");
+            Logger.LogInfo("Blastoise " + Version + "; Unity " + Application.unityVersion + "; content provider registered.");
         }
         private void OnDestroy()
         {

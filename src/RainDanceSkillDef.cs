@@ -61,7 +61,7 @@ public sealed class ShellDashSkillDef : SkillDef
         => !BlastoiseForm.IsMegaForm(skillSlot.gameObject) ? icon : BlastoiseSkillIcons.Get("MegaShellDash", icon);
     public override string GetCurrentDescriptionToken(GenericSkill skillSlot)
         => !BlastoiseForm.IsMegaForm(skillSlot.gameObject)
-            ? base.GetCurrentDescriptionToken(skillSlot) : "BLASTOISE_MEGA_SHELL_DASH_DESCRIPTION";
+            ? base.GetCurrentDescriptionToken(skillSlot) : BlastoiseSkillText.MegaShellDash;
     /// <summary>
     /// Without this instance data nothing blocks, and only the base rules apply.
     /// </summary>
