@@ -103,7 +103,7 @@ namespace BlastoiseSurvivor
             CreateProjectile(projectileOp.Result);
             PulseMuzzle = CreateWaterEffect("BlastoiseWaterPulseMuzzle", "BlastoisePrimaryMuzzle", Plugin.AnimationBundle, true);
             // The same bundle asset is registered twice under different names: this one becomes
-            // the Water Pulse impact, and the copy at 102 becomes the Hydro Barrage impact. Each
+            // the Water Pulse impact, and the copy below becomes the Hydro Barrage impact. Each
             // has its own sound and a 1.2 s life instead of the default 3 s.
             var shotImpactEffect = RegisterSpoutEffect("BlastoiseWaterPulseImpact", false);
             shotImpactEffect.GetComponent<DestroyOnTimer>().duration = 1.2f;
@@ -241,7 +241,7 @@ namespace BlastoiseSurvivor
             // Built after the material swap above, so each defaultMaterial is the converted
             // material and not the bundle's original. Reordering these steps would bring back the
             // unconverted materials on reset.
-            var model_character = model.AddComponent<CharacterModel>(); model_character.body = body; model_character.baseRendererInfos = renderers.Select(r => new CharacterModel.RendererInfo { renderer = r, defaultMaterial = r.sharedMaterial, defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On }).ToArray(); model_character.temporaryOverlays = new List<TemporaryOverlayInstance>(); model_character.autoPopulateLightInfos = true;
+            var characterModel = model.AddComponent<CharacterModel>(); characterModel.body = body; characterModel.baseRendererInfos = renderers.Select(r => new CharacterModel.RendererInfo { renderer = r, defaultMaterial = r.sharedMaterial, defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On }).ToArray(); characterModel.temporaryOverlays = new List<TemporaryOverlayInstance>(); characterModel.autoPopulateLightInfos = true;
             var health = BodyPrefab.GetComponent<HealthComponent>();
             var hurtboxGroup = model.AddComponent<HurtBoxGroup>();
             var colliders = model.GetComponentsInChildren<Collider>();

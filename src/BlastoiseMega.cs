@@ -94,7 +94,7 @@ namespace BlastoiseSurvivor
         /// Reading Threshold here makes the stage-scaled requirement apply at once, so Damage is
         /// rescaled before the next hit or meter read.
         /// </summary>
-        internal void GigantamaxActivated() { gigantamaxActivated = true; var _ = Threshold; }
+        internal void GigantamaxActivated() { gigantamaxActivated = true; _ = Threshold; }
         internal static bool IgnoreCharge => false;
         public float Threshold => RequiredFor(GetComponent<CharacterMaster>());
         public float Progress => Mathf.Clamp01(Damage / Threshold);

@@ -319,15 +319,15 @@ public sealed class BlastoiseMegaHud : MonoBehaviour {
             if (!hud || !hud.mainContainer) continue;
             GameObject body = hud.targetBodyObject;
             BlastoiseForm form = body ? body.GetComponent<BlastoiseForm>() : null;
-            uis.TryGetValue(hud, out Ui shown);
+            uis.TryGetValue(hud, out Ui ui);
             // Hidden when the target has no form, is already Mega, or its Gigantamax phase has
             // left Base. The display is built only once these checks pass.
             if (!form || form.IsMega || GigantamaxNetwork.Phase(body.GetComponent<CharacterBody>())
                 != GigantamaxPhase.Base) {
-                if (shown != null) shown.root.SetActive(false);
+                if (ui != null) ui.root.SetActive(false);
                 continue;
             }
-            if (shown == null) uis[hud] = shown = Build(hud);
+            if (ui == null) uis[hud] = ui = Build(hud);
             BlastoiseMegaCharge charge = BlastoiseMegaCharge.For(body.GetComponent<CharacterBody>(), false);
             bool ready = charge && charge.Mega;
             // ease toward the target instead of snapping
@@ -335,65 +335,65 @@ public sealed class BlastoiseMegaHud : MonoBehaviour {
                 : GigantamaxNetwork.Progress(body.GetComponent<CharacterBody>());
             // Snap on a new target body or after being hidden, so switching the watched body does
             // not sweep from a stale value.
-            if (shown.target != body || !shown.root.activeSelf) shown.shown = target;
-            shown.target = body;
+            if (ui.target != body || !ui.root.activeSelf) ui.shown = target;
+            ui.target = body;
             // 1.5 units per unscaled second: empty to full takes about 0.67 s, and the gauge still
             // moves at time scale 0.
-            shown.shown = Mathf.MoveTowards(shown.shown, target, Time.unscaledDeltaTime * 1.5f);
-            if (Mathf.Abs(shown.shown - target) < 0.0005f) shown.shown = target;
+            ui.shown = Mathf.MoveTowards(ui.shown, target, Time.unscaledDeltaTime * 1.5f);
+            if (Mathf.Abs(ui.shown - target) < 0.0005f) ui.shown = target;
             // The ready look appears only at full charge while Mega is not live.
             bool ringReady = !ready && target >= 1f;
             bool gmax = GigantamaxBody.Selected(body.GetComponent<CharacterBody>());
             // Switching between ring and gauge skips the easing.
-            if (shown.gmax != gmax) { shown.shown = target; shown.gmax = gmax; }
-            shown.frame.gameObject.SetActive(!gmax);
-            shown.fill.gameObject.SetActive(!gmax);
-            shown.stone.gameObject.SetActive(!gmax);
-            shown.gmaxEmpty.gameObject.SetActive(gmax);
+            if (ui.gmax != gmax) { ui.shown = target; ui.gmax = gmax; }
+            ui.frame.gameObject.SetActive(!gmax);
+            ui.fill.gameObject.SetActive(!gmax);
+            ui.stone.gameObject.SetActive(!gmax);
+            ui.gmaxEmpty.gameObject.SetActive(gmax);
             if (gmax) {
                 bool gmaxReady = ringReady && gmaxReadyFrames != null;
-                shown.gmaxLiquid.gameObject.SetActive(!gmaxReady && gmaxLiquidTexture);
-                shown.gmaxFallback.gameObject.SetActive(!gmaxReady && !gmaxLiquidTexture);
+                ui.gmaxLiquid.gameObject.SetActive(!gmaxReady && gmaxLiquidTexture);
+                ui.gmaxFallback.gameObject.SetActive(!gmaxReady && !gmaxLiquidTexture);
                 if (gmaxReady) {
                     // 24 fps over 24 frames. The scale rises to 1.05 at frame 12 and falls back,
                     // once per second.
                     int gmaxFrame = Mathf.FloorToInt(Time.unscaledTime * 24f) % gmaxReadyFrames.Length;
-                    shown.gmaxEmpty.sprite = gmaxReadyFrames[gmaxFrame];
-                    shown.gmaxEmpty.rectTransform.localScale = Vector3.one *
+                    ui.gmaxEmpty.sprite = gmaxReadyFrames[gmaxFrame];
+                    ui.gmaxEmpty.rectTransform.localScale = Vector3.one *
                         (1f + 0.05f * Mathf.Sin(gmaxFrame * Mathf.PI / 24f));
-                } else { shown.gmaxEmpty.sprite = gmaxEmptySprite;
-                    shown.gmaxEmpty.rectTransform.localScale = Vector3.one; }
+                } else { ui.gmaxEmpty.sprite = gmaxEmptySprite;
+                    ui.gmaxEmpty.rectTransform.localScale = Vector3.one; }
                 // Progress picks one of 25 rows, 0 to 24; for example 0.5 gives row 12, v = 0.48.
                 // The column cycles through 8 boil frames at 12 fps.
-                int row = Mathf.RoundToInt(Mathf.Clamp01(shown.shown) * 24f);
+                int row = Mathf.RoundToInt(Mathf.Clamp01(ui.shown) * 24f);
                 int boil = Mathf.FloorToInt(Time.unscaledTime * 12f) % 8;
-                shown.gmaxLiquid.uvRect = new Rect(boil / 8f, row / 25f, 0.125f, 0.04f);
+                ui.gmaxLiquid.uvRect = new Rect(boil / 8f, row / 25f, 0.125f, 0.04f);
                 // Maps progress onto 0.18 to 0.821 of the icon height; 0.5 gives about 0.50.
-                shown.gmaxFallback.fillAmount = 0.18f + Mathf.Clamp01(shown.shown) * 0.641f;
+                ui.gmaxFallback.fillAmount = 0.18f + Mathf.Clamp01(ui.shown) * 0.641f;
             }
             // 24 fps over 12 frames, so the ring and stone loops play twice a second.
             int readyFrame = Mathf.FloorToInt(Time.unscaledTime * 24f) % 12;
-            shown.fill.fillAmount = ringReady ? 1f : shown.shown;
-            shown.fill.sprite = ringReady && barReadyFrames != null ? barReadyFrames[readyFrame] : fillSprite;
-            shown.stone.sprite = ringReady ? (readyFrames != null ? readyFrames[readyFrame] : readySprite) : stoneSprite;
+            ui.fill.fillAmount = ringReady ? 1f : ui.shown;
+            ui.fill.sprite = ringReady && barReadyFrames != null ? barReadyFrames[readyFrame] : fillSprite;
+            ui.stone.sprite = ringReady ? (readyFrames != null ? readyFrames[readyFrame] : readySprite) : stoneSprite;
             // keycap visible only when ready, labelled with the current binding
-            shown.key.gameObject.SetActive(ringReady && keySprite);
+            ui.key.gameObject.SetActive(ringReady && keySprite);
             if (ringReady && keySprite) {
                 string label = KeyLabel(BlastoiseEmoteInput.MegaShortcut);
                 // Resizes only when the label changes, not every frame. The keycap is 48 px wide
                 // at minimum.
-                if (shown.keyText.text != label) {
-                    shown.keyText.text = label;
-                    float w = shown.keyText.preferredWidth + 22f;   // borders ~11px/side
-                    shown.key.rectTransform.sizeDelta = new Vector2(Mathf.Max(48f, w), 32f);
+                if (ui.keyText.text != label) {
+                    ui.keyText.text = label;
+                    float w = ui.keyText.preferredWidth + 22f;   // borders ~11px/side
+                    ui.key.rectTransform.sizeDelta = new Vector2(Mathf.Max(48f, w), 32f);
                 }
             }
             // Scale swings between 0.93 and 1.07, about one cycle every 1.05 s.
             float pulse = ringReady ? 1f + 0.07f * Mathf.Sin(Time.unscaledTime * 6f) : 1f;
-            shown.stone.rectTransform.localScale = new Vector3(pulse, pulse, 1f);
+            ui.stone.rectTransform.localScale = new Vector3(pulse, pulse, 1f);
             // greyed while Mega is live
-            shown.stone.color = ready ? new Color(1f, 1f, 1f, 0.6f) : Color.white;
-            shown.root.SetActive(true);
+            ui.stone.color = ready ? new Color(1f, 1f, 1f, 0.6f) : Color.white;
+            ui.root.SetActive(true);
         }
     }
 }

@@ -48,7 +48,7 @@ namespace BlastoiseSurvivor
             if (!prefab || !Plugin.MegaController || !BlastoiseContent.HgStandardTemplate) throw new InvalidOperationException("Mega assets are not loaded.");
             if (!body || !body.modelLocator || !body.modelLocator.modelTransform) throw new InvalidOperationException("Body without model.");
             // Calling this again on a body that is already mega does nothing.
-            BlastoiseForm f = body.GetComponent<BlastoiseForm>(); if (f && f.IsMega) return;
+            BlastoiseForm form = body.GetComponent<BlastoiseForm>(); if (form && form.IsMega) return;
             Transform host = body.modelLocator.modelTransform; Animator animator = host.GetComponent<Animator>(); ChildLocator childLocator = host.GetComponent<ChildLocator>();
             GameObject source = UnityEngine.Object.Instantiate(prefab); source.name = "MegaBlastoiseSource";
             Avatar avatar = source.GetComponent<Animator>() ? source.GetComponent<Animator>().avatar : null;
@@ -77,7 +77,7 @@ namespace BlastoiseSurvivor
             // First throws if no bone has that name, so a missing bone aborts the swap before
             // IsMega is set.
             Transform Find(string by) => skeleton.GetComponentsInChildren<Transform>(true).First(t => t.name == by);
-            foreach (CharacterModel.RendererInfo i in baseRenderers) if (i.renderer) i.renderer.gameObject.SetActive(false);
+            foreach (CharacterModel.RendererInfo info in baseRenderers) if (info.renderer) info.renderer.gameObject.SetActive(false);
             if (characterModel) { host.GetComponent<BlastoiseSkinVisual>()?.HideBaseRenderers(); var mega = host.GetComponent<BlastoiseMegaAppearance>() ?? host.gameObject.AddComponent<BlastoiseMegaAppearance>(); mega.Init(characterModel, megaRenderers); mega.Apply(BlastoiseSkins.IsShiny(body)); }
             animator.runtimeAnimatorController = Plugin.MegaController;
             if (avatar) animator.avatar = avatar;
@@ -94,7 +94,7 @@ namespace BlastoiseSurvivor
             }
             // IsMega is set only after every earlier step succeeded, so a throw above leaves the
             // form non-mega.
-            if (f) f.IsMega = true; IceBeamSkillDef.RefreshForFormChange(body);
+            if (form) form.IsMega = true; IceBeamSkillDef.RefreshForFormChange(body);
         }
     }
 

@@ -45,8 +45,8 @@ namespace BlastoiseSurvivor
             ShinyBodyB = Require<Material>("matBlastoiseShinyBodyB");
             // Keys are the normal Mega material names: "matMegaBlastoiseBodyA" maps to
             // "matMegaBlastoiseShinyBodyA". MegaMaterial looks them up by original.name.
-            foreach (string color in new[] { "BodyA", "BodyB", "Eye" })
-                megaShiny["matMegaBlastoise" + color] = Require<Material>("matMegaBlastoiseShiny" + color);
+            foreach (string part in new[] { "BodyA", "BodyB", "Eye" })
+                megaShiny["matMegaBlastoise" + part] = Require<Material>("matMegaBlastoiseShiny" + part);
             // Loaded only to prove the asset exists; the result is discarded.
             Require<GameObject>("BlastoiseShellSlide");
             if (MainRenderer == null)
@@ -88,13 +88,13 @@ namespace BlastoiseSurvivor
             bool foundA = false, foundB = false;
             for (int index = 0; index < shinyInfos.Length; index++)
             {
-                string renderer = shinyInfos[index].renderer.name;
-                if (renderer == "body_a")
+                string rendererName = shinyInfos[index].renderer.name;
+                if (rendererName == "body_a")
                 {
                     shinyInfos[index].defaultMaterial = BlastoiseMegaModel.ConvertMaterial(ShinyBodyA);
                     foundA = true;
                 }
-                if (renderer == "body_b")
+                if (rendererName == "body_b")
                 {
                     shinyInfos[index].defaultMaterial = BlastoiseMegaModel.ConvertMaterial(ShinyBodyB);
                     foundB = true;
@@ -268,24 +268,24 @@ namespace BlastoiseSurvivor
 
             // Restores the snapshot's active states, undoing HideBaseRenderers once the body is no
             // longer Mega.
-            for (int renderer = 0; renderer < baseInfos.Length; renderer++)
-                baseInfos[renderer].renderer.gameObject.SetActive(baseActive[renderer]);
+            for (int i = 0; i < baseInfos.Length; i++)
+                baseInfos[i].renderer.gameObject.SetActive(baseActive[i]);
             var megaMaterials = GetComponent<BlastoiseMegaMaterials>();
             if (megaMaterials)
                 megaMaterials.Clear();
 
             var infos = (CharacterModel.RendererInfo[])baseInfos.Clone();
-            for (int renderer = 0; renderer < infos.Length; renderer++)
+            for (int i = 0; i < infos.Length; i++)
             {
                 // Only slot 0 is swapped, and defaultMaterial is set to match it; other slots keep
                 // their base materials.
-                Material[] materials = (Material[])baseMaterials[renderer].Clone();
-                if (index == BlastoiseSkins.Shiny && infos[renderer].renderer.name == "body_a")
+                Material[] materials = (Material[])baseMaterials[i].Clone();
+                if (index == BlastoiseSkins.Shiny && infos[i].renderer.name == "body_a")
                     materials[0] = BlastoiseMegaModel.ConvertMaterial(BlastoiseSkins.ShinyBodyA);
-                if (index == BlastoiseSkins.Shiny && infos[renderer].renderer.name == "body_b")
+                if (index == BlastoiseSkins.Shiny && infos[i].renderer.name == "body_b")
                     materials[0] = BlastoiseMegaModel.ConvertMaterial(BlastoiseSkins.ShinyBodyB);
-                infos[renderer].defaultMaterial = materials[0];
-                infos[renderer].renderer.sharedMaterials = materials;
+                infos[i].defaultMaterial = materials[0];
+                infos[i].renderer.sharedMaterials = materials;
             }
             characterModel.baseRendererInfos = infos;
             BlastoiseSkins.RefreshModel(characterModel);

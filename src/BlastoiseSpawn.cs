@@ -43,9 +43,9 @@ public class BlastoiseSpawn : GenericCharacterMain
         // Errors are logged, not rethrown, so the spawn sequence still runs.
         try
         {
-            var run = GetModelTransform();
+            var model = GetModelTransform();
             form.MegaUsed = true;
-            BlastoiseMegaModel.Apply(characterBody, run ? run.GetComponent<CharacterModel>() : null);
+            BlastoiseMegaModel.Apply(characterBody, model ? model.GetComponent<CharacterModel>() : null);
             form.ApplyMegaCamera();
             Plugin.Log.LogInfo("MEGA_RESTORED_ON_SPAWN");
         }

@@ -12,15 +12,15 @@ namespace BlastoiseSurvivor {
     internal static class BlastoiseTransformationGate {
         /// <summary>
         /// Reads the non-public "nextState" field of EntityStateMachine. If the field is not found,
-        /// Pending is null and Allows always returns false.
+        /// NextStateField is null and Allows always returns false.
         /// </summary>
-        private static readonly System.Reflection.FieldInfo Pending = typeof(EntityStateMachine).GetField("nextState", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-        private static EntityStates.EntityState Next(EntityStateMachine machine) => machine && Pending != null ? Pending.GetValue(machine) as EntityStates.EntityState : null;
+        private static readonly System.Reflection.FieldInfo NextStateField = typeof(EntityStateMachine).GetField("nextState", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        private static EntityStates.EntityState Next(EntityStateMachine machine) => machine && NextStateField != null ? NextStateField.GetValue(machine) as EntityStates.EntityState : null;
         private static bool PrimaryOrIdle(EntityStates.EntityState state) => state is Idle || state is WaterPulse;
         internal static bool Allows(CharacterBody body) {
             // The body must be alive, not frozen and grounded. Anything missing counts as a
             // refusal.
-            if (!body || !body.healthComponent || !body.healthComponent.alive || body.healthComponent.isInFrozenState || !body.characterMotor || !body.characterMotor.isGrounded || Pending == null) return false;
+            if (!body || !body.healthComponent || !body.healthComponent.alive || body.healthComponent.isInFrozenState || !body.characterMotor || !body.characterMotor.isGrounded || NextStateField == null) return false;
             EntityStateMachine bodyMachine = EntityStateMachine.FindByCustomName(body.gameObject, "Body");
             // The Body machine must already be in its main state, with nothing queued behind it.
             if (!bodyMachine || !bodyMachine.IsInMainState() || bodyMachine.HasPendingState()) return false;
@@ -215,8 +215,8 @@ namespace BlastoiseSurvivor {
                 return;
             }
             if (!BlastoiseContent.MegaModelPrefab || bodyMachine.HasPendingState() || !PlayerHasControl()) return;
-            BlastoiseForm selected = body.GetComponent<BlastoiseForm>();
-            if (!selected || selected.IsMega || selected.MegaUsed) return;
+            BlastoiseForm form = body.GetComponent<BlastoiseForm>();
+            if (!form || form.IsMega || form.MegaUsed) return;
             BlastoiseMegaCharge charge = BlastoiseMegaCharge.For(body, false);
             if ((!BlastoiseMegaCharge.IgnoreCharge && !(charge ? charge.Full : GigantamaxNetwork.Progress(body) >= 1f)) || !BlastoiseTransformationGate.Allows(body)) return;
             // Must run before queuing, so returning to main cannot resume a stale WaterPulse.

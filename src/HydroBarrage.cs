@@ -128,8 +128,8 @@ namespace BlastoiseSurvivor
                 if (characterMotor) characterMotor.velocity = Vector3.up * characterMotor.velocity.y;
                 if (characterDirection)
                 {
-                    Vector3 f = GetAimRay().direction; f.y = 0f;
-                    if (f.sqrMagnitude > 0.0001f) characterDirection.moveVector = f.normalized;
+                    Vector3 aim = GetAimRay().direction; aim.y = 0f;
+                    if (aim.sqrMagnitude > 0.0001f) characterDirection.moveVector = aim.normalized;
                 }
             }
             // Shot n fires at (0.12 + n × ShotInterval) / attack speed. At attack speed 1, the

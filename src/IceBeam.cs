@@ -133,8 +133,7 @@ public sealed class IceBeam : BaseSkillState
             while (CanDealDamage() && ticks < TickCount &&
                 fixedAge >= (ChargeTime + ticks * TickInterval) / rate)
             {
-                int tick = ticks++;
-                ApplyTick(tick);
+                ApplyTick(ticks++);
             }
         }
         if (fixedAge >= duration)
@@ -233,13 +232,13 @@ public sealed class IceBeam : BaseSkillState
                 activeVictim = health;
                 activeTick = tick;
                 positiveReport = false;
-                bool hp;
+                bool damaged;
                 try
                 {
                     health.TakeDamage(damage);
                     // Only damage that was reported as positive and not rejected counts toward
                     // freezing.
-                    hp = positiveReport && !damage.rejected;
+                    damaged = positiveReport && !damage.rejected;
                 }
                 finally
                 {
@@ -250,7 +249,7 @@ public sealed class IceBeam : BaseSkillState
                 }
                 if (!CanDealDamage())
                     return;
-                if (hp)
+                if (damaged)
                     CountHit(health, tick);
                 if (!CanDealDamage())
                     return;
@@ -399,12 +398,11 @@ internal sealed class IceBeamPresentation
             // requires exactly one match, which IceBeamAssets.Create checks at load.
             var core = beam.AddComponent<IceBeamLines>();
             core.end = end;
-            core.core = System.Linq.Enumerable.Single(lines, line => line.name == "Core");
-            core.arcs = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(
-                lines, line => line.name.StartsWith("Arc", System.StringComparison.Ordinal)));
+            core.core = lines.Single(line => line.name == "Core");
+            core.arcs = lines.Where(line => line.name.StartsWith("Arc", System.StringComparison.Ordinal)).ToArray();
             var glow = beam.AddComponent<IceBeamLines>();
             glow.end = end;
-            glow.core = System.Linq.Enumerable.Single(lines, line => line.name == "CoreGlow");
+            glow.core = lines.Single(line => line.name == "CoreGlow");
             foreach (var line in lines)
                 line.enabled = false;
             foreach (var particle in beam.GetComponentsInChildren<ParticleSystem>(true))
@@ -567,12 +565,12 @@ internal static class IceBeamAssets
                     if (original.HasProperty("_TintColor"))
                         material.SetColor("_TintColor", original.GetColor("_TintColor"));
                 }
-                bool additive = !isLine && (original.name == "matIceCrystal" ||
+                bool alphaBlended = !isLine && (original.name == "matIceCrystal" ||
                     original.shader && original.shader.name.Contains("Alpha Blended"));
                 material.SetOverrideTag("RenderType", "Transparent");
                 material.renderQueue = 3000;
                 if (material.HasProperty("_SrcBlend")) material.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
-                if (material.HasProperty("_DstBlend")) material.SetFloat("_DstBlend", additive ? (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha : (float)UnityEngine.Rendering.BlendMode.One);
+                if (material.HasProperty("_DstBlend")) material.SetFloat("_DstBlend", alphaBlended ? (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha : (float)UnityEngine.Rendering.BlendMode.One);
                 if (material.HasProperty("_ZWrite")) material.SetFloat("_ZWrite", 0f);
                 return material;
             }).ToArray();

@@ -43,7 +43,7 @@ namespace BlastoiseSurvivor
             // Lifting by h adds about h times Normal.y to a tilted surface's distance, so the
             // needed lift is the gap divided by Normal.y. For example, margin 2.08, distance 1.58
             // and Normal.y 0.5 give 1.0. Surfaces already a full margin away are ignored.
-            for(int n=0;n<MaxIterations;n++){float required=0f;foreach(var found in world.Overlap(candidate,margin)){var surface=found;if(surface.Distance>=margin-Tolerance)continue;if(surface.Distance<=Tolerance||!Support(surface,slopeCos))return authored;required=Mathf.Max(required,(margin-surface.Distance)/surface.Normal.y);}
+            for(int n=0;n<MaxIterations;n++){float required=0f;foreach(var surface in world.Overlap(candidate,margin)){if(surface.Distance>=margin-Tolerance)continue;if(surface.Distance<=Tolerance||!Support(surface,slopeCos))return authored;required=Mathf.Max(required,(margin-surface.Distance)/surface.Normal.y);}
                 // Once clear, the lifted point must be free at the bare radius and reachable by
                 // ray from both the core and the authored point. The downward sweep over the lift
                 // may only meet the planes it was lifted off, matched by collider id, normal and

@@ -203,14 +203,14 @@ namespace BlastoiseSurvivor
                 // Keep the nearest visible point of each enemy inside the pulse radius.
                 foreach (Collider collider in Physics.OverlapSphere(center, MegaPulseRadius, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
                 {
-                    HurtBox area = collider.GetComponent<HurtBox>(); HealthComponent candidate = area ? area.healthComponent : null;
+                    HurtBox hurtBox = collider.GetComponent<HurtBox>(); HealthComponent candidate = hurtBox ? hurtBox.healthComponent : null;
                     if (!candidate || candidate == healthComponent || !candidate.alive || !candidate.body || !candidate.body.teamComponent) continue;
                     TeamIndex candidateTeam = candidate.body.teamComponent.teamIndex; if (candidateTeam == team || !enemies.HasTeam(candidateTeam)) continue;
                     Vector3 point = collider.ClosestPoint(center);
-                    float d2 = (point - center).sqrMagnitude; if (d2 > MegaPulseRadius * MegaPulseRadius || Physics.Linecast(center, point, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
+                    float sqrDistance = (point - center).sqrMagnitude; if (sqrDistance > MegaPulseRadius * MegaPulseRadius || Physics.Linecast(center, point, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
                     // An enemy with several hurtboxes is hit once per pulse, at its nearest
                     // visible point.
-                    if (megaPulsePoints.TryGetValue(candidate, out Vector3 previous) && d2 >= (previous - center).sqrMagnitude) continue;
+                    if (megaPulsePoints.TryGetValue(candidate, out Vector3 previous) && sqrDistance >= (previous - center).sqrMagnitude) continue;
                     megaPulsePoints[candidate] = point;
                 }
                 foreach (KeyValuePair<HealthComponent, Vector3> item in megaPulsePoints) megaPulseTargets.Add(item);

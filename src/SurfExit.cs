@@ -299,15 +299,15 @@ namespace BlastoiseSurvivor {
                     scans.Add((hit.collider,hit.point,hit.distance,Mathf.Clamp01(hit.distance/delta.magnitude)));
             foreach (var c in Physics.OverlapBox(end.center,end.half,Quaternion.LookRotation(direction),LayerIndex.entityPrecise.mask,QueryTriggerInteraction.Collide))
                 scans.Add((c,c.ClosestPoint(end.center),delta.magnitude,1));
-            foreach (var report in scans.OrderBy(hit=>hit.ordering)) {
-                var hurt=report.collider?report.collider.GetComponent<HurtBox>():null; var health=hurt?hurt.healthComponent:null;
-                var interaction = Vector3.Lerp(previousOrigin,target,report.ratio);
-                float interactionFraction = Mathf.Lerp(previousFraction,Fraction,report.ratio);
-                var interactionShape = Shape(interaction,interactionFraction);
+            foreach (var scan in scans.OrderBy(scan=>scan.ordering)) {
+                var hurt=scan.collider?scan.collider.GetComponent<HurtBox>():null; var health=hurt?hurt.healthComponent:null;
+                var interactionPoint = Vector3.Lerp(previousOrigin,target,scan.ratio);
+                float interactionFraction = Mathf.Lerp(previousFraction,Fraction,scan.ratio);
+                var interactionShape = Shape(interactionPoint,interactionFraction);
                 // Several hurtboxes can share one HealthComponent. The set allows one travel hit
                 // per target for the whole session, at 4x body damage.
-                if (Enemy(health) && !contacted.Contains(health) && Visible(interaction,report.point,interactionShape.half,interactionFraction)) {
-                    contacted.Add(health); Hit(health,hurt,report.point,damage*4,crit,true);
+                if (Enemy(health) && !contacted.Contains(health) && Visible(interactionPoint,scan.point,interactionShape.half,interactionFraction)) {
+                    contacted.Add(health); Hit(health,hurt,scan.point,damage*4,crit,true);
                 }
             }
             previousOrigin = target; previousFraction = Fraction;

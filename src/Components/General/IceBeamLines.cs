@@ -120,8 +120,8 @@ namespace BlastoiseSurvivor.Components.General
                     // the core at origin and target.
                     float damp = Mathf.Sin(t * Mathf.PI);
                     // The braid strand at this point: a circle around the beam (arc phase), spinning, with the wave count along the length
-                    float misalignment = arcPhase + time * spin * Mathf.PI * 2f + t * waves * Mathf.PI * 2f;
-                    Vector3 braid = (a1 * Mathf.Cos(misalignment) + a2 * Mathf.Sin(misalignment)) * offset;
+                    float angle = arcPhase + time * spin * Mathf.PI * 2f + t * waves * Mathf.PI * 2f;
+                    Vector3 braid = (a1 * Mathf.Cos(angle) + a2 * Mathf.Sin(angle)) * offset;
                     Vector3 kink = (a1 * kinks[a][i].x + a2 * kinks[a][i].y) * offset * jitter;
                     points[i] = start + delta * t + (braid + kink) * damp;
                 }
