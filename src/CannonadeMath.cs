@@ -22,13 +22,13 @@ namespace BlastoiseSurvivor
         {
             while (true) {
                 float shotAge = Next < 35 ? .45f + Next * .04f : float.PositiveInfinity;
-                float charged = Charged ? float.PositiveInfinity : 1.45f;
-                float chosen = Core ? float.PositiveInfinity : 1.95f;
-                float due = Mathf.Min(shotAge, Mathf.Min(charged, chosen));
+                float chargeAge = Charged ? float.PositiveInfinity : 1.45f;
+                float coreAge = Core ? float.PositiveInfinity : 1.95f;
+                float due = Mathf.Min(shotAge, Mathf.Min(chargeAge, coreAge));
                 if (age + 1e-05f < due
                     || float.IsPositiveInfinity(due)) return;
-                if (due == charged) { Charged = true; charge(); }
-                else if (due == chosen) { Core = true; core(); }
+                if (due == chargeAge) { Charged = true; charge(); }
+                else if (due == coreAge) { Core = true; core(); }
                 else { int index = Next++; shot(index); }
             }
         }

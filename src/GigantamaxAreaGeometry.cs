@@ -42,13 +42,13 @@ namespace BlastoiseSurvivor {
             Vector3 previous = first.point; int steps = Mathf.Max(1, Mathf.CeilToInt(horizontal.magnitude / Step));
             // Clearance height is min(2.1, height - 0.1). Height 5 gives 2.1, height 1.5 gives
             // 1.4.
-            float ceilingPlateau = Mathf.Min(MaxStepHeight + 0.1f, height - 0.1f);
+            float clearanceHeight = Mathf.Min(MaxStepHeight + 0.1f, height - 0.1f);
             for (int i = 1; i <= steps; i++) {
                 // Each sample starts at the previous floor height, so the path follows slopes. A
                 // rise or drop over 2 fails.
                 Vector3 sample = center + horizontal * ((float)i / steps); sample.y = previous.y;
                 if (!Surface(sample, MaxStepHeight, MaxStepHeight, out RaycastHit hit) || Mathf.Abs(hit.point.y - previous.y) > MaxStepHeight + 1e-3f) return false;
-                Vector3 clearanceFrom = previous + Vector3.up * ceilingPlateau, clearanceTo = hit.point + Vector3.up * ceilingPlateau;
+                Vector3 clearanceFrom = previous + Vector3.up * clearanceHeight, clearanceTo = hit.point + Vector3.up * clearanceHeight;
                 // A wall or overhang between consecutive floor points at clearance height blocks
                 // the path.
                 if (Physics.Linecast(clearanceFrom, clearanceTo, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return false;
@@ -60,15 +60,15 @@ namespace BlastoiseSurvivor {
             contact = Vector3.zero; distance = float.PositiveInfinity;
             if (!body || !body.healthComponent) return false;
             // Keyed by exact x and z. A failed trace is stored as null so it is not repeated.
-            Dictionary<Vector2, Vector3?> supports = new Dictionary<Vector2, Vector3?>(); bool first = false;
+            Dictionary<Vector2, Vector3?> supports = new Dictionary<Vector2, Vector3?>(); bool foundHurtBox = false;
             foreach (HurtBox hurtBox in body.GetComponentsInChildren<HurtBox>(true)) {
                 if (!hurtBox || hurtBox.healthComponent != body.healthComponent) continue;
                 Collider collider = hurtBox.GetComponent<Collider>();
                 if (!collider || !collider.enabled || !collider.gameObject.activeInHierarchy) continue;
-                first = true; Test(collider, center, radius, height, supports, ref contact, ref distance);
+                foundHurtBox = true; Test(collider, center, radius, height, supports, ref contact, ref distance);
             }
             // Used only when no enabled hurt box of this body was found.
-            if (!first) { Collider collider = body.GetComponent<Collider>(); if (collider && collider.enabled && collider.gameObject.activeInHierarchy) Test(collider, center, radius, height, supports, ref contact, ref distance); }
+            if (!foundHurtBox) { Collider collider = body.GetComponent<Collider>(); if (collider && collider.enabled && collider.gameObject.activeInHierarchy) Test(collider, center, radius, height, supports, ref contact, ref distance); }
             return distance < float.PositiveInfinity;
         }
         private static bool CachedTrace(Vector3 center, Vector3 point, float radius, float height, Dictionary<Vector2, Vector3?> cache, out Vector3 ground) {
@@ -103,8 +103,8 @@ namespace BlastoiseSurvivor {
                 point.y < ground.y - Below - 1e-3f || point.y > ground.y + height + 1e-3f) return;
             // Lifted 0.08 above the floor so the line of sight does not start on the floor itself.
             Vector3 visibleContact = new Vector3(point.x, Mathf.Max(point.y, ground.y + 0.08f), point.z);
-            Vector3 from = ground + Vector3.up * 0.08f, to = visibleContact;
-            if (Physics.Linecast(from, to, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return;
+            Vector3 from = ground + Vector3.up * 0.08f;
+            if (Physics.Linecast(from, visibleContact, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return;
             contact = point; distance = horizontalDistance;
         }
     }

@@ -60,7 +60,7 @@ public sealed class GigantamaxArtilleryController : MonoBehaviour {
 		var position=c.rest+Vector3.back*(.35f*recoil);
 		if(GigantamaxBarrels.AllowedPosition(pivots,index,position))c.pivot.localPosition=position;
 		var local=c.support.InverseTransformDirection(point-c.support.position);
-		bool ok=!returnToRest&&GigantamaxAssets.Aim(c.id,local,out var aim);
+		bool ok=!returnToRest&&GigantamaxAssets.Aim(c.id,local,out _);
 		// The requested aim is still computed when returning to rest; with ok false the route
 		// targets identity instead.
 		GigantamaxAssets.Aim(c.id,local,out var requested);

@@ -95,17 +95,17 @@ namespace BlastoiseSurvivor
 
         private float DesiredYaw()
         {
-            Vector3 f = this.point - base.characterBody.corePosition; f.y = 0f;
+            Vector3 toTarget = this.point - base.characterBody.corePosition; toTarget.y = 0f;
             // The yaw comes from the reversed horizontal offset, so the body's forward points away
             // from the target. If the target is almost straight above or below, the current yaw is
             // kept.
-            return f.sqrMagnitude > 1e-3f ? Quaternion.LookRotation(-f).eulerAngles.y : this.yaw;
+            return toTarget.sqrMagnitude > 1e-3f ? Quaternion.LookRotation(-toTarget).eulerAngles.y : this.yaw;
         }
         private void SetAim(bool smooth)
         {
             Vector3 offset = this.point - this.anchor.position;
-            float raw = offset.sqrMagnitude > 1e-6f ? Mathf.Asin(Mathf.Clamp(offset.normalized.y, -1f, 1f)) * Mathf.Rad2Deg : 15.4f;
-            float aim = GigantamaxCannonadeGeometry.Aim(raw);
+            float elevation = offset.sqrMagnitude > 1e-6f ? Mathf.Asin(Mathf.Clamp(offset.normalized.y, -1f, 1f)) * Mathf.Rad2Deg : 15.4f;
+            float aim = GigantamaxCannonadeGeometry.Aim(elevation);
             if (smooth) this.animator.SetFloat("gmaxCannonadeAim", aim, .12f, Time.deltaTime); else this.animator.SetFloat("gmaxCannonadeAim", aim);
         }
         private void StartAttack()
@@ -303,17 +303,16 @@ namespace BlastoiseSurvivor
                 // Fast-forwards particles and animations by the projectile's age, so late visuals
                 // match the server.
                 foreach (ParticleSystem particle in this.visual.GetComponentsInChildren<ParticleSystem>(true)) { particle.Simulate(age, false, true, true); particle.Play(false); }
-                foreach (Animation clip in this.visual.GetComponentsInChildren<Animation>(true)) if (clip.clip && clip[clip.clip.name] != null) { clip.Play(); clip[clip.clip.name].time = age; clip.Sample(); }
+                foreach (Animation animation in this.visual.GetComponentsInChildren<Animation>(true)) if (animation.clip && animation[animation.clip.name] != null) { animation.Play(); animation[animation.clip.name].time = age; animation.Sample(); }
             }
             if (!NetworkServer.active)
             {
                 // Client-side position only: it stops at world geometry, not at enemies. Hits are
                 // decided only by the server's Sweep.
                 float distance = Mathf.Clamp((float)(GigantamaxSession.Now - this.launched) * Speed, 0f, GigantamaxCannonadeGeometry.Range);
-                Vector3 sweep = this.origin;
                 float radius = Mathf.Max(Radius, .001f);
                 // If the origin is already inside world geometry, the visual stays at the origin.
-                if (Physics.CheckSphere(sweep, radius, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) distance = 0f;
+                if (Physics.CheckSphere(this.origin, radius, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) distance = 0f;
                 else
                 {
                     RaycastHit[] hits = Radius > 0f ? Physics.SphereCastAll(this.origin, Radius, this.direction, distance, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore) : Physics.RaycastAll(this.origin, this.direction, distance, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
@@ -342,7 +341,7 @@ namespace BlastoiseSurvivor
             if (!collider || collider.transform.IsChildOf(this.attacker ? this.attacker.transform : base.transform)) return false;
             // A hurtbox stops it only if it belongs to an enemy. Any other collider stops it only
             // if it is on the world layer.
-            HurtBox hurt; if (collider.GetComponent<HurtBox>()) return Enemy(collider, out hurt);
+            if (collider.GetComponent<HurtBox>()) return Enemy(collider, out _);
             return (RoR2.LayerIndex.world.mask & (1 << collider.gameObject.layer)) != 0;
         }
         private void Sweep(float next)

@@ -9,8 +9,8 @@ namespace BlastoiseSurvivor
 	{
 		void Start()
 		{
-			EffectComponent meta = GetComponent<EffectComponent>(); if (!meta)
-				return; EffectData data = meta.effectData;
+			EffectComponent effect = GetComponent<EffectComponent>(); if (!effect)
+				return; EffectData data = effect.effectData;
 			// genericFloat holds the spawn time on the session clock, so age is how late this copy
 			// starts. Only genericUInt values 9 to 14 play the turret sound and recoil, and the
 			// sound is offset by age.

@@ -26,7 +26,7 @@ namespace BlastoiseSurvivor
         internal static void RegisterSelection(
             RoR2.ContentManagement.ContentPack pack)
         {
-            var skillLocator = BlastoiseContent.BodyPrefab
+            var slot = BlastoiseContent.BodyPrefab
                 .AddComponent<GenericSkill>();
             var family = ScriptableObject.CreateInstance<SkillFamily>();
             family.name = "BlastoiseTransformationFamily";
@@ -60,7 +60,7 @@ namespace BlastoiseSurvivor
                 viewableNode = new ViewablesCatalog.Node(
                     d.skillNameToken, false, null),
             }).ToArray();
-            SetFamily(skillLocator, family);
+            SetFamily(slot, family);
             TransformationFamily = family;
             pack.skillDefs.Add(skills);
             pack.skillFamilies.Add(new[] { family });
@@ -85,13 +85,13 @@ namespace BlastoiseSurvivor
         {
             if (!body || !body.master || !TransformationFamily)
                 return false;
-            var skill = System.Array.FindIndex(
+            var slotIndex = System.Array.FindIndex(
                 BlastoiseContent.BodyPrefab.GetComponents<GenericSkill>(),
                 s => s.skillFamily == TransformationFamily);
-            return skill >= 4 && body.master.loadout.bodyLoadoutManager
+            return slotIndex >= 4 && body.master.loadout.bodyLoadoutManager
                 .GetSkillVariant(
                     BlastoiseContent.BodyPrefab.GetComponent<CharacterBody>().bodyIndex,
-                    skill) == 1;
+                    slotIndex) == 1;
         }
         internal static void Create(RoR2.ContentManagement.ContentPack pack)
         {
@@ -258,8 +258,8 @@ namespace BlastoiseSurvivor
             passive.baseMaxStock = 0;
             passive.requiredStock = 1;
             passive.rechargeStock = 0;
-            var burst = Plugin.AnimationBundle.LoadAsset<Sprite>("texGmaxIconFill");
-            passive.icon = BlastoiseSkillIcons.Get("GmaxPassive", burst);
+            var fallbackIcon = Plugin.AnimationBundle.LoadAsset<Sprite>("texGmaxIconFill");
+            passive.icon = BlastoiseSkillIcons.Get("GmaxPassive", fallbackIcon);
             var passiveFamily = ScriptableObject.CreateInstance<SkillFamily>();
             passiveFamily.name = "BlastoiseGmaxDisabledFamily";
             passiveFamily.variants = new[] {
@@ -285,7 +285,7 @@ namespace BlastoiseSurvivor
             mortar.skillName = mortar.name;
             mortar.skillNameToken = body.baseNameToken;
             mortar.skillDescriptionToken = "BLASTOISE_GMAX_MORTAR_DESCRIPTION";
-            mortar.icon = BlastoiseSkillIcons.Get("GmaxMortar", burst);
+            mortar.icon = BlastoiseSkillIcons.Get("GmaxMortar", fallbackIcon);
             mortar.activationState = new SerializableEntityStateType(typeof(GigantamaxMortar));
             // Must match the customName of the state machine added below, like the other two
             // skills.
@@ -322,7 +322,7 @@ namespace BlastoiseSurvivor
             slam.skillNameToken = "BLASTOISE_GMAX_SLAM_NAME";
             slam.skillDescriptionToken = "BLASTOISE_GMAX_SLAM_DESCRIPTION";
             BlastoiseSkillText.Add(slam.skillNameToken, "Stomping Tantrum", "Stomping Tantrum");
-            slam.icon = BlastoiseSkillIcons.Get("GmaxSlam", burst);
+            slam.icon = BlastoiseSkillIcons.Get("GmaxSlam", fallbackIcon);
             slam.activationState = new SerializableEntityStateType(typeof(GigantamaxSlam));
             slam.activationStateMachineName = "GmaxWeapon";
             slam.baseMaxStock = 1;
@@ -353,7 +353,7 @@ namespace BlastoiseSurvivor
             cannonade.skillName = cannonade.name;
             cannonade.skillNameToken = body.baseNameToken;
             cannonade.skillDescriptionToken = "BLASTOISE_GMAX_CANNONADE_DESCRIPTION";
-            cannonade.icon = BlastoiseSkillIcons.Get("GmaxCannonade", burst);
+            cannonade.icon = BlastoiseSkillIcons.Get("GmaxCannonade", fallbackIcon);
             cannonade.activationState = new SerializableEntityStateType(typeof(GigantamaxCannonade));
             cannonade.activationStateMachineName = "GmaxWeapon";
             cannonade.baseMaxStock = 1;
@@ -385,14 +385,14 @@ namespace BlastoiseSurvivor
             // The new machine is appended to NetworkStateMachine's private list so its states are
             // synced. If that list cannot be reached, the throw lands in the catch and the form is
             // disabled.
-            var native = typeof(NetworkStateMachine)
+            var machinesField = typeof(NetworkStateMachine)
                 .GetField("stateMachines", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (!netStateMachine || native == null || !(native.GetValue(netStateMachine)
+            if (!netStateMachine || machinesField == null || !(machinesField.GetValue(netStateMachine)
                 is EntityStateMachine[] nativeMachines)) {
                 throw new System.InvalidOperationException(
                     "GmaxWeapon native network state machines unavailable.");
             }
-            native.SetValue(netStateMachine, nativeMachines.Concat(
+            machinesField.SetValue(netStateMachine, nativeMachines.Concat(
                 new[] { stateMachine }).ToArray());
             Prefab.AddComponent<GigantamaxManualControl>();
             Prefab.AddComponent<GigantamaxCannonadeDriver>();

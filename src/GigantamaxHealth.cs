@@ -51,10 +51,10 @@ namespace BlastoiseSurvivor
 		internal static void Locate(Mono.Cecil.Cil.MethodBody body, out Mono.Cecil.Cil.Instruction insertion, out Mono.Cecil.Cil.VariableDefinition execution)
 		{
 			var all = body.Instructions;
-			var first = all.Where(i => Call(i, "RoR2.GlobalEventManager", "ServerDamageDealt")).ToArray();
+			var dealt = all.Where(i => Call(i, "RoR2.GlobalEventManager", "ServerDamageDealt")).ToArray();
 			var executed = all.Where(i => Call(i, "RoR2.GlobalEventManager", "ServerCharacterExecuted")).ToArray();
-			if (first.Length != 1 || executed.Length != 1) throw new InvalidOperationException("Health callbacks cardinality changed.");
-			var branch = first[0].Next;
+			if (dealt.Length != 1 || executed.Length != 1) throw new InvalidOperationException("Health callbacks cardinality changed.");
+			var branch = dealt[0].Next;
 			// Expects exactly ldarg.0, call get_alive, brtrue right after ServerDamageDealt. The
 			// insertion goes before the ldarg.0.
 			if (branch is null || branch.OpCode != OpCodes.Ldarg_0 || !Call(branch.Next, "RoR2.HealthComponent", "get_alive") || (branch.Next.Next.OpCode != OpCodes.Brtrue && branch.Next.Next.OpCode != OpCodes.Brtrue_S)) throw new InvalidOperationException("Final death branch changed.");
@@ -63,14 +63,13 @@ namespace BlastoiseSurvivor
 			// The native execution flag is the bool local stored right after set_killingDamageType
 			// and tested by brfalse. It must lie between the alive branch and
 			// ServerCharacterExecuted.
-			var native = window.Where(i => Call(i, "RoR2.HealthComponent", "set_killingDamageType") && i.Next.Operand is Mono.Cecil.Cil.VariableDefinition variable && variable.VariableType.MetadataType == Mono.Cecil.MetadataType.Boolean && (i.Next.Next.OpCode == OpCodes.Brfalse || i.Next.Next.OpCode == OpCodes.Brfalse_S)).ToArray();
-			if (native.Length != 1) throw new InvalidOperationException("Native execution gate cardinality changed.");
-			execution = (Mono.Cecil.Cil.VariableDefinition)native[0].Next.Operand;
-			Mono.Cecil.Cil.Instruction gateTarget;
-			MonoMod.Cil.ILLabel il = native[0].Next.Next.Operand as MonoMod.Cil.ILLabel;
-			gateTarget = il != null
-				? il.Target
-				: native[0].Next.Next.Operand as Mono.Cecil.Cil.Instruction;
+			var gates = window.Where(i => Call(i, "RoR2.HealthComponent", "set_killingDamageType") && i.Next.Operand is Mono.Cecil.Cil.VariableDefinition variable && variable.VariableType.MetadataType == Mono.Cecil.MetadataType.Boolean && (i.Next.Next.OpCode == OpCodes.Brfalse || i.Next.Next.OpCode == OpCodes.Brfalse_S)).ToArray();
+			if (gates.Length != 1) throw new InvalidOperationException("Native execution gate cardinality changed.");
+			execution = (Mono.Cecil.Cil.VariableDefinition)gates[0].Next.Operand;
+			MonoMod.Cil.ILLabel label = gates[0].Next.Next.Operand as MonoMod.Cil.ILLabel;
+			Mono.Cecil.Cil.Instruction gateTarget = label != null
+				? label.Target
+				: gates[0].Next.Next.Operand as Mono.Cecil.Cil.Instruction;
 			// The gate's false branch must land past ServerCharacterExecuted.
 			if (gateTarget is null || all.IndexOf(gateTarget) <= all.IndexOf(executed[0])) throw new InvalidOperationException("Execution gate target changed.");
 		}

@@ -313,19 +313,19 @@ public sealed class GigantamaxMortarFlightPresentation : MonoBehaviour {
       float age = Mathf.Max(0f, (float)(GigantamaxSession.Now - data.genericFloat));
       Vector3 point = GigantamaxMortarTimeline.FlightPoint(
          data.origin, data.rotation * Vector3.forward, data.start, age);
-      bool impact = age >= GigantamaxMortarTimeline.Rise;
+      bool falling = age >= GigantamaxMortarTimeline.Rise;
       // The first descending frame casts from the ceiling point, the same start the server flight
       // uses.
-      if (impact && Physics.Linecast(descending ? previous
+      if (falling && Physics.Linecast(descending ? previous
          : data.start + Vector3.up * GigantamaxMortarTimeline.Ceiling, point,
          out RaycastHit hit, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) {
          point = hit.point;
          stopped = true;
       }
       shell.transform.position = point;
-      shell.transform.rotation = impact ? Quaternion.LookRotation(Vector3.down) : data.rotation;
+      shell.transform.rotation = falling ? Quaternion.LookRotation(Vector3.down) : data.rotation;
       previous = point;
-      descending = impact;
+      descending = falling;
       if (age >= GigantamaxMortarTimeline.Rise + GigantamaxMortarTimeline.Fall) { stopped = true; }
       if (stopped) {
          foreach (ParticleSystem system in shell.GetComponentsInChildren<ParticleSystem>(true)) {

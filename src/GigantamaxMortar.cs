@@ -38,8 +38,7 @@ namespace BlastoiseSurvivor
 		internal static Transform Anchor(CharacterBody body) => body && body.modelLocator && body.modelLocator.modelTransform ? GigantamaxAssets.Find(body.modelLocator.modelTransform, "GmaxCloudAnchor") : null;
 		internal static bool Contact(CharacterBody body, Vector3 center, out Vector3 point)
 		{
-			float distance;
-			return GigantamaxAreaGeometry.Contact(body, center, Radius, Height, out point, out distance);
+			return GigantamaxAreaGeometry.Contact(body, center, Radius, Height, out point, out _);
 		}
 		internal static bool ImpactSurface(Vector3 point, Vector3 normal, out Vector3 ground)
 		{
@@ -58,10 +57,9 @@ namespace BlastoiseSurvivor
 			CharacterBody body = slot ? slot.characterBody : null;
 			EntityStateMachine weapon = body ? EntityStateMachine.FindByCustomName(body.gameObject, "GmaxWeapon") : null;
 			GigantamaxManualControl control = body ? body.GetComponent<GigantamaxManualControl>() : null;
-			Vector3 target;
 			// Requires the GmaxWeapon machine to be idle with nothing pending, manual control not
 			// already active, and a valid aim. base.CanExecute is checked last.
-			return GigantamaxManualControl.BodyAllows(body, false, false) && control && !control.Active && weapon && weapon.state is EntityStates.Idle && !weapon.HasPendingState() && GigantamaxMortarGeometry.TryAim(body, out target) && base.CanExecute(slot);
+			return GigantamaxManualControl.BodyAllows(body, false, false) && control && !control.Active && weapon && weapon.state is EntityStates.Idle && !weapon.HasPendingState() && GigantamaxMortarGeometry.TryAim(body, out _) && base.CanExecute(slot);
 		}
 	}
 

@@ -374,9 +374,9 @@ namespace BlastoiseSurvivor
                 NetworkReader r = new NetworkReader(message.Payload);
                 if (message.Kind == GigantamaxPacket.Notice)
                 {
-                    NetworkInstanceId notice = r.ReadNetworkId(); byte kind = r.ReadByte(); End(r);
+                    NetworkInstanceId masterId = r.ReadNetworkId(); byte kind = r.ReadByte(); End(r);
                     if (kind != 1) throw new System.IO.InvalidDataException("Invalid Gmax notice");
-                    GigantamaxNoticeHud.Show(notice);
+                    GigantamaxNoticeHud.Show(masterId);
                     return;
                 }
                 if (message.Kind == GigantamaxPacket.Session)
@@ -411,7 +411,7 @@ namespace BlastoiseSurvivor
                     return;
                 }
                 if (message.Kind != GigantamaxPacket.Shot) throw new System.IO.InvalidDataException("Unexpected client message");
-                int id = r.ReadByte(); uint sequence2 = r.ReadUInt32();
+                int id = r.ReadByte(); uint shotSequence = r.ReadUInt32();
                 float time = Float(r); Vector3 origin = Vector(r), rawDirection = Vector(r);
                 bool hit = r.ReadBoolean(); Vector3 point = Vector(r), normal = Vector(r);
                 End(r);
@@ -423,7 +423,7 @@ namespace BlastoiseSurvivor
                 // Shots stamped more than half a second from local time in either direction are
                 // ignored.
                 if (presenter && Math.Abs(GigantamaxSession.Now - time) <= .5 && time <= GigantamaxSession.Now + .5)
-                    presenter.Shot((char)('A' + id), sequence2, time, origin, rawDirection, hit, point, normal);
+                    presenter.Shot((char)('A' + id), shotSequence, time, origin, rawDirection, hit, point, normal);
             }
             catch (Exception error) { Plugin.Log.LogWarning("GMAX_PACKET_REJECT client " + error.Message); }
         }

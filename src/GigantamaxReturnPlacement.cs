@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using EntityStates;
 using RoR2;
 using RoR2.Skills;
@@ -77,13 +76,13 @@ namespace BlastoiseSurvivor {
 						// The bones are shared, not duplicated, so the child animates with the
 						// source skeleton. Copying localBounds keeps its culling the same as the
 						// source.
-						SkinnedMeshRenderer childRenderer2 = child.AddComponent<SkinnedMeshRenderer>(); childRenderer2.sharedMesh = clone; childRenderer2.bones = skin.bones; childRenderer2.rootBone = skin.rootBone; childRenderer2.localBounds = skin.localBounds; childRenderer2.quality = skin.quality; childRenderer2.updateWhenOffscreen = skin.updateWhenOffscreen; childRenderer2.skinnedMotionVectors = skin.skinnedMotionVectors;
+						SkinnedMeshRenderer skinnedChild = child.AddComponent<SkinnedMeshRenderer>(); skinnedChild.sharedMesh = clone; skinnedChild.bones = skin.bones; skinnedChild.rootBone = skin.rootBone; skinnedChild.localBounds = skin.localBounds; skinnedChild.quality = skin.quality; skinnedChild.updateWhenOffscreen = skin.updateWhenOffscreen; skinnedChild.skinnedMotionVectors = skin.skinnedMotionVectors;
 						// Blend shape weights are copied once here; this method does not forward
 						// later weight changes on the source.
-						for (int shape = 0; shape < mesh.blendShapeCount; shape++) childRenderer2.SetBlendShapeWeight(shape, skin.GetBlendShapeWeight(shape));
-						if (childRenderer2.rootBone != skin.rootBone || !childRenderer2.bones.SequenceEqual(skin.bones)) throw Invalid(renderer, "submesh " + index + " changed bone references");
-						childRenderer = childRenderer2;
-					} else { child.AddComponent<MeshFilter>().sharedMesh = clone; MeshRenderer childRenderer2 = child.AddComponent<MeshRenderer>(); childRenderer2.additionalVertexStreams = ((MeshRenderer)renderer).additionalVertexStreams; childRenderer = childRenderer2; }
+						for (int shape = 0; shape < mesh.blendShapeCount; shape++) skinnedChild.SetBlendShapeWeight(shape, skin.GetBlendShapeWeight(shape));
+						if (skinnedChild.rootBone != skin.rootBone || !skinnedChild.bones.SequenceEqual(skin.bones)) throw Invalid(renderer, "submesh " + index + " changed bone references");
+						childRenderer = skinnedChild;
+					} else { child.AddComponent<MeshFilter>().sharedMesh = clone; MeshRenderer meshChild = child.AddComponent<MeshRenderer>(); meshChild.additionalVertexStreams = ((MeshRenderer)renderer).additionalVertexStreams; childRenderer = meshChild; }
 					// This runs before the source is disabled, so each child inherits the source's
 					// original enabled state.
 					CopySettings(renderer, childRenderer); childRenderer.sharedMaterial = GigantamaxAssets.Convert(materials[index]); final.Add(childRenderer);
@@ -167,9 +166,9 @@ namespace BlastoiseSurvivor {
 		}
 		private static bool Free(Capsule shape, Vector3 root, GameObject outgoing, GameObject self = null) {
 			Vector3 a, b; Ends(shape, root, out a, out b);
-			Collider[] hit = Physics.OverlapCapsule(a, b, shape.radius + Margin, shape.mask, QueryTriggerInteraction.Ignore);
+			Collider[] overlaps = Physics.OverlapCapsule(a, b, shape.radius + Margin, shape.mask, QueryTriggerInteraction.Ignore);
 			// Colliders that the source collider is set to ignore do not block.
-			foreach (Collider c in hit) if (!Ignore(c, outgoing, self) && !Physics.GetIgnoreCollision(shape.source, c)) return false;
+			foreach (Collider c in overlaps) if (!Ignore(c, outgoing, self) && !Physics.GetIgnoreCollision(shape.source, c)) return false;
 			return true;
 		}
 		private static bool Path(Capsule shape, Vector3 fromFeet, Vector3 toFeet, GameObject outgoing) {
@@ -186,10 +185,10 @@ namespace BlastoiseSurvivor {
 		/// stores the raw hit point and scene handle, and the point is re-grounded when used.
 		/// </summary>
 		internal static void Observe(CharacterBody current, GameObject destination, ref Anchor last) {
-			Vector3 current0;
+			Vector3 currentFeet;
 			RaycastHit support;
 			Capsule shape;
-			if (!current || !current.characterMotor || !current.characterMotor.isGrounded || !PhysicalFeet(current, out current0) || !Ground(current0, .3f, .8f, out support) || !Shape(destination, out shape)) return;
+			if (!current || !current.characterMotor || !current.characterMotor.isGrounded || !PhysicalFeet(current, out currentFeet) || !Ground(currentFeet, .3f, .8f, out support) || !Shape(destination, out shape)) return;
 			Vector3 supported = SupportedFeet(shape, support);
 			if (!Free(shape, Root(shape, supported), current.gameObject)) return;
 			last = new Anchor { valid = true, feet = support.point, scene = current.gameObject.scene.handle };
@@ -201,36 +200,36 @@ namespace BlastoiseSurvivor {
 		/// </summary>
 		internal static bool TryResolve(CharacterBody current, GameObject destination, Anchor last, out Placement placement, out string reason, bool groundedSpawn = false) {
 			placement = default(Placement); reason = "missing-physical-capsule"; ResolveContext ctx = default(ResolveContext); ctx.current = current;
-			Vector3 current0;
-			if (!ctx.current || !Shape(destination, out ctx.shape) || !PhysicalFeet(ctx.current, out current0)) return false;
-			if (!Util.IsPositionWithinMapBounds(current0)) { reason = "outside-map-no-rescue"; return false; }
+			Vector3 currentFeet;
+			if (!ctx.current || !Shape(destination, out ctx.shape) || !PhysicalFeet(ctx.current, out currentFeet)) return false;
+			if (!Util.IsPositionWithinMapBounds(currentFeet)) { reason = "outside-map-no-rescue"; return false; }
 			// For a grounded spawn, a short ground ray may stand in for the motor's grounded flag.
-			bool grounded = ctx.current.characterMotor && (ctx.current.characterMotor.isGrounded || (groundedSpawn && Ground(current0, .3f, .8f, out RaycastHit target)));
+			bool grounded = ctx.current.characterMotor && (ctx.current.characterMotor.isGrounded || (groundedSpawn && Ground(currentFeet, .3f, .8f, out _)));
 			RaycastHit support;
 			// fromFeet is the start point for the path sweeps in TryCandidate.
-			ctx.fromFeet = grounded && Ground(current0, .4f, 1.4f, out support) ? SupportedFeet(ctx.shape, support) : current0 + Vector3.up * (grounded ? .11f : 0f);
+			ctx.fromFeet = grounded && Ground(currentFeet, .4f, 1.4f, out support) ? SupportedFeet(ctx.shape, support) : currentFeet + Vector3.up * (grounded ? .11f : 0f);
 			if (!grounded) {
 				reason = "air-equivalent";
-				if (TryCandidate(current0, true, out placement, false, ref ctx)) return true;
+				if (TryCandidate(currentFeet, true, out placement, false, ref ctx)) return true;
 				// 4 radii times 8 directions 45° apart gives 32 air candidates. Air candidates are
 				// not snapped to the ground.
-				foreach (float distance in new[] { 1f, 2f, 4f, 6f }) for (int i = 0; i < 8; i++) { float angle = i * Mathf.PI / 4f; if (TryCandidate(current0 + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * distance, true, out placement, false, ref ctx)) return true; }
+				foreach (float distance in new[] { 1f, 2f, 4f, 6f }) for (int i = 0; i < 8; i++) { float angle = i * Mathf.PI / 4f; if (TryCandidate(currentFeet + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * distance, true, out placement, false, ref ctx)) return true; }
 				reason = "air-no-free-volume-no-ground-rescue"; return false;
 			}
 			RaycastHit here;
-			if (Ground(current0, .4f, 1.4f, out here) && TryCandidate(SupportedFeet(ctx.shape, here), false, out placement, false, ref ctx)) { reason = "current-support"; return true; }
+			if (Ground(currentFeet, .4f, 1.4f, out here) && TryCandidate(SupportedFeet(ctx.shape, here), false, out placement, false, ref ctx)) { reason = "current-support"; return true; }
 			foreach (float distance in new[] { 1f, 2f, 4f, 6f }) for (int i = 0; i < 8; i++) {
 				float angle = i * Mathf.PI / 4f; RaycastHit hit;
 				// The ray starts 12 above the sample point and reaches 12 below it, and the hit
 				// must also lie within 12 of the current feet height.
-				if (Ground(current0 + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * distance, 12f, 24f, out hit) && Mathf.Abs(hit.point.y - current0.y) <= 12f && TryCandidate(SupportedFeet(ctx.shape, hit), false, out placement, false, ref ctx)) { reason = "local-support"; return true; }
+				if (Ground(currentFeet + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * distance, 12f, 24f, out hit) && Mathf.Abs(hit.point.y - currentFeet.y) <= 12f && TryCandidate(SupportedFeet(ctx.shape, hit), false, out placement, false, ref ctx)) { reason = "local-support"; return true; }
 			}
 			if (last.valid && last.scene == ctx.current.gameObject.scene.handle && Ground(last.feet, .3f, .8f, out RaycastHit previous) && TryCandidate(SupportedFeet(ctx.shape, previous), false, out placement, true, ref ctx)) { reason = "last-verified-support"; return true; }
 			CharacterBody prefabBody = destination.GetComponent<CharacterBody>();
 			if (Run.instance && prefabBody) {
 				try {
 					RaycastHit native;
-					if (Ground(Run.instance.FindSafeTeleportPositionSimplified(prefabBody.hullClassification, current0, float.NegativeInfinity, float.NegativeInfinity), 1f, 2f, out native) && TryCandidate(SupportedFeet(ctx.shape, native), false, out placement, true, ref ctx)) { reason = "native-safe-support"; return true; }
+					if (Ground(Run.instance.FindSafeTeleportPositionSimplified(prefabBody.hullClassification, currentFeet, float.NegativeInfinity, float.NegativeInfinity), 1f, 2f, out native) && TryCandidate(SupportedFeet(ctx.shape, native), false, out placement, true, ref ctx)) { reason = "native-safe-support"; return true; }
 				} catch (Exception exception) { Plugin.Log.LogWarning("GMAX_RETURN_NATIVE_SEARCH " + exception.Message); }
 			}
 			reason = "no-safe-return-volume"; return false;
@@ -253,7 +252,7 @@ namespace BlastoiseSurvivor {
 		/// nativeTeleport drops the path sweep, except when the target lies within 0.5 horizontally
 		/// of the start.
 		/// </summary>
-		private static bool TryCandidate(Vector3 desired, bool air, out Placement found, [Optional] [DefaultParameterValue(false)] bool nativeTeleport, ref ResolveContext context) {
+		private static bool TryCandidate(Vector3 desired, bool air, out Placement found, bool nativeTeleport, ref ResolveContext context) {
 			found = default(Placement);
 			if (!Finite(desired) || !Util.IsPositionWithinMapBounds(desired)) return false;
 			Vector3 root = Root(context.shape, desired);

@@ -36,7 +36,7 @@ namespace BlastoiseSurvivor {
         internal bool Owns(CharacterBody body){return body && body==ExpectedBody && master && master.GetBody()==body;}
         internal bool Busy=>Phase!=GigantamaxPhase.Base;
         internal static bool HasSpace(CharacterBody body){
-            if(GigantamaxEntryPlacement.TryResolve(body,GigantamaxBody.Prefab,out var placement,out var reason))return true;
+            if(GigantamaxEntryPlacement.TryResolve(body,GigantamaxBody.Prefab,out _,out var reason))return true;
             Plugin.Log.LogInfo("GMAX_REJECT "+reason);return false;
         }
         /// <summary>
@@ -49,11 +49,9 @@ namespace BlastoiseSurvivor {
             if(!NetworkServer.active||Busy||!GigantamaxAssets.Ready||!GigantamaxHealth.Ready||!GigantamaxNetwork.Ready||!GigantamaxBody.Prefab)return false;
             if(!body||master.GetBody()!=body||!body.healthComponent||!body.healthComponent.alive||!GigantamaxBody.Selected(body))return false;
             var form=body.GetComponent<BlastoiseForm>();
-            var body2=EntityStateMachine.FindByCustomName(body.gameObject,"Body");
-            var weapon=EntityStateMachine.FindByCustomName(body.gameObject,"Weapon");
             var charge=BlastoiseMegaCharge.For(body,true);
             if(!form||form.IsMega||form.MegaUsed||charge.Mega||(!BlastoiseMegaCharge.IgnoreCharge&&!charge.Full)||!BlastoiseTransformationGate.Allows(body))return false;
-            if(!GigantamaxEntryPlacement.TryResolve(body,GigantamaxBody.Prefab,out var victimPlacement,out var reason)){Plugin.Log.LogInfo("GMAX_REJECT "+reason);spaceRejected=IsSpaceFailure(reason);return false;}
+            if(!GigantamaxEntryPlacement.TryResolve(body,GigantamaxBody.Prefab,out _,out var reason)){Plugin.Log.LogInfo("GMAX_REJECT "+reason);spaceRejected=IsSpaceFailure(reason);return false;}
             BlastoiseTransformationGate.CancelPrimary(body);
             // Snapshot and charge are saved before charge is cleared. Stock, max and recharge are
             // saved per slot in primary, secondary, utility, special order.
@@ -87,7 +85,7 @@ namespace BlastoiseSurvivor {
         }
         internal static void Lock(CharacterBody body){
             if(!body||!body.healthComponent||!body.healthComponent.alive)return;
-            var state=EntityStateMachine.FindByCustomName(body.gameObject,"Body");if(state&&!(state.state is GigantamaxTransitionState))state.SetNextState(new GigantamaxTransitionState());
+            var bodyMachine=EntityStateMachine.FindByCustomName(body.gameObject,"Body");if(bodyMachine&&!(bodyMachine.state is GigantamaxTransitionState))bodyMachine.SetNextState(new GigantamaxTransitionState());
             var weapon=EntityStateMachine.FindByCustomName(body.gameObject,"Weapon");if(weapon&&!(weapon.state is Idle))weapon.SetNextState(new Idle());
             body.GetComponent<GigantamaxManualControl>()?.Cancel();body.isSprinting=false;if(body.characterMotor){body.characterMotor.moveDirection=Vector3.zero;var v=body.characterMotor.velocity;v.x=v.z=0;body.characterMotor.velocity=v;}
         }
@@ -124,8 +122,8 @@ namespace BlastoiseSurvivor {
                 case GigantamaxStep.Finish:FinishReturn();break;
             }
         }
-        var body=master.GetBody();var charge2=body?BlastoiseMegaCharge.For(body,false):null;
-        float required=BlastoiseMegaCharge.RequiredFor(master),damage=charge2?charge2.Damage:0;
+        var body=master.GetBody();var bodyCharge=body?BlastoiseMegaCharge.For(body,false):null;
+        float required=BlastoiseMegaCharge.RequiredFor(master),damage=bodyCharge?bodyCharge.Damage:0;
         // Broadcasts at least once a second, on charge changes at most every 0.5s, and at once
         // when charge first reaches the required amount.
         if(Now>=nextState||(damage!=lastDamage&&Now-lastChargeSync>=.5)||(damage>=required&&lastDamage<required)){lastDamage=damage;lastChargeSync=Now;nextState=Now+1;GigantamaxNetwork.Broadcast(this);}
@@ -256,8 +254,8 @@ namespace BlastoiseSurvivor {
             if(Phase!=GigantamaxPhase.ReturnBlocked&&!postPlacementFailed)Lock(body);GigantamaxNetwork.Broadcast(this);
         }
         void Release(){
-            if(!ExpectedBody)return;var body=EntityStateMachine.FindByCustomName(ExpectedBody.gameObject,"Body");
-            if(body&&body.state is GigantamaxTransitionState)body.SetNextStateToMain();
+            if(!ExpectedBody)return;var bodyMachine=EntityStateMachine.FindByCustomName(ExpectedBody.gameObject,"Body");
+            if(bodyMachine&&bodyMachine.state is GigantamaxTransitionState)bodyMachine.SetNextStateToMain();
         }
         void AbortEntry(string reason){
             if(Phase!=GigantamaxPhase.Entering||swapped)return;

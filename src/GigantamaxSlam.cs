@@ -27,7 +27,7 @@ public sealed class GigantamaxSlam:BaseSkillState {
  public override void FixedUpdate(){base.FixedUpdate();if(!ownsLock||!GigantamaxManualControl.BodyAllows(characterBody,!NetworkServer.active&&!characterBody.hasEffectiveAuthority,false)){if(isAuthority||NetworkServer.active)outer.SetNextStateToMain();return;}
  // Backdates the impact by how far this tick runs past ImpactTime, so the wave radius and the
  // client effect (through genericFloat) start from the same moment.
- if(NetworkServer.active&&!impacted&&fixedAge>=ImpactTime){impacted=true;Vector3 feet,end;if(GigantamaxSlamGround.Support(characterBody,out feet)&&GigantamaxAreaGeometry.Trace(feet,feet+heading*5,5,3,out end)){double base_time=GigantamaxSession.Now-Mathf.Max(0,fixedAge-ImpactTime);new GameObject("BlastoiseGmaxSlamWave").AddComponent<GigantamaxSlamWave>().Begin(characterBody,end,capturedDamage,critical,base_time);Vector3 origin=feet;origin.y=end.y;EffectManager.SpawnEffect(GigantamaxAssets.Slam,new EffectData{origin=origin,rotation=Quaternion.LookRotation(heading),scale=1,genericFloat=(float)base_time},true);}}
+ if(NetworkServer.active&&!impacted&&fixedAge>=ImpactTime){impacted=true;Vector3 feet,end;if(GigantamaxSlamGround.Support(characterBody,out feet)&&GigantamaxAreaGeometry.Trace(feet,feet+heading*5,5,3,out end)){double impactAt=GigantamaxSession.Now-Mathf.Max(0,fixedAge-ImpactTime);new GameObject("BlastoiseGmaxSlamWave").AddComponent<GigantamaxSlamWave>().Begin(characterBody,end,capturedDamage,critical,impactAt);Vector3 origin=feet;origin.y=end.y;EffectManager.SpawnEffect(GigantamaxAssets.Slam,new EffectData{origin=origin,rotation=Quaternion.LookRotation(heading),scale=1,genericFloat=(float)impactAt},true);}}
  if(isAuthority&&fixedAge>=Duration)outer.SetNextStateToMain();}
  public override void OnExit(){if(roar&&fixedAge<Duration)roar.Finish();if(ownsLock){control?.End(this);PlayCrossfade("FullBody, Override","BufferEmpty",.05f);}base.OnExit();}
  public override InterruptPriority GetMinimumInterruptPriority()=>InterruptPriority.Death;
@@ -80,8 +80,8 @@ public sealed class GigantamaxSlamWave:MonoBehaviour {
  }
  void Hit(HealthComponent health,CharacterBody victim,Vector3 support){
   // Uses the master's current body when the slamming body is gone.
-  var attacker=this.attacker?this.attacker.gameObject:master&&master.GetBody()?master.GetBody().gameObject:null;
-  var info=new DamageInfo{attacker=attacker,inflictor=gameObject,damage=damage,crit=critical,procCoefficient=1,force=Vector3.zero,position=support,damageType=DamageType.Stun1s};
+  var attackerObject=attacker?attacker.gameObject:master&&master.GetBody()?master.GetBody().gameObject:null;
+  var info=new DamageInfo{attacker=attackerObject,inflictor=gameObject,damage=damage,crit=critical,procCoefficient=1,force=Vector3.zero,position=support,damageType=DamageType.Stun1s};
   health.TakeDamage(info);
   if(health&&health.alive&&!info.rejected)Launch(health,victim);
   if(health&&GlobalEventManager.instance){GlobalEventManager.instance.OnHitEnemy(info,health.gameObject);GlobalEventManager.instance.OnHitAll(info,health.gameObject);}

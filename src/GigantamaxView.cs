@@ -251,7 +251,7 @@ namespace BlastoiseSurvivor
             Update();
         }
         CharacterBody Body(){
-            var master=ClientScene.FindLocalObject(state.master);var component=master?master.GetComponent<CharacterMaster>():null;return component?component.GetBody():null;
+            var found=ClientScene.FindLocalObject(state.master);var master=found?found.GetComponent<CharacterMaster>():null;return master?master.GetBody():null;
         }
         internal void Update()
         {
@@ -259,18 +259,18 @@ namespace BlastoiseSurvivor
             var body=Body();
             if(!body||!body.modelLocator||!body.modelLocator.modelTransform)return;
             var age=Mathf.Max(0,(float)GigantamaxSession.Now-state.started);
-            var pipeline=body.GetComponent<GigantamaxMotor>()!=null;
+            var giant=body.GetComponent<GigantamaxMotor>()!=null;
             if((state.phase==GigantamaxPhase.Entering||state.phase==GigantamaxPhase.Returning)){
                 if(body.hasEffectiveAuthority)GigantamaxSession.Lock(body);
                 // The model is hidden during Entering only without a motor, from 0.07 s on. During
                 // Returning it is hidden from 0.5 s on, and only until 1.1 s when there is no
                 // motor.
-                var clean=state.phase==GigantamaxPhase.Entering?(!pipeline&&age>=.07f):age>=.5f&&(pipeline||age<1.1f);
-                Hide(body.modelLocator.modelTransform.GetComponent<CharacterModel>(),clean);
+                var hide=state.phase==GigantamaxPhase.Entering?(!giant&&age>=.07f):age>=.5f&&(giant||age<1.1f);
+                Hide(body.modelLocator.modelTransform.GetComponent<CharacterModel>(),hide);
                 if(state.phase==GigantamaxPhase.Entering){
                     // The end clip starts once per body per transition. EndTransition resets the
                     // id so the next transition can start it again.
-                    if(pipeline&&animatedBody!=body.netId){
+                    if(giant&&animatedBody!=body.netId){
                         animatedBody=body.netId;
                         var animator=body.modelLocator.modelTransform.GetComponent<Animator>();
                         var clipDuration=1.26f;
@@ -291,9 +291,9 @@ namespace BlastoiseSurvivor
                 else if(age>=.50f)StopCloud();
             } else {
                 Reveal();
-                if(state.phase==GigantamaxPhase.Active&&pipeline&&!cloud&&GigantamaxAssets.Cloud&&!Application.isBatchMode){
-                    var part=GigantamaxAssets.Find(body.modelLocator.modelTransform,"GmaxCloudAnchor");
-                    if(part){cloud=UnityEngine.Object.Instantiate(GigantamaxAssets.Cloud,part,false);cloud.transform.localPosition=Vector3.zero;cloud.transform.localRotation=Quaternion.identity;cloud.transform.localScale=Vector3.one;cloud.SetActive(true);}
+                if(state.phase==GigantamaxPhase.Active&&giant&&!cloud&&GigantamaxAssets.Cloud&&!Application.isBatchMode){
+                    var cloudAnchor=GigantamaxAssets.Find(body.modelLocator.modelTransform,"GmaxCloudAnchor");
+                    if(cloudAnchor){cloud=UnityEngine.Object.Instantiate(GigantamaxAssets.Cloud,cloudAnchor,false);cloud.transform.localPosition=Vector3.zero;cloud.transform.localRotation=Quaternion.identity;cloud.transform.localScale=Vector3.one;cloud.SetActive(true);}
                 }
                 if(body.hasEffectiveAuthority){
                     var machine=RoR2.EntityStateMachine.FindByCustomName(body.gameObject,"Body");
