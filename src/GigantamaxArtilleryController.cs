@@ -10,6 +10,9 @@ namespace BlastoiseSurvivor;
 [DefaultExecutionOrder(11000)]
 public sealed class GigantamaxArtilleryController : MonoBehaviour {
 	internal sealed class Cannon {
+		/// <summary>
+		/// Ids run A to O, so a cannon's index is id minus 'A'.
+		/// </summary>
 		internal char id;
 		internal Transform support,pivot,muzzle;
 		internal HurtBox target;
@@ -18,9 +21,6 @@ public sealed class GigantamaxArtilleryController : MonoBehaviour {
 		internal bool viaRest;
 		internal Vector3 rest;
 		internal Quaternion rotation=Quaternion.identity;
-		/// <summary>
-		/// Ids run A to O, so a cannon's index is id minus 'A'.
-		/// </summary>
 		internal double recoil=double.NegativeInfinity;
 	}
 	CharacterBody body;

@@ -60,11 +60,9 @@ namespace BlastoiseSurvivor
 			// Support must be ground the destination collides with, treats as stable, and that is
 			// on the world layer.
 			int supportLayers = shape.mask & (int)target.StableGroundLayers;
-			RoR2.LayerIndex layerIndex;
 			RaycastHit hit;
 			Vector3 support, root;
-			layerIndex = LayerIndex.world;
-			supportLayers = supportLayers & (int)layerIndex.mask;
+			supportLayers = supportLayers & (int)LayerIndex.world.mask;
 
 			// The ray starts 0.4 above the feet and reaches 1.4 below them.
 			if (!Physics.Raycast(

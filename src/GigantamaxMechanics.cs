@@ -411,7 +411,7 @@ public sealed class GigantamaxMessage : MessageBase {
    internal const uint Magic = 0x424C474D;
    internal byte[] Payload = Array.Empty<byte>();
    internal GigantamaxPacket Kind;
-   bool directHostCapacity;
+   bool directLocalHost;
    internal static GigantamaxMessage Read(NetworkReader reader, bool directLocalHost) {
       // Position 4 means the frame header was already read, so rewind and check it here. The size
       // must cover the 8-byte envelope header (uint magic, version byte, kind byte, ushort length)
@@ -430,7 +430,7 @@ public sealed class GigantamaxMessage : MessageBase {
       if (reader.Position != 0) {
          throw new InvalidDataException("Gmax unexpected reader position");
       }
-      var direct = new GigantamaxMessage { directHostCapacity = directLocalHost };
+      var direct = new GigantamaxMessage { directLocalHost = directLocalHost };
       direct.Deserialize(reader);
       return direct;
    }
@@ -457,7 +457,7 @@ public sealed class GigantamaxMessage : MessageBase {
       Payload = reader.ReadBytes(size);
       // Extra bytes after the payload are rejected unless the reader came straight from the local
       // host with directLocalHost set.
-      if (!directHostCapacity && reader.Position != reader.Length) {
+      if (!directLocalHost && reader.Position != reader.Length) {
          throw new InvalidDataException("Gmax trailing envelope bytes");
       }
    }

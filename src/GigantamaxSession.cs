@@ -13,7 +13,7 @@ namespace BlastoiseSurvivor {
         internal GigantamaxPhase Phase; internal uint Generation, Sequence; internal double PhaseStarted, ActiveStarted;
         internal CharacterBody ExpectedBody; internal Vector3 VfxPosition; internal float VfxYaw; internal bool Swapping, Depleted;
         CharacterMaster master; Snapshot saved; float savedCharge, savedThreshold; bool swapped, restored, activatedThisSession;
-        double nextState, lastChargeSync;
+        double nextBroadcast, lastChargeSync;
         float lastDamage;
         GigantamaxReturnPlacement.Anchor lastSafeSupport;
         GigantamaxReturnPlacement.Placement returnPlacement;
@@ -81,7 +81,7 @@ namespace BlastoiseSurvivor {
             Phase=phase;PhaseStarted=Now;if(ExpectedBody){VfxPosition=GigantamaxReturnPlacement.PhysicalFeet(ExpectedBody,out var feet)?feet:ExpectedBody.footPosition;VfxYaw=ExpectedBody.characterDirection?Quaternion.LookRotation(ExpectedBody.characterDirection.forward).eulerAngles.y:ExpectedBody.transform.eulerAngles.y;}
             // Every transitional phase locks controls. Active and Base do not.
             if(phase!=GigantamaxPhase.Active&&phase!=GigantamaxPhase.Base)Lock(ExpectedBody);
-            GigantamaxNetwork.Broadcast(this);nextState=Now+1;Plugin.Log.LogInfo("GMAX_PHASE master="+master.netId+" generation="+Generation+" phase="+phase);
+            GigantamaxNetwork.Broadcast(this);nextBroadcast=Now+1;Plugin.Log.LogInfo("GMAX_PHASE master="+master.netId+" generation="+Generation+" phase="+phase);
         }
         internal static void Lock(CharacterBody body){
             if(!body||!body.healthComponent||!body.healthComponent.alive)return;
@@ -126,7 +126,7 @@ namespace BlastoiseSurvivor {
         float required=BlastoiseMegaCharge.RequiredFor(master),damage=bodyCharge?bodyCharge.Damage:0;
         // Broadcasts at least once a second, on charge changes at most every 0.5s, and at once
         // when charge first reaches the required amount.
-        if(Now>=nextState||(damage!=lastDamage&&Now-lastChargeSync>=.5)||(damage>=required&&lastDamage<required)){lastDamage=damage;lastChargeSync=Now;nextState=Now+1;GigantamaxNetwork.Broadcast(this);}
+        if(Now>=nextBroadcast||(damage!=lastDamage&&Now-lastChargeSync>=.5)||(damage>=required&&lastDamage<required)){lastDamage=damage;lastChargeSync=Now;nextBroadcast=Now+1;GigantamaxNetwork.Broadcast(this);}
     }
         CharacterBody Respawn(Vector3 point,float yaw,bool isFootPosition=true){
             var args=new CharacterMaster.RespawnArgs{spawnBodyArgs=new CharacterMaster.SpawnBodyArgs{spawnPointPosition=point,spawnPointRotation=Quaternion.Euler(0,yaw,0),spawnPointIsFootPos=isFootPosition},ignoreMetamorphosis=true,wasRevivedMidStage=false};

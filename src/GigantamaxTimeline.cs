@@ -1,7 +1,7 @@
 using UnityEngine;
 namespace BlastoiseSurvivor {
 internal static class GigantamaxTimeline {
- internal const double EntryScale=.70, EntrySwap=1.8409999999999997, EntryEnd=4.018, EntryHide=0.06999999999999999;
+ internal const double EntryScale=.70, EntrySwap=2.63*EntryScale, EntryEnd=4.018, EntryHide=.1*EntryScale;
  internal const float EntryPlayback=1/.7f;
  /// <summary>
  /// Converts real time to authored clip time: 1.4 seconds real is 2.0 authored.
